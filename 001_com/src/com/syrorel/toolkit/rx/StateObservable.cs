@@ -1,0 +1,9 @@
+using UniRx;
+using UnityEngine;
+
+namespace com.syrorel.toolkit.rx
+{
+    public class StateObservable
+    {
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+using UnityEngine;
+
+namespace com.syrorel.util
+{
+    public static class ColorUtil
+    {
+        public static Color32 ToColor32(ReadOnlySpan<char> colorHexString, byte defaultAlpha = 0)
+        {
+            if (colorHexString.Length < 6) throw new ArgumentOutOfRangeException("colorHexString is too short.");
+            var length = colorHexString.Length;
+            if (colorHexString[0] == '#') colorHexString = colorHexString.Slice(1);
+            byte r = ByteUtil.FromHexChar(colorHexString[0], colorHexString[1]);
+            byte g = ByteUtil.FromHexChar(colorHexString[2], colorHexString[3]);
+            var b = ByteUtil.FromHexChar(colorHexString[4], colorHexString[5]);
+            if (colorHexString.Length <= 6) return new Color32(r, g, b, defaultAlpha);
+            var a = ByteUtil.FromHexChar(colorHexString[6], colorHexString[7]);
+            return new Color32(r, g, b, a);
+        }
+    }
+}

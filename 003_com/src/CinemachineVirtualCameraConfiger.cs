@@ -1,0 +1,50 @@
+using UnityEngine;
+using UniRx;
+using UniRx.Triggers;
+using com.game.config;
+using Cinemachine;
+
+public class CinemachineVirtualCameraConfiger : MonoBehaviour
+{
+	public bool IsBreathCamera
+	{
+		get
+		{
+			return AppConst.CameraBreath;
+		}
+	}
+
+	void Start()
+	{
+		var thisIsBreathCamera = IsBreathCamera;
+
+		void UpdateDataSource()
+		{
+			if (IsBreathCamera != thisIsBreathCamera)
+			{
+				var cvc = GetComponent<CinemachineVirtualCamera>();
+				if(cvc)
+				{
+					var b = cvc.GetCinemachineComponent<CinemachineBasicMultiChannelPerlin>();
+					if(b)
+					{
+						b.enabled = thisIsBreathCamera;
+					}
+				}
+			}
+		}
+
+		this.UpdateAsObservable().Subscribe(_ =>
+		{
+			if(IsBreathCamera != thisIsBreathCamera)
+			{
+				UpdateDataSource();
+			}
+		}).AddTo(this);
+		UpdateDataSource();
+	}
+
+	void Update()
+	{
+	}
+}

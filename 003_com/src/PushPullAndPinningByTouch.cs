@@ -1,0 +1,69 @@
+using System;
+using System.Linq;
+using UniRx;
+using UnityEngine;
+using com.syrorel.input;
+
+public class PushPullAndPinningByTouch : MonoBehaviour
+{
+	[SerializeField] private Camera Camera;
+	[SerializeField] public Collider Target;
+	[SerializeField] public Rigidbody Rigidbody;
+	public float PushPullFactor = 1;
+	public float PinningFactor = -1;
+	public float PinningForceFactor = 1;
+	public float PinningIgnoreSqrOffset = 0.2f;
+
+	private void OnEnable()
+	{
+		InputManager.onOneFingerTouch
+			.Where(v =>
+			{
+				if (!enabled) return false;
+				if (Input.touchCount > 1) return false;
+				if (v.Item1 != InputManager.State.Performance) return false;
+				if (InputManager.IsPointerOverUIGameObject()) return false;
+				if (IsTouchInTheTarget(v.Item2.position)) return true;
+				return false;
+			})
+			.Select(tuple => tuple.Item2.deltaPosition * PinningFactor)
+			.Subscribe(
+				offset => {
+					Rigidbody.velocity = Vector3.zero;
+					transform.Translate(offset);
+				}
+			)
+			.AddTo(this);
+
+		InputManager.onTwoFingerDeltaDistance
+			.Where(v =>
+			{
+				if (!enabled) return false;
+				if (InputManager.IsPointerOverUIGameObject()) return false;
+				foreach(var t in v.Item2)
+				{
+					if(!IsTouchInTheTarget(t.position))
+					{
+						return false;
+					}
+				}
+				return true;
+			})
+			.Subscribe(
+				tuple => transform.Translate(new Vector3(0, 0, PushPullFactor * tuple.Item1))
+			)
+			.AddTo(this);
+	}
+
+	private bool IsTouchInTheTarget(Vector2 touchPos)
+	{
+		var ray = Camera.ScreenPointToRay(touchPos);
+		var hits = new RaycastHit[1];
+		Physics.RaycastNonAlloc(ray, hits, float.MaxValue, -1, QueryTriggerInteraction.Ignore);
+		if (hits[0].collider != Target)
+		{
+			return false;
+		}
+		return true;
+	}
+}
