@@ -26,7 +26,7 @@ namespace UnityEngine
             scene = Host.buildingScene;
             Host.Created(this);
             var t = components.FirstOrDefault(typeof(Transform).IsAssignableFrom) ?? typeof(Transform);
-            transform = (Transform)AddComponent(t);
+            transform = (Transform)Create(t);
             foreach (var c in components) if (!typeof(Transform).IsAssignableFrom(c)) AddComponent(c);
         }
 
@@ -36,7 +36,7 @@ namespace UnityEngine
             isPrefab = true;
             m_active = false;
             this.prefabBuilder = prefabBuilder;
-            transform = (Transform)AddComponent(typeof(Transform));
+            transform = (Transform)Create(typeof(Transform));
         }
 
         public Transform transform { get; private set; }

@@ -47,7 +47,7 @@ namespace UnityEngine
     {
         public Vector3 origin { get; set; }
         public Vector3 direction { get; set; }
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.Normalized(); }
         public Vector3 GetPoint(float distance) => origin + direction * distance;
         public override string ToString() => $"Origin: {origin}, Dir: {direction}";
     }
@@ -59,7 +59,7 @@ namespace UnityEngine
 
         public Plane(Vector3 inNormal, Vector3 inPoint)
         {
-            normal = inNormal.normalized;
+            normal = inNormal.Normalized();
             distance = -Vector3.Dot(normal, inPoint);
         }
 
