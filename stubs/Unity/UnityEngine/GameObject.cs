@@ -126,6 +126,11 @@ namespace UnityEngine
             copy.transform.SetParent(parent, false);
             copy.transform.localPosition = original.transform.localPosition;
             copy.transform.localRotation = original.transform.localRotation;
+            if (original.transform is RectTransform from && copy.transform is RectTransform to)
+            {
+                to.anchorMin = from.anchorMin; to.anchorMax = from.anchorMax; to.pivot = from.pivot;
+                to.sizeDelta = from.sizeDelta; to.anchoredPosition = from.anchoredPosition;
+            }
             foreach (var c in original.components)
             {
                 if (c is Transform || c.isDestroyed) continue;

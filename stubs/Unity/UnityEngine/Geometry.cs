@@ -11,10 +11,7 @@ namespace UnityEngine
         public float height { get; set; }
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public Vector2 min => new Vector2(x, y);
-        public Vector2 max => new Vector2(x + width, y + height);
         public Vector2 size => new Vector2(width, height);
-        public Vector2 center => new Vector2(x + width / 2, y + height / 2);
-        public bool Contains(Vector2 p) => p.x >= x && p.x < x + width && p.y >= y && p.y < y + height;
         public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
     }
 
@@ -54,8 +51,8 @@ namespace UnityEngine
 
     public struct Plane
     {
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
+        readonly Vector3 normal;
+        readonly float distance;
 
         public Plane(Vector3 inNormal, Vector3 inPoint)
         {

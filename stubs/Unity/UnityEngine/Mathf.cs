@@ -22,10 +22,9 @@ namespace UnityEngine
         public Keyframe(float time, float value) { this.time = time; this.value = value; }
     }
 
-    [Serializable]
     public class AnimationCurve
     {
-        public Keyframe[] keys { get; set; }
+        readonly Keyframe[] keys;
 
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys.OrderBy(k => k.time).ToArray(); }
 
