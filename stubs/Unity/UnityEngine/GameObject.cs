@@ -40,7 +40,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; private set; }
-        public GameObject gameObject => this;
         public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && !isPrefab && !isDestroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
