@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 
 namespace UnityEngine
 {
@@ -16,8 +17,9 @@ namespace UnityEngine
     {
         static readonly ConcurrentDictionary<string, int> ids = new ConcurrentDictionary<string, int>();
         static readonly ConcurrentDictionary<string, Shader> shaders = new ConcurrentDictionary<string, Shader>();
+        static int lastId;
 
-        public static int PropertyToID(string name) => ids.GetOrAdd(name, _ => ids.Count + 1);
+        public static int PropertyToID(string name) => ids.GetOrAdd(name, _ => Interlocked.Increment(ref lastId));
         public static Shader Find(string name) => shaders.GetOrAdd(name, n => new Shader { name = n });
     }
 
