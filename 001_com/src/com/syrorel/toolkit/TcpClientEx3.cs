@@ -33,7 +33,7 @@ namespace com.syrorel.toolkit {
                         Session.StateEnum.Disconnect => StateEnum.Disconnect,
                         Session.StateEnum.Connecting => StateEnum.Connecting,
                         Session.StateEnum.Connected => StateEnum.Connected,
-                        Session.StateEnum.Dead => StateEnum.Disconnect,
+                        Session.StateEnum.Dead => StateEnum.Error,
                         _ => throw new ArgumentOutOfRangeException(),
                     };
                 }
@@ -54,7 +54,7 @@ namespace com.syrorel.toolkit {
 
         public void BeginConnect() {
             lock (this.gate) {
-                if (this.State != StateEnum.Disconnect) return;
+                if (this.State != StateEnum.Disconnect && this.State != StateEnum.Error) return;
 
                 this.Session?.Dispose();
                 this.Session = new Session();
@@ -115,6 +115,7 @@ namespace com.syrorel.toolkit {
             Disconnect,
             Connecting,
             Connected,
+            Error,
         }
 
         public void Dispose() {

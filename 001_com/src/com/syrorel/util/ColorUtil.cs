@@ -17,5 +17,21 @@ namespace com.syrorel.util
             var a = ByteUtil.FromHexChar(colorHexString[6], colorHexString[7]);
             return new Color32(r, g, b, a);
         }
+
+        public static Color32 ToColor32(this Color color)
+        {
+            return new Color32(ToByte(color.r), ToByte(color.g), ToByte(color.b), ToByte(color.a));
+        }
+
+        private static byte ToByte(float channel) => (byte) Math.Round(Math.Clamp(channel, 0f, 1f) * 255f);
+
+        /// <summary>
+        /// RRGGBB (or RRGGBBAA with alpha) in upper-case hex, with a leading '#' when asked; ToColor32 reads it back.
+        /// </summary>
+        public static string ToHexColorString(this Color32 color, bool withSharp, bool withAlpha)
+        {
+            var hex = $"{color.r:X2}{color.g:X2}{color.b:X2}" + (withAlpha ? $"{color.a:X2}" : "");
+            return withSharp ? "#" + hex : hex;
+        }
     }
 }

@@ -19,7 +19,7 @@ namespace com.syrorel.util {
       return new com.syrorel.toolkit.rx.SliceObservable<T>(
         source: source,
         start: start,
-        observerCapacity: observerCapacity
+        observersCapacity: observerCapacity
       );
     }
 
@@ -613,7 +613,7 @@ namespace com.syrorel.util {
             disposable?.Dispose();
             disposable = observable.Subscribe(midobserver);
           },
-          onCompleted: () => {
+          onCompete: () => {
             observer.OnCompleted();
             disposable?.Dispose();
             disposable = observable.Subscribe(midobserver);

@@ -1,23 +1,23 @@
 using System;
+using JetBrains.Annotations;
 
 namespace syrorel.util.Runtime.rx
 {
     /// <summary>
-    /// Each Subscribe calls func directly; the returned disposable and any exception pass through
-    /// unchanged.
+    /// Subscription behaviour, including what the returned disposable does, is entirely up to the
+    /// delegate.
     /// </summary>
-    public sealed class DelegateObservable<T> : IObservable<T>
-	{
-		 readonly Func<IObserver<T>, IDisposable> func;
-
-        public DelegateObservable(Func<IObserver<T>, IDisposable> func)
+    public class DelegateObservable<T> : IObservable<T>
+    {
+        [NotNull] public Func<IObserver<T>, IDisposable> onSubscribe;
+        public DelegateObservable([NotNull] Func<IObserver<T>,IDisposable> onSubscribe)
         {
-            this.func = func;
+            this.onSubscribe = onSubscribe;
         }
 
         public IDisposable Subscribe(IObserver<T> observer)
         {
-            return func(observer);
+            return onSubscribe.Invoke(observer);
         }
-	}
+    }
 }

@@ -1,26 +1,33 @@
 using System;
+using JetBrains.Annotations;
 
 namespace syrorel.util.Runtime.rx
 {
-    /// <summary>
-    /// A null callback makes that notification a no-op. Nothing here stops calls after OnCompleted
-    /// or OnError, or repeated terminal calls.
-    /// </summary>
-    public sealed class DelegateObserver<T> : IObserver<T>
+    public class DelegateObserver<T> : IObserver<T>
     {
-        readonly Action<T>? onNext;
-        readonly Action<Exception>? onError;
-        readonly Action? onCompete;
+        [CanBeNull] Action<T>         onNext;
+        [CanBeNull] Action<Exception> onError;
+        [CanBeNull] Action            onCompeted;
 
-        public DelegateObserver(Action<T>? onNext, Action<Exception>? onError, Action? onCompete)
+        public DelegateObserver([CanBeNull]Action<T> onNext = null,
+                                [CanBeNull]Action<Exception> onError =null,
+                                [CanBeNull]Action onCompeted = null)
         {
+            // At least one callback is required. Any missing callback silently ignores its
+            // notification, errors included.
+            if (onNext == null && onError == null && onCompeted == null)
+            {
+                throw new Exception("using Observer.Empty instead.");
+            }
+
             this.onNext = onNext;
             this.onError = onError;
-            this.onCompete = onCompete;
+            this.onCompeted = onCompeted;
         }
+
         public void OnCompleted()
         {
-            onCompete?.Invoke();
+            onCompeted?.Invoke();
         }
 
         public void OnError(Exception error)

@@ -1,0 +1,37 @@
+using System.Text.Json.Serialization;
+using UnityEngine;
+
+namespace com.syrorel.json
+{
+    /// <summary>
+    /// Serialises Unity Quaternion as its components x, y, z, w.
+    /// </summary>
+    struct LayoutQuaternion
+    {
+        [JsonIgnore] public Quaternion Primivate;
+
+        public float x
+        {
+            get => Primivate.x;
+            set => Primivate.x = value;
+        }
+
+        public float y
+        {
+            get => Primivate.y;
+            set => Primivate.y = value;
+        }
+
+        public float z
+        {
+            get => Primivate.z;
+            set => Primivate.z = value;
+        }
+
+        public float w
+        {
+            get => Primivate.w;
+            set => Primivate.w = value;
+        }
+    }
+}
