@@ -25,15 +25,16 @@ namespace com.syrorel.log4unity
         public static XMLUdpAppender Install(string loghost)
         {
             var addresses = Dns.GetHostAddresses(loghost);
+            var layout = new XmlLayoutSchemaLog4J {LocationInfo = true};
+            layout.ActivateOptions();
             var appender = new XMLUdpAppender
             {
                 Name = nameof(XMLUdpAppender),
                 RemoteAddress = addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? addresses[0],
                 RemotePort = Port,
                 Encoding = Encoding.UTF8,
-                Layout = new XmlLayoutSchemaLog4J {LocationInfo = true},
+                Layout = layout,
             };
-            appender.Layout.ActivateOptions();
             appender.ActivateOptions();
             ((Hierarchy) LogManager.GetRepository()).Root.AddAppender(appender);
             return appender;
