@@ -4,6 +4,7 @@ using System.Threading;
 using UnityEngine;
 using UniRx;
 using com.syrorel.input;
+using com.syrorel.util;
 using com.syrorel.input.gesture;
 using com.game.pixelmap;
 

@@ -2,7 +2,6 @@ using UnityEngine;
 using UniRx;
 using UniRx.Triggers;
 using com.syrorel.util.math;
-using Sirenix.OdinInspector;
 
 public class PushPullPinningFactorAutoSetter : MonoBehaviour
 {

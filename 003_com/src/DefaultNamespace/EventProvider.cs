@@ -8,7 +8,6 @@ using log4net;
 using Semver;
 using com.game.pixelmap;
 using Cysharp.Threading.Tasks;
-using Cysharp.Threading.Tasks.PostAwakeLifetime;
 
 namespace DefaultNamespace
 {

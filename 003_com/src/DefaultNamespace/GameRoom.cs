@@ -13,22 +13,15 @@ using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 using Random = UnityEngine.Random;
 using Debug = UnityEngine.Debug;
-using com.syrorel.util.typed;
 using com.syrorel.util.math;
-using NJect;
 using com.game;
-using com.game.sound_fx;
 using DG.Tweening;
 using com.game.network;
 using com.game.pixelmap;
-using com.game.test;
 using com.game.ui;
 using com.game.config;
 using static com.game.pixelmap.PixelMap;
-using com.game.utility;
 using com.ui;
-using Syrorel;
-using UnityEngine.Serialization;
 
 namespace DefaultNamespace
 {

@@ -4,7 +4,6 @@ using com.game.pixelmap;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 using DG.Tweening;
-using com.game.MetaBall;
 using UniRx;
 using UniRx.Triggers;
 

@@ -1,15 +1,14 @@
 using UnityEngine;
 using System;
 using com.game.i18n;
-using com.game.protocal;
 
 namespace com.game.config
 {
     public static class AppConst
     {
-        public const int SocketPort = 8101;
+        public static int SocketPort = 8101;
 
-        public const string SocketAddress = "203.0.113.10";
+        public static string SocketAddress = "127.0.0.1";
 
         public static string ForceUser;
         public static string ForceClientKey;

@@ -1,7 +1,6 @@
 using System;
 using System.Text.Encodings.Web;
 using System.Runtime.InteropServices;
-using Sirenix.OdinInspector;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

@@ -5,6 +5,7 @@ using Cysharp.Threading.Tasks;
 using DefaultNamespace;
 using log4net;
 using UniRx;
+using com.syrorel.util;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 

@@ -1,12 +1,10 @@
 using System;
 using System.Buffers;
 using System.Diagnostics;
-using com.game.test;
 using com.syrorel.input;
 using Cysharp.Threading.Tasks;
 using log4net;
 using UnityEngine;
-using UnityEngine.UIElements;
 using Debug = UnityEngine.Debug;
 
 namespace com.game.pixelmap
@@ -31,7 +29,7 @@ namespace com.game.pixelmap
             var gameObject = Collider;
             var hitPool = ArrayPool<RaycastHit>.Shared;
             var buff = hitPool.Rent(1);
-            if (!InputManager.IsPointInto(gameObject, screenPos, camera1, buff: buff))
+            if (!InputManager.IsPointInto(gameObject, screenPos, camera1, hitbuf: buff))
             {
                 return null;
             }

@@ -5,6 +5,7 @@ using System.Linq;
 using log4net;
 using UnityEngine;
 using UniRx;
+using com.syrorel.util;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Debug = UnityEngine.Debug;
@@ -112,7 +113,7 @@ namespace com.syrorel.input
             }
         }
 
-        public static IObservable<(float, Touch[], State)> onTwoFingerDeltaDistance
+        public static IObservable<(float deltaDistance, Touch[] touches, State state)> onTwoFingerDeltaDistance
         {
             get
             {

@@ -33,7 +33,7 @@ namespace com.syrorel.input.gesture
                         {
                             unListener = InputManager.onTwoFingerDeltaDistance.Subscribe((tuple) =>
                             {
-                                if (tuple.state == InputManager.State.End)
+                                if (tuple.state == InputManager.State.Competed)
                                 {
                                     ONGesturePerform.Subject.OnCompleted();
                                     return;
