@@ -1,0 +1,10 @@
+namespace UI
+{
+    public enum UIState
+    {
+        Showing,
+        Shown,
+        Hiding,
+        Hided
+    }
+}
