@@ -228,6 +228,25 @@ public readonly struct NetByteRaw {
 		return ProtocolContract<T>.FromRaw<T>(this);
 	}
 
+	/// <summary>
+	/// 协议转包（<see cref="ToProtocolContract{T}"/>的逆过程）
+	/// </summary>
+	public static NetByteRaw FromProtocolContract<T>(ProtocolContract<T> contract) where T : IMessage<T> {
+		var body = contract.GoogleProtobuf == null ? Array.Empty<byte>()
+			: UseJsonFormat ? Encoding.UTF8.GetBytes(JsonFormatter.Default.Format(contract.GoogleProtobuf))
+			: contract.GoogleProtobuf.ToByteArray();
+		var isResponse = contract.ProtocolType == ProtocolTypeEnum.Response;
+		var headerLen  = isResponse ? 10 : 8;
+		var bytes      = new byte[headerLen + body.Length];
+		var span       = bytes.AsSpan();
+		BinaryPrimitives.WriteUInt32BigEndian(span[0..4], (uint)(bytes.Length - HeadSize));
+		BinaryPrimitives.WriteUInt16BigEndian(span[4..6], contract.CRC16);
+		BinaryPrimitives.WriteUInt16BigEndian(span[6..8], (ushort)(contract.Session | (isResponse ? 0b1000_0000_0000_0000 : 0)));
+		if (isResponse) BinaryPrimitives.WriteUInt16BigEndian(span[8..10], contract.ErrorCode ?? 0);
+		body.CopyTo(span[headerLen..]);
+		return new NetByteRaw(bytes);
+	}
+
 	public T ConvertProtocolDataRefToProtocolBufInstance<T>() where T : IMessage<T>, new() {
 		return (T)ConvertProtocolDataRefToProtocolBufInstance(typeof(T));
 	}
