@@ -1,0 +1,10 @@
+namespace CoordinateMapSpace
+{
+    public enum Direction
+    {
+        North,
+        East,
+        South,
+        West
+    }
+}
