@@ -1,7 +1,9 @@
+using System;
 using System.Collections.Generic;
 using com.game.config;
 using com.ui;
 using Cysharp.Threading.Tasks;
+using log4net;
 using UI;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -14,6 +16,7 @@ public static class FlowText
 {
     private const string PrefabPath = "UI/ComFlowText";
     private static readonly List<ComFlowText> Showing = new List<ComFlowText>();
+    private static ILog Log => LogManager.GetLogger(nameof(FlowText));
 
     public static void Show(string message)
     {
@@ -26,25 +29,30 @@ public static class FlowText
     private static async UniTaskVoid ShowAsync(string message)
     {
         await UniTask.SwitchToMainThread();
-        var go = (GameObject)Object.Instantiate(Resources.Load(PrefabPath), UIManager.Instance.UICanvas.transform);
-        var flowText = go.GetComponent<ComFlowText>();
-        var height = go.GetComponent<RectTransform>().sizeDelta.y;
-        foreach (var other in Showing)
-        {
-            other.TargetPosY += height;
-        }
-
-        Showing.Add(flowText);
-        flowText.RichMessage = message;
-        flowText.SetUpTime = Time.time;
-        flowText.TargetPosY = Screen.height / 2f;
-        // Times the prefab leaves at zero take the default.
-        if (flowText.EnterTimeSpan <= 0) flowText.EnterTimeSpan = AppConst.FlowTextDefaultValue;
-        if (flowText.StayTimeSpan <= 0) flowText.StayTimeSpan = AppConst.FlowTextDefaultValue;
-        if (flowText.ExitTimeSpan <= 0) flowText.ExitTimeSpan = AppConst.FlowTextDefaultValue;
+        ComFlowText flowText = null;
         try
         {
+            var go = (GameObject)Object.Instantiate(Resources.Load(PrefabPath), UIManager.Instance.UICanvas.transform);
+            flowText = go.GetComponent<ComFlowText>();
+            var height = go.GetComponent<RectTransform>().sizeDelta.y;
+            foreach (var other in Showing)
+            {
+                other.TargetPosY += height;
+            }
+
+            Showing.Add(flowText);
+            flowText.RichMessage = message;
+            flowText.SetUpTime = Time.time;
+            flowText.TargetPosY = Screen.height / 2f;
+            // Times the prefab leaves at zero take the default.
+            if (flowText.EnterTimeSpan <= 0) flowText.EnterTimeSpan = AppConst.FlowTextDefaultValue;
+            if (flowText.StayTimeSpan <= 0) flowText.StayTimeSpan = AppConst.FlowTextDefaultValue;
+            if (flowText.ExitTimeSpan <= 0) flowText.ExitTimeSpan = AppConst.FlowTextDefaultValue;
             await flowText.Performance();
+        }
+        catch (Exception e)
+        {
+            Log.Error(e);
         }
         finally
         {

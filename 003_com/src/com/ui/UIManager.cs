@@ -27,8 +27,12 @@ namespace com.ui
                 return;
             }
 
-            var canvas = new GameObject(UICanvasName);
-            canvas.AddComponent<RectTransform>();
+            var canvas = new GameObject(UICanvasName, typeof(RectTransform));
+            // Laid out over the screen as a screen-space canvas is: its top edge (offsetMax.y) is the screen's.
+            var rectTransform = (RectTransform)canvas.transform;
+            rectTransform.anchorMin = rectTransform.anchorMax = Vector2.zero;
+            rectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);
+            rectTransform.anchoredPosition = rectTransform.sizeDelta / 2;
             Object.DontDestroyOnLoad(canvas);
             Instance = new UIManager { UICanvas = canvas };
             Instance.UILoader = new CSharpUILoader(Instance);
