@@ -17,7 +17,7 @@ namespace com.game
 
         private void Start()
         {
-            StartAsync().Forget();
+            StartAsync();
         }
 
         private async UniTaskVoid StartAsync()
