@@ -41,17 +41,15 @@ namespace com.game.pixelmap
         public void Redraw()
         {
             var map = PixelMap;
-            if (map?.Colors == null) return;
+            //Awake 之前没有贴图，Awake 时会重新添加地图
+            if (map?.Colors == null || Texture2DBuff == null) return;
             if (!IsTextureFitTo(map))
             {
-                var old = Texture2DBuff;
-                Texture2DBuff = new Texture2D(map.Col, map.Row, TextureFormat.ARGB32, false);
+                Texture2DBuff.Reinitialize(map.Col, map.Row);
                 for (int u = 0; u < map.Col; u++)
                 for (int v = 0; v < map.Row; v++)
                     Texture2DBuff.SetPixel(u, v, BlankColor);
                 Texture2DBuff.Apply();
-                MeshRenderer.material.mainTexture = Texture2DBuff;
-                Destroy(old);
             }
 
             FixMeshBaseOnTextureSize();
