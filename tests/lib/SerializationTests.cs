@@ -36,12 +36,11 @@ namespace tests.lib {
 				C = new Color(0.5f, 0.25f, 1, 0.75f), C32 = new Color32(10, 20, 30, 40),
 				R = new Rect(1, 2, 30, 40), Q = new Quaternion(0.5f, 0.5f, 0.5f, 0.5f),
 				B = new Bounds(new Vector3(1, 2, 3), new Vector3(2, 4, 6)),
-				Kind = LogType.Warning, Tags = new[] { "a", null },
+				Kind = LogType.Warning,
 			};
 			var json = d.SerializeToJson();
 			Assert.Contains("\"V3\":{\"x\":1,\"y\":2,\"z\":3}", json);
 			Assert.Contains("\"Kind\":\"Warning\"", json);
-			Assert.Contains("\"Tags\":[\"a\",null]", json);
 			Assert.Contains("\"extents\":{\"x\":1,\"y\":2,\"z\":3}", json);
 			var back = json.DeserializeFromJson<Dto>();
 			Assert.Equal(d.V2, back.V2);
@@ -55,8 +54,14 @@ namespace tests.lib {
 			Assert.Equal(d.Q, back.Q);
 			Assert.Equal(d.B, back.B);
 			Assert.Equal(LogType.Warning, back.Kind);
-			Assert.Equal(new[] { "a", null }, back.Tags);
 			Assert.Equal(d.V3, "{\"v3\":{\"x\":1,\"y\":2,\"z\":3}}".DeserializeFromJson<Dto>(JsonSerializerOptionsPrefab.Libprotoc3_14_0_Options).V3);
+		}
+
+		[Fact]
+		public void StringSequencesAreWrittenAndReadAsArrays() {
+			var json = new Dto { Tags = new List<string> { "a", null } }.SerializeToJson();
+			Assert.Contains("\"Tags\":[\"a\",null]", json);
+			Assert.Equal(new[] { "a", null }, json.DeserializeFromJson<Dto>().Tags);
 		}
 
 		[Fact]
@@ -82,7 +87,8 @@ namespace tests.lib {
 			var pretty = x.SerializeToPrettyXML();
 			Assert.Contains("\n  <A>5</A>", pretty.Replace("\r", ""));
 			Assert.Equal(5, pretty.DeserializeFromXML<Xml>().A);
-			Assert.ThrowsAny<System.Xml.XmlException>(() => ("<!DOCTYPE x [<!ENTITY e \"v\">]>" + xml).DeserializeFromXML<Xml>());
+			var dtd = Record.Exception(() => ("<!DOCTYPE x [<!ENTITY e \"v\">]>" + xml).DeserializeFromXML<Xml>());
+			Assert.Contains("DTD is prohibited", dtd?.InnerException?.Message ?? dtd?.Message);
 		}
 	}
 }

@@ -9,7 +9,7 @@ using Xunit;
 #pragma warning disable CS0618
 namespace tests.lib {
 	public class SubjectTests {
-		static IObserver<int> Make(string kind, ILog log = null) => kind switch {
+		static object Make(string kind, ILog log = null) => kind switch {
 			"NoInterrupt" => new NoInterruptSubject<int> { Log = log },
 			"Undead" => new NoInterruptUndeadSubject<int> { Log = log },
 			"Unclear" => new NoInterruptUnclearSubject<int> { Log = log },
@@ -19,9 +19,9 @@ namespace tests.lib {
 			"Catched" => new CatchedMicroObservable<int> { Log = log },
 			_ => throw new ArgumentException(kind)
 		};
-		static IDisposable Sub(IObserver<int> s, IObserver<int> o) => ((IObservable<int>)s).Subscribe(o);
-		static void Next(IObserver<int> s, int v) {
-			if (s is CatchedMicroObservable<int> c) c.OnNext(v); else s.OnNext(v);
+		static IDisposable Sub(object s, IObserver<int> o) => ((IObservable<int>)s).Subscribe(o);
+		static void Next(object s, int v) {
+			if (s is CatchedMicroObservable<int> c) c.OnNext(v); else ((IObserver<int>)s).OnNext(v);
 		}
 
 		// a subscribes, 1, terminal, b subscribes late, 2, terminal again; N/T mark ObjectDisposedException
@@ -34,7 +34,7 @@ namespace tests.lib {
 		[InlineData("RecyclableDelegate", "1,T|T|")]
 		public void TerminalEventsAndLateSubscribers(string kind, string expected) {
 			foreach (var error in new[] { false, true }) {
-				var s = Make(kind);
+				var s = (IObserver<int>)Make(kind);
 				var a = new Rec<int>();
 				var b = new Rec<int>();
 				void Terminal() { if (error) s.OnError(new Exception("bad")); else s.OnCompleted(); }
@@ -77,7 +77,7 @@ namespace tests.lib {
 		[InlineData("Recyclable")]
 		[InlineData("RecyclableDelegate")]
 		public void UnsubscribingInCompletionHandlerStillCompletesTheOthers(string kind) {
-			var s = Make(kind);
+			var s = (IObserver<int>)Make(kind);
 			IDisposable ua = null;
 			var a = Observer.Create<int>(_ => { }, _ => { }, () => ua.Dispose());
 			var b = new Rec<int>();
@@ -99,7 +99,7 @@ namespace tests.lib {
 			Sub(s, new Thrower<int>());
 			Sub(s, rec);
 			Next(s, 1);
-			if (kind != "Catched") s.OnCompleted();
+			if (kind != "Catched") ((IObserver<int>)s).OnCompleted();
 			Assert.Equal(kind == "Catched" ? "1" : "1,C", rec.ToString());
 			Assert.Equal(kind == "Catched" ? 1 : 2, mem.Errors());
 
