@@ -24,15 +24,23 @@ namespace tests.tagstring {
 		[InlineData("plain", "CONTENT=plain")]
 		[InlineData("[a]rest", "a=null|CONTENT=rest")]
 		[InlineData("[a:1][b:]", "a=1|b=")]
-		[InlineData("[a:1][b:2", "a=1|CONTENT=[b:2")]
-		[InlineData("[:v]rest", "CONTENT=[:v]rest")]
-		[InlineData("[ :v]", "CONTENT=[ :v]")]
-		[InlineData("[CONTENT:v]x", "CONTENT=[CONTENT:v]x")]
-		[InlineData("[abc", "CONTENT=abc")]
-		public void GetEnumerableTurnsMalformedFormsIntoContent(string s, string expected) {
+		[InlineData("[a:1]x[b:2]", "a=1|CONTENT=x[b:2]")]
+		public void GetEnumerableSplitsTagsFromContent(string s, string expected) {
 			var e = TagString.GetEnumerable(s);
 			Assert.Equal(expected, Pairs(e));
 			Assert.Equal(expected, Pairs(e));
+		}
+
+		[Theory]
+		[InlineData("[b:2")]
+		[InlineData("[:v]rest")]
+		[InlineData("[ :v]")]
+		[InlineData("[CONTENT:v]x")]
+		[InlineData("[CONTENT]x")]
+		[InlineData("[]x")]
+		[InlineData("[abc")]
+		public void MalformedTagBecomesContentVerbatim(string malformed) {
+			Assert.Equal("a=1|CONTENT=" + malformed, Pairs(TagString.GetEnumerable("[a:1]" + malformed)));
 		}
 
 		[Fact]
