@@ -29,9 +29,8 @@ namespace tests.lib {
 		class Ends {
 			public readonly List<byte> Bytes = new List<byte>();
 			public volatile string End = "";
-			public int Count;
 			public Ends(IObservable<ArraySegment<byte>> o) =>
-				o.Subscribe(s => { lock (Bytes) { Bytes.AddRange(s); Count++; } }, e => End = "E:" + e.GetType().Name, () => End = "C");
+				o.Subscribe(s => { lock (Bytes) Bytes.AddRange(s); }, e => End = "E:" + e.GetType().Name, () => End = "C");
 			public int Length { get { lock (Bytes) return Bytes.Count; } }
 		}
 
