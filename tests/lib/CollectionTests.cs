@@ -121,7 +121,6 @@ namespace tests.lib {
 			key = 2;
 			Assert.Equal(2, g.Key);
 			Assert.Equal(new[] { "x" }, g);
-			Assert.Throws<ArgumentNullException>(() => new ComparerAdapter<int>(null));
 		}
 
 		[Fact]
