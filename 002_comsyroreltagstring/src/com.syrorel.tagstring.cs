@@ -280,9 +280,9 @@ namespace com.syrorel.tagstring {
 		}
 		public static string RemoveTag(string tag, string tagstring, bool ignorecase) {
 			return ignorecase ?
-				System.Text.RegularExpressions.Regex.Replace(tagstring, @"(?<=^(\[.*(:.*)?])*)\[" + tag + @"(:.*)?]", "",
+				System.Text.RegularExpressions.Regex.Replace(tagstring, @"(?<=^(\[[^\]]*])*)\[" + tag + @"(:[^\]]*)?]", "",
 				System.Text.RegularExpressions.RegexOptions.CultureInvariant | System.Text.RegularExpressions.RegexOptions.IgnoreCase) :
-				System.Text.RegularExpressions.Regex.Replace(tagstring, @"(?<=^(\[.*(:.*)?])*)\[" + tag + @"(:.*)?]", "");
+				System.Text.RegularExpressions.Regex.Replace(tagstring, @"(?<=^(\[[^\]]*])*)\[" + tag + @"(:[^\]]*)?]", "");
 		}
 		public static string RemoveTag(string tag, string tagstring) {
 			return RemoveTag(tag, tagstring, true);

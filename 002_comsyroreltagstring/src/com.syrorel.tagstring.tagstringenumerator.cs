@@ -74,15 +74,15 @@ namespace com.syrorel.tagstring {
 									//没遇到冒号直接遇到右框，只有标签
 									key = sb.ToString();  //给key赋值
 															//可能是用户没正确将内容和标签分离的写法
+									sb.Clear();
 									if(key == "CONTENT" || string.IsNullOrWhiteSpace(key)) {       //在此方法不对空值、非载荷标记（如[a:a:u]）律师处理，仅转化为CONTENT
 										while(stritor.MoveNext()) {
 											sb.Append(stritor.Current);
 										}
-										value = "[" + key + ":" + sb.ToString();
+										value = "[" + key + "]" + sb.ToString();
 										key = "CONTENT";
 										return true;
 									}
-									sb.Clear();
 									return true;
 								} else {                            //不是:/]则放到键值对的key栏中累计
 									sb.Append(c);
@@ -99,7 +99,7 @@ namespace com.syrorel.tagstring {
 					}
 					if(IsMachingKey) {
 						key = "CONTENT";
-						value = sb.ToString();
+						value = "[" + sb.ToString();
 						return true;
 					} else {       //没匹配到 说明格式为 [a:a的状况 不标准，采取兜底措施将key累积的值返回。
 						value = "[" + key + ":" + sb.ToString();

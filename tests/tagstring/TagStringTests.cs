@@ -107,6 +107,7 @@ namespace tests.tagstring {
 		[InlineData("a", "[a:1][b:2]text", true, "[b:2]text")]
 		[InlineData("b", "[a:1][b:2][c:3]", true, "[a:1][c:3]")]
 		[InlineData("b", "x[b:2]", true, "x[b:2]")]
+		[InlineData("c", "[a:1]x[b:2][c:3]", true, "[a:1]x[b:2][c:3]")]
 		public void RemoveTag(string tag, string s, bool ignoreCase, string expected) {
 			Assert.Equal(expected, TagString.RemoveTag(tag, s, ignoreCase));
 		}
