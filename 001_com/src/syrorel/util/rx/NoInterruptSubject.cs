@@ -52,15 +52,15 @@ namespace syrorel.util.rx
                 IsCompeted = true;
             }
 
-            // Once the flag is set, Subscribe no longer adds, so the list can only shrink from
-            // here.
+            // Once the flag is set, Subscribe no longer adds; a copy is looped, as an observer may
+            // unsubscribe while being completed.
             if (Log == null)
-                foreach (var observer in Observers)
+                foreach (var observer in Observers.ToArray())
                 {
                     observer.OnCompleted();
                 }
             else
-                foreach (var observer in Observers)
+                foreach (var observer in Observers.ToArray())
                 {
                     try
                     {
@@ -102,12 +102,12 @@ namespace syrorel.util.rx
             }
             
             if (Log == null)
-                foreach (var observer in Observers)
+                foreach (var observer in Observers.ToArray())
                 {
                     observer.OnError(error);
                 }
             else
-                foreach (var observer in Observers)
+                foreach (var observer in Observers.ToArray())
                 {
                     try
                     {

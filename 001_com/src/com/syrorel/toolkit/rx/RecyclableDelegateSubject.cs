@@ -37,7 +37,7 @@ namespace com.syrorel.toolkit.rx {
 
                 this.IsCompeted = true;
 
-                foreach (var observer in this.Observers) {
+                foreach (var observer in this.Observers.ToArray()) {
                     // ReSharper disable once ConvertIfStatementToNullCoalescingExpression
                     if (this.OnCompeteAction != null) {
                         this.OnCompeteAction(observer);
@@ -55,7 +55,7 @@ namespace com.syrorel.toolkit.rx {
 
                 this.Exception = error;
 
-                foreach (var observer in this.Observers) {
+                foreach (var observer in this.Observers.ToArray()) {
                     // ReSharper disable once ConvertIfStatementToNullCoalescingExpression
                     if (this.OnErrorAction != null) {
                         this.OnErrorAction(error, observer);

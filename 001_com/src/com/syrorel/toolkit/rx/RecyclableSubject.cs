@@ -22,7 +22,7 @@ namespace com.syrorel.toolkit.rx {
 
                 this.IsCompeted = true;
 
-                foreach (var observer in this.Observers) {
+                foreach (var observer in this.Observers.ToArray()) {
                     observer.OnCompleted();
                 }
 
@@ -36,7 +36,7 @@ namespace com.syrorel.toolkit.rx {
 
                 this.Exception = error;
 
-                foreach (var observer in this.Observers) {
+                foreach (var observer in this.Observers.ToArray()) {
                     observer.OnError(error);
                 }
 
