@@ -218,10 +218,10 @@ namespace tests.lib {
 			var subjects = new List<Subject<int>>();
 			var r = new Rec<int>();
 			var d = Cold(subjects).Resubscribe().Subscribe(r);
-			Assert.NotNull(d);
+			subjects[0].OnCompleted();
 			d.Dispose();
-			subjects[0].OnNext(1);
-			Assert.Equal("", r.ToString());
+			subjects[1].OnNext(1);
+			Assert.Equal("C", r.ToString());
 		}
 
 		[Fact]

@@ -194,6 +194,7 @@ namespace com.syrorel.toolkit {
         }
 
         public void OnCompleted() {
+            UpdateContent();
             if (this.ContentBuff == null) return;
 
             IObserver<Arg>[] clone;

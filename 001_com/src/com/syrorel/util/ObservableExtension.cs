@@ -618,8 +618,8 @@ namespace com.syrorel.util {
             disposable?.Dispose();
             disposable = observable.Subscribe(midobserver);
           });
-        observable.Subscribe(midobserver);
-        return disposable;
+        disposable = observable.Subscribe(midobserver);
+        return Disposable.Create(() => disposable.Dispose());
       });
     }
 
