@@ -22,7 +22,7 @@ namespace com.syrorel.json
         {
             // Reads through the options' string[] converter, so the result is actually a string[].
             var converter = (JsonConverter<string[]>)options.GetConverter(typeof(string[]));
-            var result = converter.Read(ref reader, typeToConvert, options);
+            var result = converter.Read(ref reader, typeof(string[]), options);
             // JSON null becomes an empty sequence, so callers never get null back.
             return result ?? Enumerable.Empty<string>();
         }

@@ -212,6 +212,8 @@ namespace com.syrorel.util.toolkit
         {
             if (IsDisposed) return;
             IsDisposed = true;
+            onDisposingTEvent?.Invoke(this);
+            onDisposingTEvent = null;
             AddingFliter=null;
             RemovingFliter = null;
             onKVPAddEvent = null;
