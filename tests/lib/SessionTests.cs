@@ -52,7 +52,7 @@ namespace tests.lib {
 			Assert.Equal(new byte[] { 9, 8 }, read.Bytes);
 		}
 
-		[Fact(Skip = "fault in 001 for the lead: Session.Watch reads only when DataAvailable (Session.cs:146), so the zero-byte read of a closed peer (Session.cs:155) never comes; the session stays Connected until a second Send fails")]
+		[Fact]
 		public void SessionEndsWhenThePeerCloses() {
 			var l = Listen();
 			var s = new Session();

@@ -141,17 +141,16 @@ namespace CalvaZo.syrorel.util.Runtime.toolkit
                     var stream = TcpClient.GetStream();
 
                     int? count = null;
-                    // Read only when data is waiting, so the loop never blocks in Read and still
-                    // drains the send queue and sees a close request.
-                    if (stream.DataAvailable)
+                    // Read only when data is waiting or the peer has closed, so the loop never blocks
+                    // in Read and still drains the send queue and sees a close request.
+                    if (TcpClient.Client.Poll(0, SelectMode.SelectRead))
                     {
                         count = stream.Read(buff, 0, buff.Length);
                     }
 
                     if (count != null)
                     {
-                        // A zero-byte read while data was reported available means the peer closed
-                        // the connection.
+                        // A zero-byte read means the peer closed the connection.
                         if (count == 0)
                         {
                             //读到终止符
