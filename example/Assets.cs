@@ -84,13 +84,17 @@ namespace example
             tips.PixelMapOccupiedBehaviour = occupied;
             new GameObject("PixelMapCursor").AddComponent<PixelMapCursor>().Selector = selector;
 
-            cameraObject.AddComponent<CameraDragController>();
+            // off: it sets the position from the drag's start each frame, undoing PinningByMouse, which pans with the right button
+            cameraObject.AddComponent<CameraDragController>().enabled = false;
             // off: it holds z at its start value plus the scroll, undoing the pinch; PushPullByMouseScrollWheel scrolls
             cameraObject.AddComponent<CameraZController>().enabled = false;
             cameraObject.AddComponent<PushPullByMouseScrollWheel>();
-            cameraObject.AddComponent<PinningByMouse>();
+            // about the world size of a screen pixel halfway through the view area
+            cameraObject.AddComponent<PinningByMouse>().Factor = -0.1f;
             var rigidbody = cameraObject.AddComponent<Rigidbody>();
             var touch = cameraObject.AddComponent<PushPullAndPinningByTouch>();
+            // off: PushPullAndPinningByTouchGesture pans and zooms with the fingers; both on would move the view twice
+            touch.enabled = false;
             Host.Set(touch, "Camera", camera);
             Host.Set(touch, "Target", box);
             Host.Set(touch, "Rigidbody", rigidbody);
