@@ -44,12 +44,12 @@ namespace com.game.camera
                 Vector3 targetPosition = StartObjPos + Offset * MoveSpeed;
                 if (this.RevertX)
                 {
-                    targetPosition.x = -targetPosition.x;
+                    targetPosition.x = StartObjPos.x - Offset.x * MoveSpeed;
                 }
 
                 if (this.RevertY)
                 {
-                    targetPosition.y = -targetPosition.y;
+                    targetPosition.y = StartObjPos.y - Offset.y * MoveSpeed;
                 }
 
                 var t = transform;
