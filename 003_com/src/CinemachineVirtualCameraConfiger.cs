@@ -20,7 +20,7 @@ public class CinemachineVirtualCameraConfiger : MonoBehaviour
 
 		void UpdateDataSource()
 		{
-			if (IsBreathCamera != thisIsBreathCamera)
+			thisIsBreathCamera = IsBreathCamera;
 			{
 				var cvc = GetComponent<CinemachineVirtualCamera>();
 				if(cvc)
