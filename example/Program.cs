@@ -11,6 +11,7 @@ using com.game;
 using com.game.config;
 using com.game.pixelmap;
 using com.syrorel.Lua;
+using com.ui.uiloader;
 using UnityEngine;
 
 namespace example
@@ -110,7 +111,8 @@ stdin, one command a line: frames N | wait SECONDS | tap X Y | drag X1 Y1 X2 Y2 
             if (canvas == null) return "";
             var shown = Enumerable.Range(0, canvas.transform.childCount).Select(canvas.transform.GetChild)
                 .Where(t => t.gameObject.activeSelf)
-                .Select(t => t.GetComponent<UI.ComFlowText>() is { } flow ? $"\"{flow.RichMessage}\"" : t.name.Replace("(Clone)", ""))
+                .Select(t => t.GetComponent<UI.ComFlowText>() is { } flow ? $"\"{flow.RichMessage}\""
+                    : t.name.Replace("(Clone)", "") + (t.GetComponent<StandardViewMonoBehaviour>()?.TxtContent?.text is { } text ? $" \"{text}\"" : ""))
                 .ToArray();
             return shown.Length == 0 ? "" : " showing " + string.Join(", ", shown);
         }
