@@ -88,7 +88,7 @@ namespace example
             // off: it holds z at its start value plus the scroll, undoing the pinch; PushPullByMouseScrollWheel scrolls
             cameraObject.AddComponent<CameraZController>().enabled = false;
             cameraObject.AddComponent<PushPullByMouseScrollWheel>();
-            cameraObject.AddComponent<PinningByMouse>();
+            cameraObject.AddComponent<PinningByMouse>().Factor = -0.05f;
             var rigidbody = cameraObject.AddComponent<Rigidbody>();
             var touch = cameraObject.AddComponent<PushPullAndPinningByTouch>();
             Host.Set(touch, "Camera", camera);

@@ -71,7 +71,7 @@ stdin, one command a line: frames N | wait SECONDS | tap X Y | drag X1 Y1 X2 Y2 
             }) { IsBackground = true }.Start();
 
             IEnumerator<object> running = null;
-            string command = null;
+            string command = null, showing = "";
             while (true)
             {
                 if (running == null)
@@ -95,9 +95,11 @@ stdin, one command a line: frames N | wait SECONDS | tap X Y | drag X1 Y1 X2 Y2 
                 if (running != null && !running.MoveNext())
                 {
                     running = null;
-                    Console.WriteLine($"> {command} done (frame {Time.frameCount}, {Time.time:0.00}s){Showing()}");
+                    Console.WriteLine($"> {command} done (frame {Time.frameCount}, {Time.time:0.00}s)");
                 }
                 FrameLoop.RunFrame();
+                var now = Showing();
+                if (now != showing) Console.WriteLine($"> UI shows: {showing = now}");
             }
             Application.Quit();
             Console.WriteLine("> quit");
@@ -109,12 +111,13 @@ stdin, one command a line: frames N | wait SECONDS | tap X Y | drag X1 Y1 X2 Y2 
         {
             var canvas = com.ui.UIManager.Instance?.UICanvas;
             if (canvas == null) return "";
+            // each window by name (with its TxtContent), each floating text by its message
             var shown = Enumerable.Range(0, canvas.transform.childCount).Select(canvas.transform.GetChild)
                 .Where(t => t.gameObject.activeSelf)
                 .Select(t => t.GetComponent<UI.ComFlowText>() is { } flow ? $"\"{flow.RichMessage}\""
                     : t.name.Replace("(Clone)", "") + (t.GetComponent<StandardViewMonoBehaviour>()?.TxtContent?.text is { } text ? $" \"{text}\"" : ""))
                 .ToArray();
-            return shown.Length == 0 ? "" : " showing " + string.Join(", ", shown);
+            return string.Join(", ", shown);
         }
 
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
