@@ -21,7 +21,8 @@ namespace example
         const string Usage = @"usage: example [--server HOST:PORT] [--loghost HOST] [--lua FILE] [--i18n]
 stdin, one command a line: frames N | wait SECONDS | tap X Y | drag X1 Y1 X2 Y2 FRAMES | pinch X Y FROM TO FRAMES
   | mouse X Y | mousedrag BUTTON X1 Y1 X2 Y2 FRAMES | scroll DELTA | screenshot FILE.png | quit
-(screen pixels, origin bottom left, screen 1280x720)";
+(screen pixels, origin bottom left, screen 1280x720; BtnColorN at (80+80N, 40), BtnWndNotice (1220, 680),
+BtnWndOption (1220, 620), BtnWndAbout (1220, 560), a window's BtnClose (930, 530); the map's middle at first (640, 360))";
 
         public static int Main(string[] args)
         {
