@@ -89,8 +89,7 @@ namespace example
             // off: it holds z at its start value plus the scroll, undoing the pinch; PushPullByMouseScrollWheel scrolls
             cameraObject.AddComponent<CameraZController>().enabled = false;
             cameraObject.AddComponent<PushPullByMouseScrollWheel>();
-            // about the world size of a screen pixel halfway through the view area
-            cameraObject.AddComponent<PinningByMouse>().Factor = -0.1f;
+            cameraObject.AddComponent<PinningByMouse>().Factor = -0.05f;
             var rigidbody = cameraObject.AddComponent<Rigidbody>();
             var touch = cameraObject.AddComponent<PushPullAndPinningByTouch>();
             // off: PushPullAndPinningByTouchGesture pans and zooms with the fingers; both on would move the view twice

@@ -11,6 +11,7 @@ using com.game;
 using com.game.config;
 using com.game.pixelmap;
 using com.syrorel.Lua;
+using com.ui.uiloader;
 using UnityEngine;
 
 namespace example
@@ -20,7 +21,8 @@ namespace example
         const string Usage = @"usage: example [--server HOST:PORT] [--loghost HOST] [--lua FILE] [--i18n]
 stdin, one command a line: frames N | wait SECONDS | tap X Y | drag X1 Y1 X2 Y2 FRAMES | pinch X Y FROM TO FRAMES
   | mouse X Y | mousedrag BUTTON X1 Y1 X2 Y2 FRAMES | scroll DELTA | screenshot FILE.png | quit
-(screen pixels, origin bottom left, screen 1280x720)";
+(screen pixels, origin bottom left, screen 1280x720; BtnColorN at (80+80N, 40), BtnWndNotice (1220, 680),
+BtnWndOption (1220, 620), BtnWndAbout (1220, 560), a window's BtnClose (930, 530); the map's middle at first (640, 360))";
 
         public static int Main(string[] args)
         {
@@ -70,7 +72,7 @@ stdin, one command a line: frames N | wait SECONDS | tap X Y | drag X1 Y1 X2 Y2 
             }) { IsBackground = true }.Start();
 
             IEnumerator<object> running = null;
-            string command = null;
+            string command = null, showing = "";
             while (true)
             {
                 if (running == null)
@@ -94,9 +96,11 @@ stdin, one command a line: frames N | wait SECONDS | tap X Y | drag X1 Y1 X2 Y2 
                 if (running != null && !running.MoveNext())
                 {
                     running = null;
-                    Console.WriteLine($"> {command} done (frame {Time.frameCount}, {Time.time:0.00}s){Showing()}");
+                    Console.WriteLine($"> {command} done (frame {Time.frameCount}, {Time.time:0.00}s)");
                 }
                 FrameLoop.RunFrame();
+                var now = Showing();
+                if (now != showing) Console.WriteLine($"> UI shows: {showing = now}");
             }
             Application.Quit();
             Console.WriteLine("> quit");
@@ -108,11 +112,13 @@ stdin, one command a line: frames N | wait SECONDS | tap X Y | drag X1 Y1 X2 Y2 
         {
             var canvas = com.ui.UIManager.Instance?.UICanvas;
             if (canvas == null) return "";
+            // each window by name (with its TxtContent), each floating text by its message
             var shown = Enumerable.Range(0, canvas.transform.childCount).Select(canvas.transform.GetChild)
                 .Where(t => t.gameObject.activeSelf)
-                .Select(t => t.GetComponent<UI.ComFlowText>() is { } flow ? $"\"{flow.RichMessage}\"" : t.name.Replace("(Clone)", ""))
+                .Select(t => t.GetComponent<UI.ComFlowText>() is { } flow ? $"\"{flow.RichMessage}\""
+                    : t.name.Replace("(Clone)", "") + (t.GetComponent<StandardViewMonoBehaviour>()?.TxtContent?.text is { } text ? $" \"{text}\"" : ""))
                 .ToArray();
-            return shown.Length == 0 ? "" : " showing " + string.Join(", ", shown);
+            return string.Join(", ", shown);
         }
 
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);

@@ -15,9 +15,9 @@ namespace tests.controls
         {
             using var s = new Scene();
             Scene.Cmd("mouse 100 100", "mousedrag 1 640 360 540 460 10");
-            Near(new Vector3(60, 20, -80), s.At);
+            Near(new Vector3(55, 25, -80), s.At);
             Scene.Cmd("mousedrag 0 640 360 540 360 10", "mousedrag 2 640 360 540 360 10");
-            Near(new Vector3(60, 20, -80), s.At);
+            Near(new Vector3(55, 25, -80), s.At);
         }
 
         [Theory]
