@@ -80,7 +80,7 @@ namespace com.game.pixelmap {
                 if (result < 0 || result >= 1000 * 1000 * 32) {
                     throw new IndexOutOfRangeException($"the result is outside the range [0,{1000 * 1000 * 32 - 1}]");
                 } else {
-                    var (nu, nv) = IndexToUV(result);
+                    var (nu, nv) = IndexToUV(result, false);
                     if (nu != u || nv != v) {
                         throw new InvalidOperationException();
                     }
