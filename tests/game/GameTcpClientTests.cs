@@ -33,6 +33,13 @@ namespace tests.game {
 			Assert.Equal("7", e.Message);
 		}
 
+		[Fact(Skip = "fault in the game: a reply whose message is all defaults has an empty body, read as null (NetByteRaw.cs:261), and RequestAsync waits for a non-null reply (GameTcpClient.cs:219) until it times out; e.g. getMapRet of an empty map at version 0")]
+		public void RequestAsyncGetsAnAllDefaultReply() {
+			var (client, peer) = Connect();
+			peer.Reply = raw => Peer.Answer(raw, new getMapRet());
+			Assert.Equal(new getMapRet(), Run(client.RequestAsync<getMap, getMapRet>(new getMap(), timeoutSec: 2)));
+		}
+
 		[Fact]
 		public void RequestAsyncTimesOut() {
 			var (client, _) = Connect();
