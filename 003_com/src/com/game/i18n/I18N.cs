@@ -52,7 +52,7 @@ namespace com.game.i18n
         public void Init()
         {
             string playerLc = GamePlayerPrefs.LanguageSetting;
-            if (playerLc != null)
+            if (!string.IsNullOrEmpty(playerLc))
             {
                 AreaCode = playerLc;
             }
