@@ -75,8 +75,8 @@ namespace UnityEngine
         /// <summary>A prefab (or an object built by a prefab builder) is built afresh; other objects are copied.</summary>
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
-            var go = original as GameObject ?? (original as Component)?.gameObject
-                ?? throw new ArgumentException("Instantiate: not a GameObject or Component", nameof(original));
+            var go = original as GameObject ?? (original as Component)?.gameObject;
+            if (go == null) return (T)original.MemberwiseClone(); // another asset (a TextAsset): a copy, as Unity makes
             var copy = go.prefabBuilder != null
                 ? Host.Build(go.prefabBuilder, parent, go.name + "(Clone)")
                 : Host.Build(() => GameObject.ShallowCopy(go, parent), null, go.name + "(Clone)");
