@@ -27,6 +27,7 @@ namespace tests.game {
 			Owned.Dispose();
 			Host.Reset();
 			FrameLoop.RunFrame();
+			try { Directory.Delete(Temp, true); } catch (IOException) { }
 		}
 
 		protected static T Run<T>(UniTask<T> task, float timeout = 10) {

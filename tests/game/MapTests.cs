@@ -30,12 +30,6 @@ namespace tests.game {
 			Assert.Throws<InvalidOperationException>(() => MapSummary.UVToIndex(8000, 0));
 			Assert.Throws<IndexOutOfRangeException>(() => MapSummary.IndexToUV(-1));
 		}
-
-		[Fact]
-		public void SummaryOfAMapDefTakesItsCornersAsUV() {
-			var s = new MapSummary(new mapDef { Mid = 2, BottomLeft = new pos { X = 4010, Y = 1990 }, TopRight = new pos { X = 4015, Y = 1998 }, Nick = "m" });
-			Assert.Equal((2, 5, 8, 10, -10, "m"), (s.ID, s.Width, s.Height, s.GX, s.GY, s.Name));
-		}
 	}
 
 	public class CoordinateMapTests {

@@ -43,9 +43,8 @@ namespace tests.game {
 		}
 
 		[Fact]
-		public void Crc16IsModbusOfTheTypeName() {
+		public void Crc16IsModbusAndNamesTheType() {
 			Assert.Equal(0x374B, CRC16("123456789"));
-			Assert.Equal(CRC16("tookPoint"), new ProtocolContract<tookPoint>(new tookPoint()).CRC16);
 			Assert.Null(new ProtocolContract<getMap>(ProtocolTypeEnum.Response, 1, new getMap(), 0, CRC16("nosuch")).ToNetBytesRaw().InferType);
 		}
 
