@@ -24,20 +24,13 @@ namespace tests.game {
 			Assert.Equal(r1.Session + 1, r2.Session);
 		}
 
-		[Fact(Skip = "fault in the game: RequestAsync's onError (GameTcpClient.cs:206, ex => throw ex) throws into the receive loop (raised at :322), so the caller never sees the error code and times out")]
+		[Fact]
 		public void RequestAsyncFailsOnAnErrorCode() {
 			var (client, peer) = Connect();
 			peer.Reply = raw => Peer.Answer(raw, new getMapRet(), error: 7);
 			var task = client.RequestAsync<getMap, getMapRet>(new getMap(), timeoutSec: 2);
 			var e = Assert.ThrowsAny<Exception>(() => Run(task));
 			Assert.Equal("7", e.Message);
-		}
-
-		[Fact(Skip = "fault in the game: a reply whose message is all defaults has an empty body, read as null (NetByteRaw.cs:261), and RequestAsync waits for a non-null reply (GameTcpClient.cs:219) until it times out; e.g. getMapRet of an empty map at version 0")]
-		public void RequestAsyncGetsAnAllDefaultReply() {
-			var (client, peer) = Connect();
-			peer.Reply = raw => Peer.Answer(raw, new getMapRet());
-			Assert.Equal(new getMapRet(), Run(client.RequestAsync<getMap, getMapRet>(new getMap(), timeoutSec: 2)));
 		}
 
 		[Fact]

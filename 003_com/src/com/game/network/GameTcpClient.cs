@@ -202,8 +202,9 @@ public sealed class GameTcpClient : IDisposableObservable {
 		if (timeoutSec <= 0) throw new ArgumentException(nameof(timeoutSec));
 
 		reT ret = null;
+		Exception error = null;
 		using var _ = Request<T, reT>(protocolContract, (_ret) => { ret = _ret; },
-			ex => throw ex, memberName, sourceFilePath, sourceLineNumber);
+			ex => error = ex, memberName, sourceFilePath, sourceLineNumber);
 
 		var startTime = Time.realtimeSinceStartup;
 
@@ -216,6 +217,7 @@ public sealed class GameTcpClient : IDisposableObservable {
 			}
 
 			//ret在回调中设置
+			if (error != null) throw error;
 			if (ret != null) return ret;
 			await UniTask.Yield();
 		}
