@@ -112,7 +112,7 @@ namespace com.game
 
         public static string LanguageSetting
         {
-            get => PlayerPrefs.GetString(LANGUANGE_SETTING);
+            get => PlayerPrefs.GetString(LANGUANGE_SETTING, null);
             set => PlayerPrefs.SetString(LANGUANGE_SETTING, value);
         }
 

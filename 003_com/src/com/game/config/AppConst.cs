@@ -117,6 +117,7 @@ namespace com.game.config
             set
             {
                 I18N.Instance.AreaCode = value;
+                GamePlayerPrefs.LanguageSetting = value;
                 I18N.Instance.Reload();
             }
         }

@@ -1,0 +1,74 @@
+using System.IO;
+using com.game;
+using com.game.config;
+using com.game.i18n;
+using tests.lua;
+using UnityEngine;
+using Xunit;
+
+namespace tests.settings
+{
+    public class I18NTests : LuaFixture
+    {
+        readonly SystemLanguage language = Application.systemLanguage;
+
+        [Fact]
+        public void WithI18NOnTheGamesTextsComeFromTheLanguageFile()
+        {
+            Assert.Equal("扩张点不足", "扩张点不足".T());
+            AppConst.LogAdress = "127.0.0.1";
+            AppConst.EnableI18NAtFirst = true;
+            try
+            {
+                new GameObject("AppMain", typeof(AppMain));
+                Assert.Equal("en-US", AppConst.LanguageCode);
+                Assert.Equal("Connection-failed!", "链接服务器失败！".T());
+                Assert.Equal("Not-enough-expand-points", I18N.Instance["扩张点不足"]);
+                Assert.Equal("Choose-a-colour-first", I18N.T("请选择涂鸦的颜色"));
+                Assert.Equal("Reconnecting", "正在重新连接".T());
+                Assert.Equal("Reconnected", "重新连接成功".T());
+            }
+            finally
+            {
+                AppConst.EnableI18NAtFirst = false;
+                I18N.Instance.Enable = false;
+            }
+        }
+
+        [Fact]
+        public void ChangingTheLanguageReloadsAndIsKeptForTheNextRun()
+        {
+            var i18n = Path.Combine(Dir, "Resources", "Resources", "I18N");
+            Directory.CreateDirectory(i18n);
+            File.Copy(Path.Combine(Application.dataPath, "Resources", "Resources", "I18N", "en-US.txt"), Path.Combine(i18n, "en-US.txt"));
+            File.WriteAllText(Path.Combine(i18n, "zz.txt"), "扩张点不足 Zz\n");
+            Application.dataPath = Dir;
+            try
+            {
+                I18N.Instance.Enable = true;
+                AppConst.LanguageCode = "zz";
+                Assert.Equal("Zz", "扩张点不足".T());
+                AppConst.LanguageCode = "en-US";
+                Assert.Equal("Not-enough-expand-points", "扩张点不足".T());
+                AppConst.LanguageCode = "zz";
+
+                var next = new I18N { Enable = true };
+                Assert.Equal("zz", next.AreaCode);
+                Assert.Equal("Zz", next["扩张点不足"]);
+
+                // no language chosen: the system's, and en-US when there is no file for it
+                Application.persistentDataPath = Path.Combine(Dir, "fresh");
+                Application.systemLanguage = SystemLanguage.ChineseSimplified;
+                next = new I18N { Enable = true };
+                Assert.Equal("zh-CN", next.AreaCode);
+                Assert.Equal("Connection-failed!", next["链接服务器失败！"]);
+            }
+            finally
+            {
+                AppConst.LanguageCode = "en-US";
+                I18N.Instance.Enable = false;
+                Application.systemLanguage = language;
+            }
+        }
+    }
+}
