@@ -71,4 +71,74 @@ namespace tests.settings
             }
         }
     }
+
+    public class SettingsTests : LuaFixture
+    {
+        readonly string forceUser = AppConst.ForceUser;
+
+        /// <summary>PlayerPrefs read again from the file, as in the next run.</summary>
+        void NextRun()
+        {
+            Application.persistentDataPath = Path.Combine(Dir, "other");
+            PlayerPrefs.HasKey("x");
+            Application.persistentDataPath = Dir;
+        }
+
+        [Fact]
+        public void SettingsWrittenInOneRunAreReadInTheNext()
+        {
+            AppConst.ForceUser = null;
+            var account = AppConst.GetOrGenerateAccount();
+            AppConst.CameraBreath = false;
+            AppConst.LongTouchMaxOffset = 3.5f;
+            AppConst.LanguageCode = "zz";
+            GamePlayerPrefs.SetLastViewPointPosition(1, 2, new Vector3(1.5f, 2, -3));
+            GamePlayerPrefs.HasFirstReadAbout = true;
+            GamePlayerPrefs.SetLocalLastPlayedMapID(1, 4);
+            NextRun();
+            try
+            {
+                Assert.Equal(account, AppConst.GetOrGenerateAccount());
+                Assert.False(AppConst.CameraBreath);
+                Assert.Equal(3.5f, AppConst.LongTouchMaxOffset);
+                Assert.Equal("zz", GamePlayerPrefs.LanguageSetting);
+                Assert.Equal(new Vector3(1.5f, 2, -3), GamePlayerPrefs.GetLastViewPointPosition(1, 2));
+                Assert.Null(GamePlayerPrefs.GetLastViewPointPosition(1, 3));
+                Assert.True(GamePlayerPrefs.HasFirstReadAbout);
+                Assert.Equal(4, GamePlayerPrefs.GetLocalLastPlayedMapID(1));
+                Assert.Null(GamePlayerPrefs.GetLocalLastPlayedMapID(2));
+                AppConst.ForceUser = "forced";
+                Assert.Equal("forced", AppConst.GetOrGenerateAccount());
+                AppConst.BlockLastViewPointPosition = true;
+                Assert.Null(GamePlayerPrefs.GetLastViewPointPosition(1, 2));
+            }
+            finally
+            {
+                AppConst.ForceUser = forceUser;
+                AppConst.BlockLastViewPointPosition = false;
+                AppConst.LanguageCode = "en-US";
+            }
+        }
+
+        [Fact]
+        public void AFreshPlayerGetsDefaultsAndANewAccount()
+        {
+            AppConst.ForceUser = null;
+            var account = AppConst.GetOrGenerateAccount();
+            Application.persistentDataPath = Path.Combine(Dir, "fresh");
+            try
+            {
+                Assert.NotEqual(account, AppConst.GetOrGenerateAccount());
+                Assert.True(AppConst.CameraBreath);
+                Assert.Equal(10, AppConst.LongTouchMaxOffset);
+                Assert.Null(GamePlayerPrefs.LanguageSetting);
+                Assert.False(GamePlayerPrefs.HasFirstReadAbout);
+                Assert.Null(GamePlayerPrefs.GetLocalLastPlayedMapID(1));
+            }
+            finally
+            {
+                AppConst.ForceUser = forceUser;
+            }
+        }
+    }
 }
