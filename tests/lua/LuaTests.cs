@@ -86,7 +86,7 @@ d:GenericMethodOfString() d:BMFunc() CS.Tutorial.BaseClass.BSFunc()
 sum = d:GetSomeData() + d:GetSomeBaseData()
 CS.com.game.config.AppConst.CameraBreath = false");
             Assert.Equal(8d, LuaManager.Instance.luaEnv.DoString("return sum")[0]);
-            foreach (var line in new[] { "GenericMethod<System.String>, DMF = 5", "Derived Member Func, BMF = 3", "BSF = 1", "GetSomeData ret = 5", "GetSomeBaseData ret = 3" })
+            foreach (var line in new[] { "GenericMethod<System.String>, DMF = 5", "Derived Member Func, BMF = 3", "BSF = " + BaseClass.BSF, "GetSomeData ret = 5", "GetSomeBaseData ret = 3" })
                 Assert.True(Log.Has(line), line);
             Assert.False(AppConst.CameraBreath);
         }
