@@ -52,7 +52,7 @@ namespace com.game.i18n
         public void Init()
         {
             string playerLc = GamePlayerPrefs.LanguageSetting;
-            if (!string.IsNullOrEmpty(playerLc))
+            if (playerLc != null)
             {
                 AreaCode = playerLc;
             }
