@@ -11,6 +11,7 @@ using System.Text;
 using System.Threading.Tasks;
 using com.game.network;
 using com.game.pixelmap;
+using DefaultNamespace;
 using Google.Protobuf;
 using icom.src.clientnet.tcp;
 using log4net;
@@ -329,23 +330,10 @@ namespace GameServer
             Close(c);
         }
 
-        /// <summary>the game's rule (GameRoom.Recalc): civilization grows with time, and turns into expand points</summary>
-        private static void Recalc(User user)
-        {
-            var perCiv = getBaseDataRet.CalcTimePrizeForCIVReward(1);
-            while (DateTimeOffset.UtcNow - user.LastTime2CIVStamp > perCiv)
-            {
-                user.Civilization++;
-                user.LastTime2CIVStamp += perCiv;
-            }
-
-            var perPoint = getBaseDataRet.CalcCivPrizePerExpandPoint(user.ExpandTimes);
-            while (user.Civilization > perPoint)
-            {
-                user.Civilization -= perPoint;
-                user.ExpandPoint++;
-            }
-        }
+        /// <summary>the game's rule: civilization grows with time, and turns into expand points</summary>
+        private static void Recalc(User user) =>
+            (user.LastTime2CIVStamp, user.Civilization, user.ExpandPoint) =
+            GameRoom.Recalc(user.LastTime2CIVStamp, user.Civilization, user.ExpandPoint, user.ExpandTimes);
 
         private getBaseDataRet BaseData(User user)
         {

@@ -18,12 +18,7 @@ namespace com.syrorel.util
             return new Color32(r, g, b, a);
         }
 
-        public static Color32 ToColor32(this Color color)
-        {
-            return new Color32(ToByte(color.r), ToByte(color.g), ToByte(color.b), ToByte(color.a));
-        }
-
-        private static byte ToByte(float channel) => (byte) Math.Round(Math.Clamp(channel, 0f, 1f) * 255f);
+        public static Color32 ToColor32(this Color color) => color;
 
         /// <summary>
         /// RRGGBB (or RRGGBBAA with alpha) in upper-case hex, with a leading '#' when asked; ToColor32 reads it back.
