@@ -35,11 +35,6 @@ namespace UnityEngine
             lock (pendingDestroy) pendingDestroy.Add(obj);
         }
 
-        public static void DestroyImmediate(Object obj)
-        {
-            if (!IsNull(obj)) obj.DestroyNow();
-        }
-
         static void RunPendingDestroys()
         {
             Object[] list;

@@ -80,12 +80,8 @@ namespace UnityEngine
             return true;
         }
 
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
         public Color GetPixel(int x, int y) => pixels[y * width + x];
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-        public void SetPixels32(Color32[] colors) => colors.CopyTo(pixels, 0);
 
         /// <summary>Nothing is drawn here: Apply only counts the upload (updateCount).</summary>
         public void Apply() => updateCount++;
