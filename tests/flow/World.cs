@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using com.game;
 using com.game.config;
+using com.game.pixelmap;
 using com.syrorel.log4unity;
 using com.ui;
 using Cysharp.Threading.Tasks;
@@ -48,11 +49,36 @@ namespace tests.flow
 
         public static GameRoom Room => Object.FindObjectOfType<GameRoom>();
 
-        /// <summary>Runs frames until the start has entered the room and shown WndMain.</summary>
+        /// <summary>Runs frames until the start has entered the room and shown WndMain; closes WndAbout shown over the map.</summary>
         public GameRoom EnterRoom()
         {
             Assert.True(Until(() => Shown("WndMain")), "room not entered");
+            if (Shown("WndAbout")) Tap(example.Assets.CloseButton.x, example.Assets.CloseButton.y);
+            Assert.False(Shown("WndAbout"));
             return Room;
+        }
+
+        /// <summary>The colour the room's map texture shows at a server cell index.</summary>
+        public static Color32 Pixel(int index)
+        {
+            var (x, y) = MapSummary.GIndexToXY(index);
+            var (u, v) = Room.PixelMap.XY2UV(x, y);
+            return Object.FindObjectOfType<PixelMapRenderer>().Texture2DBuff.GetPixel(u, v);
+        }
+
+        /// <summary>The server cell index of the pixel under a screen point.</summary>
+        public static int PixelAt(float x, float y)
+        {
+            Input.SetMouse(new Vector2(x, y));
+            var p = Object.FindObjectOfType<PixelMapSelector>().GetPixelPointed().Value;
+            return MapSummary.XYToGIndex(p.x, p.y);
+        }
+
+        /// <summary>The colour number the server holds for a cell of the room's map, -1 for none.</summary>
+        public int Painted(int index)
+        {
+            lock (Server.Gate)
+                return Server.Maps.Single(m => m.Id == Room.PixelMap.MapID).Cells.TryGetValue(index, out var c) ? c.Color : -1;
         }
 
         public static bool Until(Func<bool> condition, float timeout = 20) => FrameLoop.RunUntil(condition, timeout);
@@ -102,6 +128,7 @@ namespace tests.flow
 
         public void Dispose()
         {
+            lock (Logs) File.WriteAllLines("/tmp/flow_last.txt", Logs.Select(l => l.text));
             Server.Stop();
             Reset();
             AppConst.SocketPort = 8101;
