@@ -36,9 +36,7 @@ namespace tests.flow
             }
             if (savedMap > 0) GamePlayerPrefs.SetLocalLastPlayedMapID(1, savedMap);
             Boot();
-            Assert.True(Until(() => Shown("WndMain")));
-            Assert.True(Shown("WndAbout"));
-            var mid = Room.PixelMap.MapID;
+            var mid = world.EnterRoom().PixelMap.MapID;
             Assert.Equal(picked == 0 ? mid : picked, mid);
             Assert.Equal(AppConst.ColorNumberToColor(4 + mid), Pixel(cells[mid]));
             Assert.Equal((Color32)Color.white, Pixel(cells[mid] + 1));

@@ -128,7 +128,6 @@ namespace tests.flow
 
         public void Dispose()
         {
-            lock (Logs) File.WriteAllLines("/tmp/flow_last.txt", Logs.Select(l => l.text));
             Server.Stop();
             Reset();
             AppConst.SocketPort = 8101;
