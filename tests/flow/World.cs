@@ -93,9 +93,11 @@ namespace tests.flow
         public static IEnumerable<string> FlowTexts() =>
             OnCanvas().Select(t => t.GetComponent<ComFlowText>()).Where(f => f != null).Select(f => f.RichMessage);
 
-        /// <summary>One finger down and up at p (screen pixels), the mouse following it, as the example's tap.</summary>
+        /// <summary>One finger down and up at p (screen pixels), the mouse following it, as the example's tap;
+        /// after the flow texts, which would take the tap, have gone.</summary>
         public static void Tap(float x, float y)
         {
+            Assert.True(Until(() => !FlowTexts().Any()));
             var p = new Vector2(x, y);
             Input.SetMouse(p);
             Input.SetTouches(new Touch { fingerId = 0, position = p });
@@ -135,6 +137,7 @@ namespace tests.flow
             AppConst.EnableVersionVerification = false;
             AppConst.AutoPullMapInvertSecond = 10;
             AppConst.HandshakeTimeout = 10;
+            Directory.Delete(Application.persistentDataPath, true);
         }
 
         sealed class Capture : ILogHandler
