@@ -29,6 +29,7 @@ namespace tests.flow
         public World(bool boot = true)
         {
             FrameLoop.Bind();
+            Reset();
             lock (Logs) Logs.Clear();
             Debug.unityLogger.logHandler = new Capture();
             // log4net writes to the engine's log through the player's default handler when one is kept
