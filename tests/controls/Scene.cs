@@ -57,12 +57,8 @@ namespace tests.controls
 
         public void Dispose()
         {
-            Application.Quit();
-            Host.Reset();
-            typeof(UIManager).GetProperty(nameof(UIManager.Instance))!.SetValue(null, null);
-            Input.SetTouches();
-            Input.SetMouse(Vector2.zero);
-            FrameLoop.RunFrames(2);
+            tests.flow.World.Reset();
+            Directory.Delete(Application.persistentDataPath, true);
         }
     }
 }

@@ -28,7 +28,7 @@ namespace com.game.ui
         /// <summary>
         /// Enabling the occupied behaviour runs its OnEnable, which turns it off again while the room is not ready.
         /// </summary>
-        public static void ChooseColor(int colorNumber)
+        private static void ChooseColor(int colorNumber)
         {
             var occupiedBehaviour = FindObjectOfType<PixelMapOccupiedBehaviour>();
             occupiedBehaviour.WantedColorNumber = colorNumber;
