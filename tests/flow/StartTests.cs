@@ -36,7 +36,7 @@ namespace tests.flow
             Assert.NotNull(lua.luaEnv);
             FrameLoop.RunFrames(2);
             Assert.True(second == null && UnityEngine.Object.FindObjectOfType<AppMain>() == null);
-            Assert.Contains(World.Logs, l => l.text.Contains("more than 1 AppMain"));
+            lock (World.Logs) Assert.Contains(World.Logs, l => l.text.Contains("more than 1 AppMain"));
             new GameObject("AppMain", typeof(AppMain));
             Assert.Same(canvas, UIManager.Instance.UICanvas);
             Assert.Same(lua, LuaManager.Instance);
