@@ -71,7 +71,7 @@ namespace tests.lua
             Assert.True(Log.Has("installing"));
             Assert.Equal(7, BaseClass.BSF);
             FrameLoop.RunFor(1.2f);
-            Assert.DoesNotContain(Log.Lines, l => l.Contains("LuaManager"));
+            Assert.False(Log.Has("LuaManager"));
             BaseClass.BSF = 1;
         }
 
