@@ -34,10 +34,19 @@ namespace tests.flow
                 foreach (var m in world.Server.Maps)
                     (m.Cells[cells[m.Id]], m.Version) = (new Cell { Color = 4 + m.Id, Owner = 2, Ver = 2 }, 2);
             }
-            if (savedMap > 0) GamePlayerPrefs.SetLocalLastPlayedMapID(1, savedMap);
+            if (savedMap > 0)
+            {
+                // a first run plays on the server's last map; the next start keeps it whatever the server says
+                lock (world.Server.Gate) world.Server.Users["p"].LastMapId = savedMap;
+                Boot();
+                Assert.Equal(savedMap, world.EnterRoom().PixelMap.MapID);
+                Reset();
+                lock (world.Server.Gate) world.Server.Users["p"].LastMapId = serverLastMap;
+            }
             Boot();
             var mid = world.EnterRoom().PixelMap.MapID;
-            Assert.Equal(picked == 0 ? mid : picked, mid);
+            if (picked == 0) Assert.Contains(world.Server.Maps, m => m.Id == mid);
+            else Assert.Equal(picked, mid);
             Assert.Equal(AppConst.ColorNumberToColor(4 + mid), Pixel(cells[mid]));
             Assert.Equal((Color32)Color.white, Pixel(cells[mid] + 1));
             lock (Logs) Assert.Contains(Logs, l => l.text.EndsWith("(UpdatingMap, 1)"));

@@ -344,11 +344,10 @@ namespace DefaultNamespace
             }
 
             var perPointMustCiv = getBaseDataRet.CalcCivPrizePerExpandPoint(expandTimes);
-            while (civ > perPointMustCiv)
+            while (civ >= perPointMustCiv)
             {
                 civ -= perPointMustCiv;
                 ep++;
-                //这里计算有点问题，但是基本不会遇到。
             }
 
             Log.Debug((lastTime2CIVStamp, civ, ep, perPointMustCiv));
@@ -424,6 +423,8 @@ namespace DefaultNamespace
             {
                 pixelMap.MapID = MathLibrary.Draw(gameRoom.MapLst).element.ID;
             }
+
+            GamePlayerPrefs.SetLocalLastPlayedMapID(gameRoom.CurrentPlayer.UserID, pixelMap.MapID);
 
             var progressObj = UniRx.Observer.Create<(RefreshMapProgress progress, float percentage)>(v =>
                 {
