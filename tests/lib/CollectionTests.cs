@@ -99,14 +99,14 @@ namespace tests.lib {
 
 		[Fact]
 		public void Adapters() {
-			var c = new CollectionAdapter<int>(new[] { 1, 2, 3 });
+			var c = new CollectionAdapter<int>(new[] { 1, 1, 2, 3 });
 			c.Add(4);
-			Assert.True(c.Remove(2));
+			Assert.True(c.Remove(3));
 			Assert.False(c.Remove(9));
-			var arr = new int[4];
+			var arr = new int[5];
 			c.CopyTo(arr, 1);
-			Assert.Equal(new[] { 0, 1, 3, 4 }, arr);
-			Assert.Equal(3, c.Count);
+			Assert.Equal(new[] { 0, 1, 1, 2, 4 }, arr);
+			Assert.Equal(4, c.Count);
 			c.Clear();
 			Assert.Empty(c);
 

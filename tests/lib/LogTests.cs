@@ -66,7 +66,7 @@ namespace tests.lib {
 				LogManager.GetLogger("tests").Info("to-file");
 				LogManager.Shutdown();
 				var file = Directory.GetFiles(dir, "*EventsLog.log", SearchOption.AllDirectories).Single();
-				Assert.Contains("to-file", File.ReadAllText(file));
+				Assert.Matches(@"^\d+ \[.+\] INFO tests .+ - to-file", File.ReadAllText(file));
 			} finally {
 				Application.persistentDataPath = old;
 				LogManager.ResetConfiguration();

@@ -62,6 +62,8 @@ namespace tests.lib {
 			var json = new Dto { Tags = new List<string> { "a", null } }.SerializeToJson();
 			Assert.Contains("\"Tags\":[\"a\",null]", json);
 			Assert.Equal(new[] { "a", null }, json.DeserializeFromJson<Dto>().Tags);
+			Assert.Contains("\"Tags\":null", new Dto().SerializeToJson());
+			Assert.Empty("{\"Tags\":null}".DeserializeFromJson<Dto>().Tags);
 		}
 
 		[Fact]

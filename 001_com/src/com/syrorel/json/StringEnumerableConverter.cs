@@ -8,6 +8,9 @@ namespace com.syrorel.json
 {
     public class StringEnumerableConverter : JsonConverter<IEnumerable<string>>
     {
+        // Lets Read and Write see JSON null and null values too.
+        public override bool HandleNull => true;
+
         /// <summary>
         /// Matches IEnumerable&lt;string&gt; exactly; List&lt;string&gt; or string[] are not
         /// handled here.
@@ -29,6 +32,12 @@ namespace com.syrorel.json
 
         public override void Write(Utf8JsonWriter writer, IEnumerable<string> value, JsonSerializerOptions options)
         {
+            if (value == null)
+            {
+                writer.WriteNullValue();
+                return;
+            }
+
             writer.WriteStartArray();
             foreach (var item in value)
             {

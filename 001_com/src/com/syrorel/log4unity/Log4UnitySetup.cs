@@ -79,10 +79,12 @@ namespace com.syrorel.log4unity
             var rollingFileAppender = new RollingFileAppender();
             rollingFileAppender.AppendToFile = false;
             rollingFileAppender.File = System.IO.Path.Combine(Application.persistentDataPath, @"Logs\EventsLog.log");
-            rollingFileAppender.Layout = new PatternLayout()
+            var layout = new PatternLayout()
             {
                 ConversionPattern = "%timestamp [%thread] %level %logger %ndc - %message%newline"
             };
+            layout.ActivateOptions();
+            rollingFileAppender.Layout = layout;
             rollingFileAppender.MaxSizeRollBackups = 5;
             rollingFileAppender.MaximumFileSize = "1GB";
             rollingFileAppender.RollingStyle = RollingFileAppender.RollingMode.Size;

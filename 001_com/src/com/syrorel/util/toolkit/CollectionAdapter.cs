@@ -52,7 +52,8 @@ namespace com.syrorel.util.toolkit
         {
             if (vs.Contains(item))
             {
-                vs = vs.Except(new[] { item });
+                var index = vs.TakeWhile(v => !EqualityComparer<T>.Default.Equals(v, item)).Count();
+                vs = vs.Take(index).Concat(vs.Skip(index + 1));
                 return true;
             }
             else
