@@ -18,7 +18,7 @@ namespace example
 {
     public static class Program
     {
-        const string Usage = @"usage: example [--server HOST:PORT] [--loghost HOST] [--lua FILE] [--i18n]
+        const string Usage = @"usage: example [--server HOST:PORT] [--loghost HOST] [--lua FILE] [--i18n] [--verify-version]
 stdin, one command a line: frames N | wait SECONDS | tap X Y | drag X1 Y1 X2 Y2 FRAMES | pinch X Y FROM TO FRAMES
   | mouse X Y | mousedrag BUTTON X1 Y1 X2 Y2 FRAMES | scroll DELTA | screenshot FILE.png | quit
 (screen pixels, origin bottom left, screen 1280x720; BtnColorN at (80+80N, 40), BtnWndNotice (1220, 680),
@@ -45,11 +45,15 @@ BtnWndOption (1220, 620), BtnWndAbout (1220, 560), a window's BtnClose (930, 530
                     case "--i18n":
                         AppConst.EnableI18NAtFirst = true;
                         break;
+                    case "--verify-version":
+                        AppConst.EnableVersionVerification = true;
+                        break;
                     default:
                         Console.Error.WriteLine(Usage);
                         return 1;
                 }
             }
+            if (!args.Contains("--server")) AppConst.SocketAddress = "127.0.0.1";
             if (!args.Contains("--loghost")) AppConst.LogAdress = "127.0.0.1";
 
             FrameLoop.Bind();

@@ -13,6 +13,7 @@ namespace GameServer
             var loginPort = args.Length > 0 ? int.Parse(args[0]) : AppConst.SocketPort;
             var lordPort = args.Length > 1 ? int.Parse(args[1]) : AppConst.SocketPort + 1;
             using var server = new StandInServer();
+            if (args.Length > 2) server.Version = args[2];
             server.Start(loginPort, lordPort);
             Console.WriteLine($"login server {StandInServer.Host}:{server.LoginPort}, lord server {StandInServer.Host}:{server.LordPort}");
             Console.WriteLine("commands: drop, quit");

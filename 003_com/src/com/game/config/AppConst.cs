@@ -8,7 +8,7 @@ namespace com.game.config
     {
         public static int SocketPort = 8101;
 
-        public static string SocketAddress = "127.0.0.1";
+        public static string SocketAddress = "203.0.113.10";
 
         public static string ForceUser;
         public static string ForceClientKey;
