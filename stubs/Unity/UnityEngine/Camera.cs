@@ -18,7 +18,7 @@ namespace UnityEngine
             var h = (float)Math.Tan(fieldOfView * Math.PI / 360);
             var x = (pos.x / Screen.width * 2 - 1) * h * Screen.width / Screen.height;
             var y = (pos.y / Screen.height * 2 - 1) * h;
-            return new Ray(transform.position, transform.rotation * new Vector3(x, y, 1));
+            return new Ray(transform.position, new Vector3(x, y, 1));
         }
     }
 }

@@ -124,10 +124,9 @@ namespace UnityEngine
             var copy = new GameObject(original.name, original.transform.GetType());
             copy.transform.SetParent(parent, false);
             copy.transform.localPosition = original.transform.localPosition;
-            copy.transform.localRotation = original.transform.localRotation;
             if (original.transform is RectTransform from && copy.transform is RectTransform to)
             {
-                to.anchorMin = from.anchorMin; to.anchorMax = from.anchorMax; to.pivot = from.pivot;
+                to.anchorMin = from.anchorMin; to.anchorMax = from.anchorMax;
                 to.sizeDelta = from.sizeDelta; to.anchoredPosition = from.anchoredPosition;
             }
             foreach (var c in original.components)

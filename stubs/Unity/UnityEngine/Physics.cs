@@ -29,7 +29,7 @@ namespace UnityEngine
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
-        public override Bounds bounds => new Bounds(transform.position + transform.rotation * center, size);
+        public override Bounds bounds => new Bounds(transform.position + center, size);
     }
 
     public class Rigidbody : Component

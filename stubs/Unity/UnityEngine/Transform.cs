@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Transform and RectTransform: position, rotation and the hierarchy (no scale).
+// Stand-in for UnityEngine.Transform and RectTransform: position and the hierarchy (no rotation, no scale).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -8,7 +8,6 @@ namespace UnityEngine
         internal readonly List<Transform> children = new List<Transform>();
         Transform m_parent;
         Vector3 m_localPosition;
-        Quaternion m_localRotation = Quaternion.identity;
 
         public Transform parent { get => m_parent; set => SetParent(value); }
         public Transform root => m_parent == null ? this : m_parent.root;
@@ -24,35 +23,27 @@ namespace UnityEngine
         }
 
         public virtual Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
-        public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value; }
 
         public Vector3 position
         {
-            get => m_parent == null ? localPosition : m_parent.position + m_parent.rotation * localPosition;
-            set => localPosition = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * (value - m_parent.position);
+            get => m_parent == null ? localPosition : m_parent.position + localPosition;
+            set => localPosition = m_parent == null ? value : value - m_parent.position;
         }
 
-        public Quaternion rotation
-        {
-            get => m_parent == null ? m_localRotation : m_parent.rotation * m_localRotation;
-            set => m_localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
-        }
+        public Vector3 forward => Vector3.forward;
 
-        public Vector3 forward => rotation * Vector3.forward;
-
-        /// <summary>Moves along the transform's own axes.</summary>
-        public void Translate(Vector3 translation) => position += rotation * translation;
+        public void Translate(Vector3 translation) => position += translation;
 
         public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == m_parent) return;
-            Vector3 pos = position; Quaternion rot = rotation;
+            Vector3 pos = position;
             m_parent?.children.Remove(this);
             m_parent = p;
             p?.children.Add(this);
-            if (worldPositionStays) { position = pos; rotation = rot; }
+            if (worldPositionStays) position = pos;
             gameObject.RefreshHierarchy();
         }
 
@@ -64,20 +55,18 @@ namespace UnityEngine
             foreach (var c in old.children) { c.m_parent = this; children.Add(c); }
             old.children.Clear();
             old.m_parent = null;
-            m_localRotation = old.m_localRotation;
             localPosition = old.m_localPosition;
         }
     }
 
     /// <summary>UI rectangle: local position follows the anchors and anchoredPosition within the parent's rect
-    /// (the screen for a root), as in Unity.</summary>
+    /// (the screen for a root), as in Unity; the pivot is the centre.</summary>
     public class RectTransform : Transform
     {
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchoredPosition { get; set; }
         public Vector2 sizeDelta { get; set; } = new Vector2(100, 100);
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         float z;
 
         Rect ParentRect => parent is RectTransform p ? p.rect
@@ -88,17 +77,17 @@ namespace UnityEngine
             get
             {
                 var size = sizeDelta + (anchorMax - anchorMin) * ParentRect.size;
-                return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
+                return new Rect(-size.x / 2, -size.y / 2, size.x, size.y);
             }
         }
 
-        /// <summary>The point in the parent's space the anchors and pivot refer to.</summary>
+        /// <summary>The point in the parent's space the anchors refer to.</summary>
         Vector2 AnchorReference
         {
             get
             {
                 var pr = ParentRect;
-                var a = anchorMin + (anchorMax - anchorMin) * pivot;
+                var a = (anchorMin + anchorMax) / 2;
                 return pr.min + a * pr.size;
             }
         }
@@ -111,23 +100,23 @@ namespace UnityEngine
 
         public Vector2 offsetMin
         {
-            get => anchoredPosition - sizeDelta * pivot;
+            get => anchoredPosition - sizeDelta / 2;
             set
             {
                 var max = offsetMax;
                 sizeDelta = max - value;
-                anchoredPosition = value + sizeDelta * pivot;
+                anchoredPosition = value + sizeDelta / 2;
             }
         }
 
         public Vector2 offsetMax
         {
-            get => anchoredPosition + sizeDelta * (Vector2.one - pivot);
+            get => anchoredPosition + sizeDelta / 2;
             set
             {
                 var min = offsetMin;
                 sizeDelta = value - min;
-                anchoredPosition = min + sizeDelta * pivot;
+                anchoredPosition = min + sizeDelta / 2;
             }
         }
     }
