@@ -9,13 +9,11 @@ namespace UnityEngine
 
     public sealed class MultilineAttribute : Attribute
     {
-        public readonly int lines;
-        public MultilineAttribute(int lines) { this.lines = lines; }
+        public MultilineAttribute(int lines) { }
     }
 
     public sealed class ContextMenu : Attribute
     {
-        public readonly string menuItem;
-        public ContextMenu(string itemName) { menuItem = itemName; }
+        public ContextMenu(string itemName) { }
     }
 }

@@ -34,16 +34,12 @@ namespace UnityEngine
     {
         public static Logger unityLogger { get; } = new Logger(new DebugLogHandler());
 
-        static void Write(LogType type, object message, Object context = null) =>
-            unityLogger.logHandler.LogFormat(type, context, "{0}", message);
+        static void Write(LogType type, object message) =>
+            unityLogger.logHandler.LogFormat(type, null, "{0}", message);
 
         public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message, context);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, context);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message, context);
         public static void LogException(Exception exception) => unityLogger.logHandler.LogException(exception, null);
-        public static void LogException(Exception exception, Object context) => unityLogger.logHandler.LogException(exception, context);
     }
 }

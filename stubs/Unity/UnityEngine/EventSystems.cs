@@ -20,7 +20,6 @@ namespace UnityEngine.EventSystems
     public struct RaycastResult
     {
         public GameObject gameObject;
-        public Vector2 screenPosition;
     }
 
     public class EventSystem : MonoBehaviour
@@ -46,7 +45,7 @@ namespace UnityEngine.EventSystems
                 var r = rt.rect;
                 var d = p - (Vector2)rt.position;
                 if (d.x >= r.x && d.x < r.x + r.width && d.y >= r.y && d.y < r.y + r.height)
-                    raycastResults.Add(new RaycastResult { gameObject = go, screenPosition = p });
+                    raycastResults.Add(new RaycastResult { gameObject = go });
             }
         }
 

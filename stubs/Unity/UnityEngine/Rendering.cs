@@ -40,13 +40,8 @@ namespace UnityEngine
         public Texture mainTexture { get => GetTexture(MainTex); set => SetTexture(MainTex, value); }
 
         public void SetFloat(int nameID, float value) => properties[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => properties.TryGetValue(nameID, out var v) ? (float)v : 0f;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public void SetColor(int nameID, Color value) => properties[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public Color GetColor(int nameID) => properties.TryGetValue(nameID, out var v) ? (Color)v : default;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
+        public void SetColor(string name, Color value) => properties[Shader.PropertyToID(name)] = value;
+        public Color GetColor(string name) => properties.TryGetValue(Shader.PropertyToID(name), out var v) ? (Color)v : default;
         public void SetTexture(int nameID, Texture value) => properties[nameID] = value;
         public Texture GetTexture(int nameID) => properties.TryGetValue(nameID, out var v) ? (Texture)v : null;
     }
@@ -55,8 +50,6 @@ namespace UnityEngine
     {
         public int width { get; protected set; }
         public int height { get; protected set; }
-        /// <summary>Counts the uploads (Apply).</summary>
-        public uint updateCount { get; protected set; }
     }
 
     /// <summary>Keeps its pixels (row 0 at the bottom, as in Unity).</summary>
@@ -66,11 +59,8 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat textureFormat = TextureFormat.RGBA32, bool mipChain = true)
         {
-            format = textureFormat;
             Reinitialize(width, height);
         }
-
-        public TextureFormat format { get; }
 
         public bool Reinitialize(int width, int height)
         {
@@ -83,8 +73,8 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
         public Color GetPixel(int x, int y) => pixels[y * width + x];
 
-        /// <summary>Nothing is drawn here: Apply only counts the upload (updateCount).</summary>
-        public void Apply() => updateCount++;
+        /// <summary>Nothing is drawn here: the pixels are already kept.</summary>
+        public void Apply() { }
 
         /// <summary>The pixels as a PNG file (8-bit RGBA, top row first).</summary>
         public byte[] EncodeToPNG()

@@ -1,7 +1,5 @@
 // Stand-in for UnityEngine.SceneManagement and AsyncOperation: a scene is a host builder (Host.RegisterScene)
 // run over a few frames; unloading destroys the root objects it made.
-using System.Linq;
-
 namespace UnityEngine
 {
     public class AsyncOperation
@@ -13,7 +11,7 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
+    public enum LoadSceneMode { Additive = 1 }
 
     public static class SceneManager
     {
@@ -31,9 +29,6 @@ namespace UnityEngine.SceneManagement
                 op.progress = 0.5f;
                 FrameLoop.Post(() =>
                 {
-                    if (mode == LoadSceneMode.Single)
-                        foreach (var s in GameObject.all.Select(go => go.scene).Distinct().ToArray())
-                            if (s != GameObject.DontDestroyOnLoadScene) Host.UnloadScene(s);
                     try { Host.BuildScene(sceneName); }
                     finally { op.progress = 1; op.isDone = true; }
                 });
