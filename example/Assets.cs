@@ -103,8 +103,6 @@ namespace example
             var factor = cameraObject.AddComponent<PushPullPinningFactorAutoSetter>();
             Host.Set(factor, "PushPullAndPinningByTouch", touch);
             Host.Set(factor, "PixelMapRenderer", renderer);
-            // about the world size of a screen pixel, from the far end of the view area (0) to the near end (1)
-            Host.Set(factor, "PinningCurve", new AnimationCurve(new Keyframe(0, -0.2f), new Keyframe(1, -0.05f)));
             var area = cameraObject.AddComponent<BorderSideArea>();
             area.Collider = viewArea;
             area.DistanceCurve = new AnimationCurve(new Keyframe(0, 20), new Keyframe(1, 0));

@@ -84,18 +84,18 @@ namespace tests.controls
         /// <summary>The touch controller (the gesture controller off) pans by the finger's move (from the second frame
         /// on) times a factor and pushes by the fingers' spread times another, both set from the depth in the view area.</summary>
         [Theory]
-        [InlineData(-130, -0.2f, 120, -100)]
-        [InlineData(-30, -0.05f, 80, -31)]
+        [InlineData(-130, -0.018f, 120, -100)]
+        [InlineData(-30, -0.75f, 80, -31)]
         public void TouchControllerFactorsFollowTheDistance(float z, float pinning, float spreadTo, float pushedZ)
         {
             using var s = new Scene(z);
             s.On<PushPullAndPinningByTouchGesture>().enabled = false;
             s.On<PushPullAndPinningByTouch>().enabled = true;
-            Scene.Cmd("drag 640 360 540 360 10");
-            Near(new Vector3(50 - 90 * pinning, 30, z), s.At);
+            Scene.Cmd("drag 640 360 590 360 10");
+            Near(new Vector3(50 - 45 * pinning, 30, z), s.At);
             Assert.Equal(pinning, s.On<PushPullAndPinningByTouch>().PinningFactor, 3);
             Scene.Cmd($"pinch 640 360 100 {spreadTo} 2");
-            Near(new Vector3(50 - 90 * pinning, 30, pushedZ), s.At);
+            Near(new Vector3(50 - 45 * pinning, 30, pushedZ), s.At);
         }
     }
 }
