@@ -18,9 +18,11 @@ namespace UniRx
 
     public interface ISubject<T> : IObserver<T>, IObservable<T> { }
 
-    public sealed class Subject<T> : ISubject<T>, IDisposable
+    public class Subject<T> : ISubject<T>, IDisposable
     {
-        readonly RxSubjects.Subject<T> inner = new RxSubjects.Subject<T>();
+        readonly RxSubjects.SubjectBase<T> inner;
+        public Subject() : this(new RxSubjects.Subject<T>()) { }
+        private protected Subject(RxSubjects.SubjectBase<T> inner) => this.inner = inner;
         public bool HasObservers => inner.HasObservers;
         public void OnNext(T value) => inner.OnNext(value);
         public void OnError(Exception error) => inner.OnError(error);
@@ -29,16 +31,10 @@ namespace UniRx
         public void Dispose() => inner.Dispose();
     }
 
-    public sealed class BehaviorSubject<T> : ISubject<T>, IDisposable
+    /// <summary>A Subject over Rx's BehaviorSubject (in UniRx a type of its own).</summary>
+    public sealed class BehaviorSubject<T> : Subject<T>
     {
-        readonly RxSubjects.BehaviorSubject<T> inner;
-        public BehaviorSubject(T defaultValue) => inner = new RxSubjects.BehaviorSubject<T>(defaultValue);
-        public bool HasObservers => inner.HasObservers;
-        public void OnNext(T value) => inner.OnNext(value);
-        public void OnError(Exception error) => inner.OnError(error);
-        public void OnCompleted() => inner.OnCompleted();
-        public IDisposable Subscribe(IObserver<T> observer) => inner.Subscribe(observer);
-        public void Dispose() => inner.Dispose();
+        public BehaviorSubject(T defaultValue) : base(new RxSubjects.BehaviorSubject<T>(defaultValue)) { }
     }
 
     /// <summary>One OnNext, OnError or OnCompleted, as Materialize yields it.</summary>
