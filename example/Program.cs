@@ -124,7 +124,6 @@ BtnWndOption (1220, 620), BtnWndAbout (1220, 560), a window's BtnClose (930, 530
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
         static int N(string s) => int.Parse(s, CultureInfo.InvariantCulture);
         static Vector2 P(string[] w, int at) => new Vector2(F(w[at]), F(w[at + 1]));
-        static Touch Finger(int id, Vector2 p) => new Touch { fingerId = id, position = p };
 
         /// <summary>The command as a device applies it: each item is one frame.</summary>
         static IEnumerable<object> Run(string[] w)
@@ -167,29 +166,25 @@ BtnWndOption (1220, 620), BtnWndAbout (1220, 560), a window's BtnClose (930, 530
             while (FrameLoop.RealTime < end) yield return null;
         }
 
-        /// <summary>One finger down at from, moved to to over the frames, lifted; the mouse position follows it.</summary>
-        static IEnumerable<object> Drag(Vector2 from, Vector2 to, int frames)
-        {
-            for (var i = 0; i <= frames; i++)
-            {
-                var p = from + (to - from) * ((float)i / Math.Max(1, frames));
-                Input.SetMouse(p);
-                Input.SetTouches(Finger(0, p));
-                yield return null;
-            }
-            Input.SetTouches();
-            yield return null;
-            yield return null;
-        }
+        /// <summary>One finger down at from, moved to to over the frames, lifted.</summary>
+        static IEnumerable<object> Drag(Vector2 from, Vector2 to, int frames) => Fingers(frames, t => new[] { from + (to - from) * t });
 
         /// <summary>Two fingers on a horizontal line around the centre, their distance going from one value to the other.</summary>
-        static IEnumerable<object> Pinch(Vector2 centre, float from, float to, int frames)
+        static IEnumerable<object> Pinch(Vector2 centre, float from, float to, int frames) => Fingers(frames, t =>
+        {
+            var half = new Vector2((from + (to - from) * t) / 2, 0);
+            return new[] { centre - half, centre + half };
+        });
+
+        /// <summary>The fingers where at(t) puts them, t going from 0 to 1 over the frames, then lifted; the mouse
+        /// position follows the first.</summary>
+        static IEnumerable<object> Fingers(int frames, Func<float, Vector2[]> at)
         {
             for (var i = 0; i <= frames; i++)
             {
-                var half = new Vector2((from + (to - from) * ((float)i / Math.Max(1, frames))) / 2, 0);
-                Input.SetMouse(centre - half);
-                Input.SetTouches(Finger(0, centre - half), Finger(1, centre + half));
+                var p = at((float)i / Math.Max(1, frames));
+                Input.SetMouse(p[0]);
+                Input.SetTouches(p.Select((q, id) => new Touch { fingerId = id, position = q }).ToArray());
                 yield return null;
             }
             Input.SetTouches();
