@@ -1,31 +1,16 @@
 using System;
 using com.ui;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
 namespace tests.game {
 	static class Ui {
-		public static readonly string[] Windows = { "WndMain", "WndNotice", "WndOption", "WndAbout" };
-
-		/// <summary>A new UI manager over blank inactive windows with the given buttons.</summary>
-		public static void Fresh(params string[] buttons) {
+		/// <summary>A new UI manager over the example's windows.</summary>
+		public static void Fresh() {
 			typeof(UIManager).GetProperty(nameof(UIManager.Instance)).SetValue(null, null);
-			foreach (var n in Windows) Host.RegisterPrefab("UI/" + n, () => Window(n, buttons));
+			example.Assets.Register();
 			UIManager.Init();
-		}
-
-		public static GameObject Window(string name, params string[] children) {
-			var go = new GameObject(name);
-			go.SetActive(false);
-			foreach (var c in children) {
-				var child = new GameObject(c);
-				if (c.StartsWith("Btn")) child.AddComponent<Button>();
-				else child.AddComponent<TextMeshProUGUI>();
-				child.transform.SetParent(go.transform, false);
-			}
-			return go;
 		}
 	}
 }
@@ -104,15 +89,16 @@ namespace tests.game {
 
 		[Fact]
 		public void StandardViewButtonsCloseAndOpenWindows() {
-			Ui.Fresh("BtnClose", "BtnWndOption", "TxtTitle", "TxtContent");
-			UIManager.Instance.Show("WndAbout");
-			var view = (StandardViewMonoBehaviour)UIManager.Instance.UILoader.GetHandler("WndAbout");
-			Assert.Equal(("TxtTitle", "TxtContent"), (view.TxtTitle.name, view.TxtContent.name));
-			Button Btn(string n) => view.GetComponentsInChildren<Button>().Single(b => b.name == n);
-			Btn("BtnWndOption").onClick.Invoke();
-			Assert.True(((Component)UIManager.Instance.UILoader.GetHandler("WndOption")).gameObject.activeSelf);
-			Btn("BtnClose").onClick.Invoke();
-			Assert.False(view.gameObject.activeSelf);
+			Ui.Fresh();
+			UIManager.Instance.Show("WndNotice");
+			UIManager.Instance.Show("WndMain");
+			StandardViewMonoBehaviour View(string w) => (StandardViewMonoBehaviour)UIManager.Instance.UILoader.GetHandler(w);
+			Button Btn(string w, string n) => View(w).GetComponentsInChildren<Button>().Single(b => b.name == n);
+			Assert.Equal("TxtContent", View("WndNotice").TxtContent.name);
+			Btn("WndMain", "BtnWndOption").onClick.Invoke();
+			Assert.True(View("WndOption").gameObject.activeSelf);
+			Btn("WndOption", "BtnClose").onClick.Invoke();
+			Assert.False(View("WndOption").gameObject.activeSelf);
 		}
 	}
 }
