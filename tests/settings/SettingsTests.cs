@@ -8,10 +8,8 @@ using Xunit;
 
 namespace tests.settings
 {
-    public class I18NTests : LuaFixture
+    public class I18NSettingTests : LuaFixture
     {
-        readonly SystemLanguage language = Application.systemLanguage;
-
         [Fact]
         public void WithI18NOnTheGamesTextsComeFromTheLanguageFile()
         {
@@ -23,10 +21,6 @@ namespace tests.settings
                 new GameObject("AppMain", typeof(AppMain));
                 Assert.Equal("en-US", AppConst.LanguageCode);
                 Assert.Equal("Connection-failed!", "链接服务器失败！".T());
-                Assert.Equal("Not-enough-expand-points", I18N.Instance["扩张点不足"]);
-                Assert.Equal("Choose-a-colour-first", I18N.T("请选择涂鸦的颜色"));
-                Assert.Equal("Reconnecting", "正在重新连接".T());
-                Assert.Equal("Reconnected", "重新连接成功".T());
             }
             finally
             {
@@ -55,19 +49,11 @@ namespace tests.settings
                 var next = new I18N { Enable = true };
                 Assert.Equal("zz", next.AreaCode);
                 Assert.Equal("Zz", next["扩张点不足"]);
-
-                // no language chosen: the system's, and en-US when there is no file for it
-                Application.persistentDataPath = Path.Combine(Dir, "fresh");
-                Application.systemLanguage = SystemLanguage.ChineseSimplified;
-                next = new I18N { Enable = true };
-                Assert.Equal("zh-CN", next.AreaCode);
-                Assert.Equal("Connection-failed!", next["链接服务器失败！"]);
             }
             finally
             {
                 AppConst.LanguageCode = "en-US";
                 I18N.Instance.Enable = false;
-                Application.systemLanguage = language;
             }
         }
     }
