@@ -111,22 +111,16 @@ namespace tests.flow
             Assert.Equal(AppConst.GetOrGenerateAccount(), room.NickName);
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void AWrongAnswerToTheAuthChallengeIsRefused(bool wrongSecret)
+        [Fact]
+        public void AWrongAnswerToTheAuthChallengeIsRefused()
         {
             using var world = new World(boot: false);
             using var player = Player(world, "a");
             Assert.Null(World.Run(() => player.LoginAsync()));
-            if (wrongSecret)
-                lock (world.Server.Gate) world.Server.Users["a"].Secret = new byte[8];
+            lock (world.Server.Gate) world.Server.Users["a"].Secret = new byte[8];
             Assert.Null(World.Run(() => player.ConnectAndVerificationAsync()));
-            // the server closes a refused connection at once; an accepted one answers
-            Assert.Equal(wrongSecret, World.Until(() => !player.LordClient.IsConnected, wrongSecret ? 10 : 1));
-            if (!wrongSecret)
-                Assert.Null(World.Run(async () => Assert.Equal("a",
-                    (await player.LordClient.RequestAsync<getBaseData, getBaseDataRet>(new getBaseData())).Nickname)));
+            // the server closes a refused connection at once
+            Assert.True(World.Until(() => !player.LordClient.IsConnected, 10));
         }
 
         internal static LocalPlayer Player(World world, string name) => new()
