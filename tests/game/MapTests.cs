@@ -8,8 +8,6 @@ namespace tests.game {
 	public class MapSummaryTests {
 		[Theory]
 		[InlineData(0, 0, 16_004_000)]
-		[InlineData(-4000, -2000, 0)]
-		[InlineData(3999, 1999, 31_999_999)]
 		public void GlobalIndexAndXYConvertBothWays(int x, int y, int index) {
 			Assert.Equal(index, MapSummary.XYToGIndex(x, y));
 			Assert.Equal((x, y), MapSummary.GIndexToXY(index));

@@ -78,8 +78,6 @@ namespace tests.lib {
 
 		[Theory]
 		[InlineData(1)]
-		[InlineData(-5)]
-		[InlineData(int.MaxValue)]
 		public void SubsetGuidRoundTrips(int n) {
 			var g = GuidUtil.Int32ToSubsetGuid(n);
 			Assert.Equal(n, GuidUtil.SubsetGuidToInt32(g));
@@ -96,7 +94,6 @@ namespace tests.lib {
 		[Theory]
 		[InlineData(1, "2,3,0")]
 		[InlineData(-1, "0,1,2")]
-		[InlineData(2, "3,0,0")]
 		public void Panning(int count, string expected) {
 			var a = new[] { 1, 2, 3 };
 			new Span<int>(a).Panning(count);

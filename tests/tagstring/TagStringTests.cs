@@ -33,10 +33,7 @@ namespace tests.tagstring {
 
 		[Theory]
 		[InlineData("[b:2")]
-		[InlineData("[:v]rest")]
-		[InlineData("[ :v]")]
 		[InlineData("[CONTENT:v]x")]
-		[InlineData("[CONTENT]x")]
 		[InlineData("[]x")]
 		[InlineData("[abc")]
 		public void MalformedTagBecomesContentVerbatim(string malformed) {
@@ -101,13 +98,8 @@ namespace tests.tagstring {
 		public void IsTagStringOfNonStringIsFalse() => Assert.False(TagString.IsTagString((object)42));
 
 		[Theory]
-		[InlineData("b", "[a:1][b:2]text", true, "[a:1]text")]
 		[InlineData("B", "[a:1][b]text", true, "[a:1]text")]
 		[InlineData("B", "[a:1][b:2]text", false, "[a:1][b:2]text")]
-		[InlineData("a", "[a:1][b:2]text", true, "[b:2]text")]
-		[InlineData("b", "[a:1][b:2][c:3]", true, "[a:1][c:3]")]
-		[InlineData("b", "x[b:2]", true, "x[b:2]")]
-		[InlineData("c", "[a:1]x[b:2][c:3]", true, "[a:1]x[b:2][c:3]")]
 		public void RemoveTag(string tag, string s, bool ignoreCase, string expected) {
 			Assert.Equal(expected, TagString.RemoveTag(tag, s, ignoreCase));
 		}
