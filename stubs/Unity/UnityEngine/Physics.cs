@@ -12,7 +12,6 @@ namespace UnityEngine
         public Collider collider { get; internal set; }
         public Vector3 point { get; internal set; }
         public float distance { get; internal set; }
-        public Transform transform => collider == null ? null : collider.transform;
     }
 
     public abstract class Collider : Component
@@ -29,7 +28,7 @@ namespace UnityEngine
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
-        public override Bounds bounds => new Bounds(transform.position + transform.rotation * center, size);
+        public override Bounds bounds => new Bounds(transform.position + center, size);
     }
 
     public class Rigidbody : Component
