@@ -98,8 +98,9 @@ namespace tests.tagstring {
 		public void IsTagStringOfNonStringIsFalse() => Assert.False(TagString.IsTagString((object)42));
 
 		[Theory]
-		[InlineData("B", "[a:1][b]text", true, "[a:1]text")]
+		[InlineData("B", "[a:1][b:2][c:3]", true, "[a:1][c:3]")]
 		[InlineData("B", "[a:1][b:2]text", false, "[a:1][b:2]text")]
+		[InlineData("c", "[a:1]x[b:2][c:3]", true, "[a:1]x[b:2][c:3]")]
 		public void RemoveTag(string tag, string s, bool ignoreCase, string expected) {
 			Assert.Equal(expected, TagString.RemoveTag(tag, s, ignoreCase));
 		}
