@@ -31,6 +31,11 @@ namespace tests.game {
 			var task = client.RequestAsync<getMap, getMapRet>(new getMap(), timeoutSec: 2);
 			var e = Assert.ThrowsAny<Exception>(() => Run(task));
 			Assert.Equal("7", e.Message);
+			var seen = new System.Collections.Generic.List<string>();
+			client.Request<getMap, getMapRet>(new getMap(), r => seen.Add("ret"), ex => seen.Add(ex.Message));
+			UnityEngine.FrameLoop.RunUntil(() => seen.Count > 0, 5);
+			UnityEngine.FrameLoop.RunFrames(3);
+			Assert.Equal(new[] { "7" }, seen);
 		}
 
 		[Fact]

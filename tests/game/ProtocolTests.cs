@@ -26,6 +26,9 @@ namespace tests.game {
 				Assert.Equal((ProtocolTypeEnum.Request, (ushort)300, (ushort?)null, typeof(getMap)), (req.ProtocolType, req.Session, req.ErrorCode, req.InferType));
 				Assert.True(req.NeedToRespon);
 				Assert.Equal(new getMap { Mid = 3, Ver = 7 }, req.ToProtocolContract<getMap>().GoogleProtobuf);
+				var empty = new ProtocolContract<getMap>(ProtocolTypeEnum.Request, 300, new getMap(), null, GetMapCrc).ToNetBytesRaw().ToProtocolContract<getMap>();
+				Assert.StartsWith("[Session:300]getMap", empty.ToSimpleDebugString());
+				Assert.Contains("[Session]300", empty.ToMuliLineDebugString());
 
 				var body = new getMapRet { Ver = 9, Point = { new points { Color = { 1, 2 }, Offset = 5, Flag = 2 } } };
 				var ret = new ProtocolContract<getMap>(ProtocolTypeEnum.Request, 300, null, null, GetMapCrc).CreatRespon(body, 513).ToNetBytesRaw();

@@ -125,13 +125,14 @@ public sealed class GameTcpClient : IDisposableObservable {
 		   });
 
 		bool lastConnectState = IsConnected;
-		Observable.EveryUpdate()
+		var watch = Observable.EveryUpdate()
 		          .Where(_ => IsConnected != lastConnectState)
 		          .Subscribe(_ => {
 			          lastConnectState = IsConnected;
 			          Log.Debug(
 				          $"[connectstate]{TcpClientEx.HostOrAddress}:{TcpClientEx.Port},{(IsConnected ? "√" : "×")}");
 		          });
+		onDisposingObservable.Subscribe(_ => { watch.Dispose(); });
 	}
 
 
@@ -248,7 +249,7 @@ public sealed class GameTcpClient : IDisposableObservable {
 			}
 			catch (Exception e) {
 				Log.Error(e);
-				return;
+				result = (1, null);
 			}
 
 
@@ -328,6 +329,9 @@ public sealed class GameTcpClient : IDisposableObservable {
 				catch (Exception ex) {
 					onError(ex);
 				}
+
+				handle?.Dispose();
+				return;
 			}
 
 			var ret = raw.ToProtocolContract<reT>();

@@ -40,7 +40,7 @@ namespace com.game.network
 
         public ProtocolContract(NetByteRaw.ProtocolTypeEnum protocolType, ushort session, T googleProtobuf, ushort? errorCode, ushort crc16)
         {
-            ILogUnityUtil.Assert(LogManager.GetLogger(typeof(ProtocolContract<T>)), session < short.MaxValue, "Assert fail.");
+            ILogUnityUtil.Assert(LogManager.GetLogger(typeof(ProtocolContract<T>)), session <= short.MaxValue, "Assert fail.");
             ProtocolType = protocolType;
             Session = session;
             GoogleProtobuf = googleProtobuf;
@@ -90,12 +90,12 @@ namespace com.game.network
                 string.Format("[{0}]{1}\n", nameof(Session), Session) +
                 "[ErrorCode]" + (ErrorCode.HasValue ? ErrorCode.Value.ToString() : "null") + '\n' +
                 "[GoogleProtobuf:Type]" + typeof(T).Name + '\n' +
-                "[GoogleProtobuf:Json]" + GoogleProtobuf.ToString();
+                "[GoogleProtobuf:Json]" + GoogleProtobuf?.ToString();
         }
 
         public string ToSimpleDebugString()
         {
-            return string.Format("[Session:{0}]{1}{2}",Session, GetType().GetGenericArguments()[0].Name, GoogleProtobuf.ToString());
+            return string.Format("[Session:{0}]{1}{2}",Session, GetType().GetGenericArguments()[0].Name, GoogleProtobuf?.ToString());
         }
     }
 }
