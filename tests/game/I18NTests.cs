@@ -22,7 +22,7 @@ namespace tests.game {
 			try {
 				var i = Enabled();
 				Assert.Equal(area, i.AreaCode);
-				Assert.Equal(("Not-enough-expand-points", "nokey"), (i[Key], i["nokey"]));
+				Assert.Equal(("Not enough expand points", "nokey"), (i[Key], i["nokey"]));
 				i.Enable = false;
 				Assert.Equal(Key, i[Key]);
 			}
@@ -33,7 +33,7 @@ namespace tests.game {
 
 		[Theory]
 		[InlineData(I18N.KeyPolicy.Ignore, "old")]
-		[InlineData(I18N.KeyPolicy.Replace, "Not-enough-expand-points")]
+		[InlineData(I18N.KeyPolicy.Replace, "Not enough expand points")]
 		[InlineData(I18N.KeyPolicy.Throw, null)]
 		public void LoadKeyPolicies(I18N.KeyPolicy policy, string value) {
 			var buff = new Dictionary<string, string> { [Key] = "old" };
@@ -42,7 +42,7 @@ namespace tests.game {
 				return;
 			}
 			Enabled().Load(buff, "en-US", policy);
-			Assert.Equal((value, "Choose-a-colour-first"), (buff[Key], buff["请选择涂鸦的颜色"]));
+			Assert.Equal((value, "Choose a colour first"), (buff[Key], buff["请选择涂鸦的颜色"]));
 		}
 
 		[Fact]
@@ -56,11 +56,11 @@ namespace tests.game {
 				var i = Enabled();
 				var buff = new Dictionary<string, string>();
 				i.Load(buff, "xx-XX");
-				Assert.Equal("a=1 b=2 " + Key + "=X", string.Join(" ", System.Linq.Enumerable.Select(buff, kv => kv.Key + "=" + kv.Value)));
+				Assert.Equal("a=1 b=2 extra " + Key + "=X", string.Join(" ", System.Linq.Enumerable.Select(buff, kv => kv.Key + "=" + kv.Value)));
 				Assert.Throws<FileLoadException>(() => i.Load(buff, "nope"));
 				i.AreaCode = "xx-XX";
 				i.Reload();
-				Assert.Equal(("X", "1", "Connection-failed!"), (i[Key], i["a"], i["链接服务器失败！"]));
+				Assert.Equal(("X", "1", "Connection failed!"), (i[Key], i["a"], i["链接服务器失败！"]));
 			}
 			finally {
 				Application.dataPath = data;

@@ -20,7 +20,7 @@ namespace tests.settings
             {
                 new GameObject("AppMain", typeof(AppMain));
                 Assert.Equal("en-US", AppConst.LanguageCode);
-                Assert.Equal("Connection-failed!", "链接服务器失败！".T());
+                Assert.Equal("Connection failed!", "链接服务器失败！".T());
             }
             finally
             {
@@ -43,7 +43,7 @@ namespace tests.settings
                 AppConst.LanguageCode = "zz";
                 Assert.Equal("Zz", "扩张点不足".T());
                 AppConst.LanguageCode = "en-US";
-                Assert.Equal("Not-enough-expand-points", "扩张点不足".T());
+                Assert.Equal("Not enough expand points", "扩张点不足".T());
                 AppConst.LanguageCode = "zz";
 
                 var next = new I18N { Enable = true };

@@ -79,6 +79,7 @@ namespace com.game.i18n
                 AreaCode = str;
             }
 
+            Dic.Clear();
             try
             {
                 Load(Dic);
@@ -118,7 +119,7 @@ namespace com.game.i18n
                     lineIndex ++;
                     if (string.IsNullOrEmpty(txt))
                         continue;
-                    var arr = txt.Split(' ');
+                    var arr = txt.Split(' ', 2);
                     if (arr.Length < 2) {
                         Log.Warn(string.Format("too short value and ignore.at {0}.txt:{1}", path2, lineIndex));
                         continue;
