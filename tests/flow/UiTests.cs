@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using com.game;
 using com.game.config;
 using com.game.ui;
@@ -92,6 +93,26 @@ namespace tests.flow
                 Assert.Equal(f.TargetPosY, states[1].y, 1);
                 Assert.Equal(end, states[3].y, 1);
             }
+        }
+
+        [Fact]
+        public void AFlowTextMovesToANewTargetDuringTheStayAndLeavesWhenHidden()
+        {
+            using var world = new World(boot: false);
+            new GameObject("AppMain", typeof(AppMain));
+            Assert.True(Until(() => Time.time > 2));
+            FlowText.Show("one");
+            ComFlowText f = null;
+            Assert.True(Until(() => (f = UIManager.Instance.UICanvas.GetComponentsInChildren<ComFlowText>(true).FirstOrDefault()) != null));
+            using var hide = new CancellationTokenSource();
+            (f.HideToken, f.StayTimeSpan) = (hide.Token, 1);
+            Assert.True(Until(() => f.State == UIState.Shown));
+            var y = f.transform.position.y;
+            f.TargetPosY += 40;
+            FrameLoop.RunFrames(3);
+            Assert.InRange(f.transform.position.y, y + 0.01f, y + 39);
+            hide.Cancel();
+            Assert.True(Until(() => f.State == UIState.Hided, 3));
         }
     }
 }

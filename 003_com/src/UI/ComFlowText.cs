@@ -82,7 +82,7 @@ namespace UI
                 var stream = RxUtil.WatchEveryUpdate(() => TargetPosY, 0.001f).Subscribe(v => 
                     {
                         Tweener?.Kill();
-                        Tweener = RectTransform.DOMoveY(v, StayTimeSpan - (Time.time - EnterTimeSpan)).SetEase(Ease.Linear);
+                        Tweener = RectTransform.DOMoveY(v, StayTimeSpan - (Time.time - SetUpTime - EnterTimeSpan)).SetEase(Ease.Linear);
                 });
                 
                 // The watcher is disposed even when HideToken cancels the delay.
@@ -90,11 +90,16 @@ namespace UI
                 {
                     await UniTask.Delay(TimeSpan.FromSeconds(StayTimeSpan), cancellationToken: HideToken);
                 }
+                catch (OperationCanceledException)
+                {
+                    // Cancelling HideToken ends the stay early; the text still leaves.
+                }
                 finally
                 {
                     stream?.Dispose();
                 }
     
+                Tweener?.Kill();
                 Tweener = null;
                 State = UIState.Hiding;
                 Observer.OnNext(State);
