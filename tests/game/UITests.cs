@@ -99,6 +99,12 @@ namespace tests.game {
 			Assert.True(View("WndOption").gameObject.activeSelf);
 			Btn("WndOption", "BtnClose").onClick.Invoke();
 			Assert.False(View("WndOption").gameObject.activeSelf);
+			// a close button assigned in the inspector
+			var wnd = example.Assets.BuildWindow("WndSet", typeof(StandardViewMonoBehaviour));
+			var close = wnd.GetComponent<StandardViewMonoBehaviour>().BtnClose = wnd.GetComponentsInChildren<Button>(true).Single();
+			wnd.SetActive(true);
+			close.onClick.Invoke();
+			Assert.False(wnd.activeSelf);
 		}
 	}
 }

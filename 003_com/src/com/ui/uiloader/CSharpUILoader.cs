@@ -125,6 +125,7 @@ namespace com.ui.uiloader
                 }
 
                 Loaded.Add(wndName, wndHandler);
+                wndHandler.onDisposingObservable.Subscribe((_) => { Loaded.Remove(wndName); });
             }
              GC.Collect(0, GCCollectionMode.Forced, true);
         }
@@ -134,6 +135,7 @@ namespace com.ui.uiloader
         public void Dispose()
         {
             Creators?.Dispose();
+            Loaded?.Dispose();
         }
 
         /// <summary>
@@ -145,12 +147,11 @@ namespace com.ui.uiloader
 
         public void ChecksimilarWnd(string wndname)
         {
-             // The comparer looks only at distance, so the set treats names at an equal distance
-             // as duplicates and keeps just the first. For example, "WndA" and "WndB" both at
-             // distance 1 leave one entry. Take(5) runs before the exact-match filter, so an exact
-             // hit leaves at most four suggestions.
+             // The comparer orders by distance, then by name, so names at an equal distance are
+             // all kept. Take(5) runs before the exact-match filter, so an exact hit leaves at most
+             // four suggestions.
              var sortedSet = new SortedSet<(int, string)>(
-                 new ComparerAdapter<(int, string)>((tuple, valueTuple) => tuple.Item1 - valueTuple.Item1));
+                 new ComparerAdapter<(int, string)>((tuple, valueTuple) => tuple.Item1 != valueTuple.Item1 ? tuple.Item1 - valueTuple.Item1 : string.CompareOrdinal(tuple.Item2, valueTuple.Item2)));
 
             foreach (var wnd in WndNames)
             {

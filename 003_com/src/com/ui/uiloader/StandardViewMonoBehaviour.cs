@@ -33,6 +33,11 @@ namespace com.ui.uiloader
         {
             var btnsWnd = transform.GetComponentsInChildren<Button>();
 
+            // A close button assigned in the inspector hides the window as well.
+            if (BtnClose)
+            {
+                BtnClose.onClick.AddListener(() => { Hide(); });
+            }
 
             for (int i = 0; i < btnsWnd.Length; i++)
             {
