@@ -97,6 +97,8 @@ namespace com.syrorel.Lua
             onDisposingTEvent?.Invoke(this);
             onDisposingTEvent = null;
             luaEnv?.Dispose();
+            luaEnv = null;
+            if (Instance == this) Instance = null;
             UnityEngine.Object.Destroy(this.gameObject) ;
         }
         
