@@ -218,7 +218,7 @@ namespace com.game.pixelmap
                 if (mapSummary.Height < 1 || mapSummary.Width < 1)
                 {
                     Log.Error((object)("MapSummary from gameRoom not in design;Summary=" +
-                                       this.Summary.ToDebugString()));
+                                       mapSummary.ToDebugString()));
                     throw new Exception("MapSummary from gameRoom not in design;");
                 }
 
@@ -329,6 +329,7 @@ namespace com.game.pixelmap
                         {
                             Colors[xy.x, xy.y] = color;
                             UIDs[xy.x, xy.y] = uid;
+                            CapitalsIndexes.Remove(xy);
                             if (isTookAsCapital)
                                 CapitalsIndexes.Add(xy);
                             indexes.Add(xy);
@@ -348,6 +349,7 @@ namespace com.game.pixelmap
 
                 {
                     Log.Debug((object)$"it is no points different or this map is empty.");
+                    (Summary, Version, NickName) = (mapSummary, getMapRet.Ver, mapSummary.Name);
                     if (DataHaveNotFirstUpdated)
                         DataHaveNotFirstUpdated = false;
                     progressob.OnNext((RefreshMapProgress.UpdatingMap, 1f));
@@ -408,7 +410,7 @@ namespace com.game.pixelmap
                 var ep = gameRoom.ExpandPonintUI;
 
                 bool NotEnoughPointForCapital() => false;
-                bool NotEnoughExpandPoint() => ep <= 0;
+                bool NotEnoughExpandPoint() => gameRoom.ExpandPonintUI <= 0;
 
                 //不能占领不与自己飞地相连的地
                 if (!AllowOccupyEnclave &&
