@@ -1,8 +1,10 @@
 using System;
 using System.Linq;
+using System.Threading;
 using UniRx;
 using UnityEngine;
 using com.syrorel.input;
+using com.syrorel.util;
 
 public class PushPullAndPinningByTouch : MonoBehaviour
 {
@@ -13,9 +15,11 @@ public class PushPullAndPinningByTouch : MonoBehaviour
 	public float PinningFactor = -1;
 	public float PinningForceFactor = 1;
 	public float PinningIgnoreSqrOffset = 0.2f;
+	CancellationTokenSource CTS4Disabling;
 
 	private void OnEnable()
 	{
+		CTS4Disabling = new CancellationTokenSource();
 		InputManager.onOneFingerTouch
 			.Where(v =>
 			{
@@ -33,7 +37,7 @@ public class PushPullAndPinningByTouch : MonoBehaviour
 					transform.Translate(offset);
 				}
 			)
-			.AddTo(this);
+			.AddTo(CTS4Disabling);
 
 		InputManager.onTwoFingerDeltaDistance
 			.Where(v =>
@@ -52,7 +56,13 @@ public class PushPullAndPinningByTouch : MonoBehaviour
 			.Subscribe(
 				tuple => transform.Translate(new Vector3(0, 0, PushPullFactor * tuple.Item1))
 			)
-			.AddTo(this);
+			.AddTo(CTS4Disabling);
+	}
+
+	private void OnDisable()
+	{
+		CTS4Disabling.Cancel();
+		CTS4Disabling.Dispose();
 	}
 
 	private bool IsTouchInTheTarget(Vector2 touchPos)

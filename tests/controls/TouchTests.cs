@@ -82,7 +82,8 @@ namespace tests.controls
         }
 
         /// <summary>The touch controller (the gesture controller off) pans by the finger's move (from the second frame
-        /// on) times a factor and pushes by the fingers' spread times another, both set from the depth in the view area.</summary>
+        /// on) times a factor and pushes by the fingers' spread times another, both set from the depth in the view area;
+        /// switched off and on again it does so once.</summary>
         [Theory]
         [InlineData(-130, -0.018f, 120, -100)]
         [InlineData(-30, -0.75f, 80, -31)]
@@ -90,7 +91,7 @@ namespace tests.controls
         {
             using var s = new Scene(z);
             s.On<PushPullAndPinningByTouchGesture>().enabled = false;
-            s.On<PushPullAndPinningByTouch>().enabled = true;
+            foreach (var on in new[] { true, false, true }) s.On<PushPullAndPinningByTouch>().enabled = on;
             Scene.Cmd("drag 640 360 590 360 10");
             Near(new Vector3(50 - 45 * pinning, 30, z), s.At);
             Assert.Equal(pinning, s.On<PushPullAndPinningByTouch>().PinningFactor, 3);
