@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UniRx;
+using com.syrorel.input;
 using com.syrorel.input.gesture;
 using com.ui;
 using UnityEngine;
@@ -44,6 +45,16 @@ namespace tests.controls
             Scene.Cmd("tap 300 200");
             Assert.Equal(new Vector2(300, 200), Assert.Single(clicks) is ClickGestureObservable.ClickGestureData d ? d.position : default);
             Near(new Vector3(50, 30, -80), s.At);
+        }
+
+        [Fact]
+        public void ATouchUpIsATouchThatStayedNearItsStart()
+        {
+            using var s = new Scene();
+            var ups = new List<Vector2>();
+            using var _ = InputManager.onTouchUp.Subscribe(t => ups.Add(t.position));
+            Scene.Cmd("drag 640 360 700 360 10", "tap 300 200");
+            Assert.Equal(new[] { new Vector2(300, 200) }, ups);
         }
 
         [Fact]

@@ -250,6 +250,7 @@ namespace com.syrorel.input
             get
             {
                 var blockThisTouch = false;
+                var startPosition = new Vector2();
                 var touch = new (State, Touch)[2];
 
                 return onOneFingerTouch
@@ -267,7 +268,8 @@ namespace com.syrorel.input
                             }
                             case State.Performance:
                             {
-                                if (!blockThisTouch && ( touch2.position - touch1.position).sqrMagnitude > SQROFFSET_ALLOW) blockThisTouch = true;
+                                if (item1 == State.Start) startPosition = touch1.position;
+                                if (!blockThisTouch && ( touch2.position - startPosition).sqrMagnitude > SQROFFSET_ALLOW) blockThisTouch = true;
                                 break;
                             }
 
@@ -390,7 +392,7 @@ namespace com.syrorel.input
             RaycastHit[] hitbuf = null)
         {
             //ui事件生效所有射线不生效
-            if (IsPointerOverUIGameObject()) return false;
+            if (IsPointerOverUIGameObject(screenPos)) return false;
             if ((object)camera == null) camera = Camera.main;
             if (camera == null) 
                 throw new ArgumentNullException(nameof(camera));
@@ -404,6 +406,7 @@ namespace com.syrorel.input
             }
 
             var hitCount = Physics.RaycastNonAlloc(ray, hitbuf, float.MaxValue, ~0, queryTriggerInteraction);
+            Array.Sort(hitbuf, 0, hitCount, Comparer<RaycastHit>.Create((a, b) => a.distance.CompareTo(b.distance)));
 
             var isMe = hitCount > 0 && hitbuf[0].collider == collider;
             if (ret) ArrayPool<RaycastHit>.Shared.Return(hitbuf);
