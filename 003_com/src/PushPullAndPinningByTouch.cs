@@ -68,9 +68,9 @@ public class PushPullAndPinningByTouch : MonoBehaviour
 	private bool IsTouchInTheTarget(Vector2 touchPos)
 	{
 		var ray = Camera.ScreenPointToRay(touchPos);
-		var hits = new RaycastHit[1];
-		Physics.RaycastNonAlloc(ray, hits, float.MaxValue, -1, QueryTriggerInteraction.Ignore);
-		if (hits[0].collider != Target)
+		var hits = new RaycastHit[8];
+		var count = Physics.RaycastNonAlloc(ray, hits, float.MaxValue, -1, QueryTriggerInteraction.Ignore);
+		if (hits.Take(count).OrderBy(h => h.distance).FirstOrDefault().collider != Target)
 		{
 			return false;
 		}

@@ -52,6 +52,11 @@ namespace tests.controls
             UIManager.Instance.Show("WndAbout");
             Scene.Cmd("mouse 700 400");
             Near(new Vector3(50 + 320 * Scene.Pixel(80), 30 - 180 * Scene.Pixel(80), 0), cursor.position);
+            // a given point is blocked by the window under it, not by the one under the mouse
+            var selector = Object.FindObjectOfType<PixelMapSelector>();
+            Assert.NotNull(selector.GetPixelPointed(new Vector2(280, 360)));
+            Scene.Cmd("mouse 280 360");
+            Assert.Null(selector.GetPixelPointed(new Vector2(700, 400)));
         }
 
         [Fact]

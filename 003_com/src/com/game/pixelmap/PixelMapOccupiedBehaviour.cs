@@ -68,7 +68,7 @@ namespace com.game.pixelmap
         private void Occupy(Vector2 pos)
         {
             Log.Debug("Detect a touch.");
-            if (com.syrorel.input.InputManager.IsPointerOverUIGameObject()) return;
+            if (com.syrorel.input.InputManager.IsPointerOverUIGameObject(pos)) return;
             if (PixelMapSelector)
             {
                 var xyUvOption = PixelMapSelector.GetPixelPointed(pos);
