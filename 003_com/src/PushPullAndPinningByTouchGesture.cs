@@ -85,7 +85,7 @@ public class PushPullAndPinningByTouchGesture : MonoBehaviour
 
 				var distancescale = camerascale0 / cameraMapDistance;
 				var openSetting = cameramaxmove - distancescale;
-				transform.Translate(Camera.transform.forward * openSetting);
+				transform.position += Camera.transform.forward * openSetting;
 			});
 		})
 			.AddTo(CTS4Disposing);
@@ -107,7 +107,7 @@ public class PushPullAndPinningByTouchGesture : MonoBehaviour
 	{
 		var pos = Camera.transform.position;
 		var scale1 = CalcScale();
-		Camera.transform.Translate(-Camera.transform.forward);
+		Camera.transform.position -= Camera.transform.forward;
 		var scale2 = CalcScale();
 		Camera.transform.position = pos;
 		return scale1-scale2;
