@@ -298,7 +298,7 @@ namespace DefaultNamespace
             }
 
             var delay = (int) (AppConst.AutoPullMapInvertSecond * 1000);
-            await UniTask.Delay(delay, true);
+            await UniTask.Delay(delay, true, PlayerLoopTiming.Update, DisposeTokenSource.Token);
             while (!DisposeTokenSource.Token.IsCancellationRequested)
             {
                 if (CurrentPlayer != null && PixelMap != null)
@@ -306,7 +306,7 @@ namespace DefaultNamespace
                     if (!CurrentPlayer.LordClient.IsConnected)
                     {
                         this.ReconnectModel.UserRequestUItoShowProgress();
-                        await UniTask.WaitUntil(() => CurrentPlayer.LordClient.IsConnected);
+                        await UniTask.WaitUntil(() => CurrentPlayer.LordClient.IsConnected, PlayerLoopTiming.Update, DisposeTokenSource.Token);
                         continue;
                     }
 
@@ -439,7 +439,7 @@ namespace DefaultNamespace
                             progressObserver.OnNext((LoadingProgress.UpdatingMap, prog02));
                             break;
                         case RefreshMapProgress.UpdatingMapObservable:
-                            float prog03 = MathLibrary.Remap(v.percentage, 0, 1, 0.98f, 0.9f);
+                            float prog03 = MathLibrary.Remap(v.percentage, 0, 1, 0.8f, 0.9f);
                             progressObserver.OnNext((LoadingProgress.UpdatingMap, prog03));
                             break;
                         default:
