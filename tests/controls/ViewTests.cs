@@ -13,10 +13,10 @@ namespace tests.controls
     public class ViewTests
     {
         /// <summary>The view area (x 0..100, y 0..60, z -130..-30) less a border that grows with the distance
-        /// (20 at z -180 to 0 at z 20, the example's curve).</summary>
+        /// (20 at z -130 to 0 at z -30, the example's curve).</summary>
         [Theory]
         [InlineData(-50, 200, -500, 10, 50, -130)]
-        [InlineData(200, -10, 0, 97.5f, 2.5f, -30)]
+        [InlineData(200, -10, 0, 100, 0, -30)]
         [InlineData(20, 20, -80, 20, 20, -80)]
         public void ViewStaysInsideTheBorderArea(float x, float y, float z, float ex, float ey, float ez)
         {

@@ -35,8 +35,8 @@ namespace com.game
 
         private void LateUpdate()
         {
-            var minDepth = Bounds.center.z - Bounds.size.z;
-            var MaxDepth = Bounds.center.z + Bounds.size.z;
+            var minDepth = Bounds.center.z - Bounds.extents.z;
+            var MaxDepth = Bounds.center.z + Bounds.extents.z;
             var fromValue = transform.position.z;
             var blank01 = MathLibrary.Remap(fromValue, minDepth, MaxDepth, 0f, 1f);
             BlankAmount = (DistanceCurve.Evaluate(blank01));
