@@ -101,7 +101,7 @@ namespace com.syrorel.input
 
                         EventArgs.Distance = Vector2.Distance(touch[0].position, touch[1].position);
                         EventArgs.Offset = EventArgs.Distance - StartDistance;
-                        EventArgs.DeltaOffset = 0;
+                        EventArgs.DeltaOffset = EventArgs.Offset;
                         _OnTouchObservable.OnNext(EventArgs);
                         break;
                     }
