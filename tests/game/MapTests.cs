@@ -24,7 +24,7 @@ namespace tests.game {
 			Assert.Equal(16_008_000, MapSummary.XYToGIndex(4000, 0, false));
 			Assert.Throws<IndexOutOfRangeException>(() => MapSummary.GIndexToXY(32_000_000));
 			Assert.Equal((-4000, 2000), MapSummary.GIndexToXY(32_000_000, false));
-			Assert.Throws<ArgumentNullException>(() => MapSummary.UVToIndex(-1, 0));
+			Assert.Throws<ArgumentOutOfRangeException>(() => MapSummary.UVToIndex(-1, 0));
 			Assert.Throws<InvalidOperationException>(() => MapSummary.UVToIndex(8000, 0));
 			Assert.Throws<IndexOutOfRangeException>(() => MapSummary.IndexToUV(-1));
 		}

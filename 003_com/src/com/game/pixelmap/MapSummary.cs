@@ -73,7 +73,7 @@ namespace com.game.pixelmap {
 
         public static int UVToIndex(int u, int v, bool checkResult = true) {
             if (u < 0 || v < 0) {
-                throw new ArgumentNullException($"uv=({u},{v})");
+                throw new ArgumentOutOfRangeException($"uv=({u},{v})");
             }
             var result = checked(u + v * SERVERMAP_COL);
             if (checkResult) {
