@@ -84,6 +84,13 @@ namespace Cysharp.Threading.Tasks
             return result;
         }
 
+        /// <summary>Runs func on the thread pool and completes when the task it returns completes.</summary>
+        public static async UniTask Run(Func<UniTask> func, bool configureAwait = true, CancellationToken cancellationToken = default)
+        {
+            await System.Threading.Tasks.Task.Run(() => func().Task, cancellationToken).ConfigureAwait(false);
+            if (configureAwait) await SwitchToMainThread(cancellationToken);
+        }
+
         /// <summary>Checks done once per frame in the timing's phase (on the main thread) until it holds or the token is cancelled.</summary>
         static UniTask WaitFrames(Func<bool> done, PlayerLoopTiming timing, CancellationToken cancellationToken)
         {
@@ -150,6 +157,9 @@ namespace Cysharp.Threading.Tasks
             }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
             return System.Reactive.Linq.Observable.AsObservable(subject);
         }
+
+        public static IObservable<UniRx.Unit> ToObservable(this UniTask task) =>
+            new UniTask<UniRx.Unit>(task.Task.ContinueWith(t => { t.GetAwaiter().GetResult(); return UniRx.Unit.Default; })).ToObservable();
 
         /// <summary>Disposes the disposable when the token is cancelled.</summary>
         public static T AddTo<T>(this T disposable, CancellationToken cancellationToken) where T : IDisposable

@@ -45,7 +45,7 @@ namespace com.game.pixelmap
             UpdateEnableState();
         }
 
-        private async UniTaskVoid RequestOccupyAsync(int x, int y)
+        private async UniTask RequestOccupyAsync(int x, int y)
         {
             try
             {
@@ -69,7 +69,7 @@ namespace com.game.pixelmap
         {
             Log.Debug("Detect a touch.");
             if (com.syrorel.input.InputManager.IsPointerOverUIGameObject(pos)) return;
-            if (PixelMapSelector)
+            if (PixelMapSelector && !IsWaitingOccupiedResult)
             {
                 var xyUvOption = PixelMapSelector.GetPixelPointed(pos);
                 if (xyUvOption.HasValue)
