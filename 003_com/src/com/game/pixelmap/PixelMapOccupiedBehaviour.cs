@@ -45,7 +45,7 @@ namespace com.game.pixelmap
             UpdateEnableState();
         }
 
-        private async UniTaskVoid RequestOccupyAsync(int x, int y)
+        private async UniTask RequestOccupyAsync(int x, int y)
         {
             try
             {
@@ -68,8 +68,8 @@ namespace com.game.pixelmap
         private void Occupy(Vector2 pos)
         {
             Log.Debug("Detect a touch.");
-            if (com.syrorel.input.InputManager.IsPointerOverUIGameObject()) return;
-            if (PixelMapSelector)
+            if (com.syrorel.input.InputManager.IsPointerOverUIGameObject(pos)) return;
+            if (PixelMapSelector && !IsWaitingOccupiedResult)
             {
                 var xyUvOption = PixelMapSelector.GetPixelPointed(pos);
                 if (xyUvOption.HasValue)
