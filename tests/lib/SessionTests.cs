@@ -58,12 +58,14 @@ namespace tests.lib {
 			var s = new Session();
 			var read = new Ends(s.onReadObservable);
 			s.Connect("127.0.0.1", PortOf(l));
-			var peer = l.AcceptTcpClient();
+			using var peer = l.AcceptTcpClient();
 			l.Stop();
 			Assert.True(Wait(() => s.State == Session.StateEnum.Connected));
-			peer.Close();
+			peer.Client.Shutdown(SocketShutdown.Send);
 			Assert.True(Wait(() => read.End == "C"));
 			Assert.Equal(Session.StateEnum.Dead, s.State);
+			peer.ReceiveTimeout = 5000;
+			Assert.Equal(0, peer.Client.Receive(new byte[1]));
 		}
 
 		[Fact]

@@ -89,6 +89,7 @@ namespace CalvaZo.syrorel.util.Runtime.toolkit
                 {
                     this.State = StateEnum.Dead;
                     Log.Debug($"dead:connect time out in {timespan}");
+                    TcpClient.Dispose();
                     var ex = new TimeoutException($"connect fail in {timespan}");
                     readObservable.OnError(ex);
                     sendObservable.OnError(ex);
@@ -156,6 +157,7 @@ namespace CalvaZo.syrorel.util.Runtime.toolkit
                             //读到终止符
                             this.State = StateEnum.Dead;
                             Log.Debug("dead:server break connecting");
+                            TcpClient.Dispose();
                             readObservable.OnCompleted();
                             sendObservable.OnCompleted();
                             return;
@@ -168,8 +170,7 @@ namespace CalvaZo.syrorel.util.Runtime.toolkit
 
                     while (SendingQueue.TryDequeue(out var data))
                     {
-                        // A failed write is logged and that segment is dropped; the next queued
-                        // segment is still tried.
+                        // A failed write is logged and ends the session below.
                         try
                         {
                             stream.Write(data.Array, data.Offset, data.Count);
@@ -179,6 +180,7 @@ namespace CalvaZo.syrorel.util.Runtime.toolkit
                         catch (Exception exception)
                         {
                             Log.Warn(exception);
+                            throw;
                         }
                     }
 
@@ -187,10 +189,11 @@ namespace CalvaZo.syrorel.util.Runtime.toolkit
             }
             catch (Exception exception)
             {
-                // Any other failure, such as the stream closing under GetStream or Read, ends the
-                // session with OnError on both streams.
+                // Any other failure, such as the stream closing under GetStream, Read or Write, ends
+                // the session with OnError on both streams.
                 this.State = StateEnum.Dead;
                 Log.Debug($"dead:{exception.GetType().Name}:{exception.Message}");
+                TcpClient.Dispose();
                 readObservable.OnError(exception);
                 sendObservable.OnError(exception);
             }
@@ -203,6 +206,7 @@ namespace CalvaZo.syrorel.util.Runtime.toolkit
         /// </summary>
         public void Dispose()
         {
+            if (CloseToken.IsCancellationRequested) return;
             CloseToken.Cancel();
             CloseToken.Dispose();
         }
