@@ -14,8 +14,8 @@ using Xunit;
 namespace tests.lib {
 	public class OperatorTests {
 		/// <summary>A cold source: each subscription gets a subject of its own, kept in the list.</summary>
-		static IObservable<int> Cold(List<Subject<int>> subjects) =>
-			Observable.Create<int>(o => { var s = new Subject<int>(); subjects.Add(s); return s.Subscribe(o); });
+		static IObservable<int> Cold(List<Subject<int>> subjects, bool firstEnds = false) =>
+			Observable.Create<int>(o => { var s = new Subject<int>(); if (firstEnds && subjects.Count == 0) s.OnCompleted(); subjects.Add(s); return s.Subscribe(o); });
 
 		sealed class Counter : IDisposable { public int N; public void Dispose() => N++; }
 
@@ -37,13 +37,18 @@ namespace tests.lib {
 		public void AsStateObservableReportsStartPerformingAndCompeted() {
 			var got = new List<string>();
 			var subjects = new List<Subject<int>>();
-			Cold(subjects).AsStateObservable(isRepeatableSource: true).Subscribe(t => got.Add($"{t.state}:{t.value}:{t.exception?.Message}"));
+			var d = Cold(subjects).AsStateObservable(isRepeatableSource: true).Subscribe(t => got.Add($"{t.state}:{t.value}:{t.exception?.Message}"));
 			subjects[0].OnNext(1);
 			subjects[0].OnNext(2);
 			subjects[0].OnError(new Exception("x"));
 			subjects[1].OnNext(3);
 			subjects[1].OnCompleted();
 			Assert.Equal("Start:1:,Performing:2:,Competed:0:x,Start:3:,Competed:0:", string.Join(",", got));
+			d.Dispose();
+			Assert.False(subjects[2].HasObservers);
+			var ended = new List<Subject<int>>();
+			Cold(ended, true).AsStateObservable(true).Subscribe(_ => { }).Dispose();
+			Assert.False(ended[1].HasObservers);
 
 			var done = new Subject<int>();
 			done.OnCompleted();
@@ -175,6 +180,11 @@ namespace tests.lib {
 				d.Dispose();
 				Assert.Equal(1, n);
 			}
+			var runs = 0;
+			var again = new Subject<int>().DoOnFinally(() => runs++);
+			again.Subscribe(_ => { }).Dispose();
+			again.Subscribe(_ => { }).Dispose();
+			Assert.Equal(2, runs);
 		}
 
 		[Fact]
@@ -222,6 +232,9 @@ namespace tests.lib {
 			d.Dispose();
 			subjects[1].OnNext(1);
 			Assert.Equal("C", r.ToString());
+			var ended = new List<Subject<int>>();
+			Cold(ended, true).Resubscribe().Subscribe(r).Dispose();
+			Assert.False(ended[1].HasObservers);
 		}
 
 		[Fact]

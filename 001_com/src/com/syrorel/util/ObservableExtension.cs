@@ -84,9 +84,11 @@ namespace com.syrorel.util {
               }
             });
 
-          un = source.Subscribe(observer1);
+          var first = source.Subscribe(observer1);
+          // A source that ended during this subscribe is already subscribed again in un.
+          un = un ?? first;
 
-          return un;
+          return Disposable.Create(() => un.Dispose());
         }
       );
     }
@@ -490,11 +492,11 @@ namespace com.syrorel.util {
 
       return source.DoAfterSubscribe((observable, observer, un) => {
         // If the token is already cancelled, Register runs the callback at once, during subscribe.
-        token.Register(() => {
+        var registration = token.Register(() => {
           onTokenCancell(observer, un);
         });
 
-        return un;
+        return un.DoBeforeDispose(registration.Dispose);
       });
     }
 
@@ -507,8 +509,8 @@ namespace com.syrorel.util {
     /// <para> Don't forget to add <paramref name="onDead"/> to subscription manually when you want to stop observable that inside the finished sequance. </para>
     /// </summary>
     public static IObservable<T> DoOnFinally<T>(this IObservable<T> source, [NotNull] Action onDead) {
-      // The flag belongs to the call, not to a subscription. onDead runs at most once in total,
-      // even if the result is subscribed again.
+      // The flag belongs to the call and is reset at each subscribe, so onDead runs at most once
+      // for each subscription in turn.
       var haveDone = false;
 
       Action invoke = () => {
@@ -520,6 +522,7 @@ namespace com.syrorel.util {
 
       return
       source
+      .DoOnSubscribe(() => haveDone = false)
       .Catch((Exception exception) => {
         invoke();
         throw exception;
@@ -618,7 +621,8 @@ namespace com.syrorel.util {
             disposable?.Dispose();
             disposable = observable.Subscribe(midobserver);
           });
-        disposable = observable.Subscribe(midobserver);
+        var first = observable.Subscribe(midobserver);
+        disposable = disposable ?? first;
         return Disposable.Create(() => disposable.Dispose());
       });
     }
