@@ -34,6 +34,15 @@ namespace tests.lib {
 		}
 
 		[Fact]
+		public void SliceLetsGoOfTheSourceWhenAllUnsubscribe() {
+			var src = new Subject<int>();
+			var d = src.Slice(v => v == 1).Subscribe(inner => inner.Subscribe(_ => { }).Dispose());
+			src.OnNext(1);
+			d.Dispose();
+			Assert.False(src.HasObservers);
+		}
+
+		[Fact]
 		public void AsStateObservableReportsStartPerformingAndCompeted() {
 			var got = new List<string>();
 			var subjects = new List<Subject<int>>();

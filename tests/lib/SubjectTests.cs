@@ -77,14 +77,27 @@ namespace tests.lib {
 		[InlineData("Recyclable")]
 		[InlineData("RecyclableDelegate")]
 		public void UnsubscribingInCompletionHandlerStillCompletesTheOthers(string kind) {
-			var s = (IObserver<int>)Make(kind);
-			IDisposable ua = null;
-			var a = Observer.Create<int>(_ => { }, _ => { }, () => ua.Dispose());
-			var b = new Rec<int>();
-			ua = Sub(s, a);
-			Sub(s, b);
-			s.OnCompleted();
-			Assert.Equal("C", b.ToString());
+			foreach (var error in new[] { false, true }) {
+				var s = (IObserver<int>)Make(kind);
+				IDisposable ua = null;
+				var a = Observer.Create<int>(_ => { }, _ => ua.Dispose(), () => ua.Dispose());
+				var b = new Rec<int>();
+				ua = Sub(s, a);
+				Sub(s, b);
+				if (error) s.OnError(new Exception("x")); else s.OnCompleted();
+				Assert.Equal(error ? "E:x" : "C", b.ToString());
+			}
+		}
+
+		[Fact]
+		public void NoStateSubjectTakesAValueSentFromAHandler() {
+			var s = new NoStateSubject<int>();
+			Rec<int> a = new Rec<int>(), c = new Rec<int>();
+			a.OnNextHook = v => { if (v == 1) { s.Subscribe(c); s.OnNext(2); } };
+			s.Subscribe(a);
+			s.OnNext(1);
+			s.OnNext(3);
+			Assert.Equal("1,2,3|3", $"{a}|{c}");
 		}
 
 		[Theory]
@@ -157,7 +170,7 @@ namespace tests.lib {
 		public void CatchedMicroObservableCompletesItsSubscribersAndRefusesUseAfterDispose() {
 			var s = new CatchedMicroObservable<int>();
 			var a = new Rec<int>();
-			s.Subscribe(a);
+			var sub = s.Subscribe(a);
 			s.OnNext(1);
 			s.OnCompleted();
 			var late = new Rec<int>();
@@ -167,6 +180,7 @@ namespace tests.lib {
 			s.Dispose();
 			Assert.Throws<ObjectDisposedException>(() => s.OnNext(1));
 			Assert.Throws<ObjectDisposedException>(() => s.Subscribe(new Rec<int>()));
+			sub.Dispose();
 		}
 
 		[Fact]

@@ -187,7 +187,7 @@ namespace com.syrorel.toolkit {
             var observerWeak = new WeakReference<IObserver<Arg>>(observer);
 
             return Disposable.Create(() => {
-                if (subjectWeak.TryGetTarget(out var s) && observerWeak.TryGetTarget(out var o)) {
+                if (subjectWeak.TryGetTarget(out var s) && !s.IsDisposed && observerWeak.TryGetTarget(out var o)) {
                     s.Remove(o);
                 }
             });

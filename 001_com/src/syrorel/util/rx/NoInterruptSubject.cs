@@ -164,7 +164,7 @@ namespace syrorel.util.rx
             }
             finally
             {
-                ArrayPool<IObserver<T>>.Shared.Return(observers);
+                ArrayPool<IObserver<T>>.Shared.Return(observers, true);
             }
         }
 

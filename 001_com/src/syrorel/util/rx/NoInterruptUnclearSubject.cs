@@ -76,7 +76,7 @@ namespace syrorel.util.rx
             }
             finally
             {
-                ArrayPool<IObserver<T>>.Shared.Return(observers);
+                ArrayPool<IObserver<T>>.Shared.Return(observers, true);
             }
         }
 
@@ -118,7 +118,7 @@ namespace syrorel.util.rx
             }
             finally
             {
-                ArrayPool<IObserver<T>>.Shared.Return(observers);
+                ArrayPool<IObserver<T>>.Shared.Return(observers, true);
             }
         }
 
@@ -161,7 +161,7 @@ namespace syrorel.util.rx
             }
             finally
             {
-                ArrayPool<IObserver<T>>.Shared.Return(observers);
+                ArrayPool<IObserver<T>>.Shared.Return(observers, true);
             }
  
         }

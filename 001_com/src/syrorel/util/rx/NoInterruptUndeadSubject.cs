@@ -54,7 +54,7 @@ namespace syrorel.util.rx
                 }
                 finally
                 {
-                    ArrayPool<IObserver<T>>.Shared.Return(array!);
+                    ArrayPool<IObserver<T>>.Shared.Return(array!, true);
                 }
             else
                 try
@@ -72,7 +72,7 @@ namespace syrorel.util.rx
                 }
                 finally
                 {
-                    ArrayPool<IObserver<T>>.Shared.Return(array!);
+                    ArrayPool<IObserver<T>>.Shared.Return(array!, true);
                 }
         }
 
@@ -101,7 +101,7 @@ namespace syrorel.util.rx
                 }
                 finally
                 {
-                    ArrayPool<IObserver<T>>.Shared.Return(array, false);
+                    ArrayPool<IObserver<T>>.Shared.Return(array, true);
                 }
             else
                 try
@@ -119,7 +119,7 @@ namespace syrorel.util.rx
                 }
                 finally
                 {
-                    ArrayPool<IObserver<T>>.Shared.Return(array, false);
+                    ArrayPool<IObserver<T>>.Shared.Return(array, true);
                 }
         }
 
@@ -146,7 +146,7 @@ namespace syrorel.util.rx
                 }
                 finally
                 {
-                    ArrayPool<IObserver<T>>.Shared.Return(array, false);
+                    ArrayPool<IObserver<T>>.Shared.Return(array, true);
                 }
             else
                 try
@@ -164,7 +164,7 @@ namespace syrorel.util.rx
                 }
                 finally
                 {
-                    ArrayPool<IObserver<T>>.Shared.Return(array, false);
+                    ArrayPool<IObserver<T>>.Shared.Return(array, true);
                 }
         }
 

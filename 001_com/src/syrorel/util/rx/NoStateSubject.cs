@@ -9,7 +9,8 @@ namespace syrorel.util.rx
     {
         /// <summary>
         /// Set while notifying. Adds and removes are then queued and only applied at the start of
-        /// the next notification. There is no locking, so this is single-threaded only.
+        /// the next notification that is not nested in another. There is no locking, so this is
+        /// single-threaded only.
         /// </summary>
         bool IsRunning = false;
 
@@ -19,27 +20,30 @@ namespace syrorel.util.rx
 
         public void OnCompleted()
         {
-            ApplyAll();
+            var wasRunning = IsRunning;
+            if (!wasRunning) ApplyAll();
             IsRunning = true;
             // Observers stay subscribed after completion or error.
             foreach (var observer in Observers) observer.OnCompleted();
-            IsRunning = false;
+            IsRunning = wasRunning;
         }
 
         public void OnError(Exception error)
         {
-            ApplyAll();
+            var wasRunning = IsRunning;
+            if (!wasRunning) ApplyAll();
             IsRunning = true;
             foreach (var observer in Observers) observer.OnError(error);
-            IsRunning = false;
+            IsRunning = wasRunning;
         }
 
         public void OnNext(T value)
         {
-            ApplyAll();
+            var wasRunning = IsRunning;
+            if (!wasRunning) ApplyAll();
             IsRunning = true;
             foreach (var observer in Observers) observer.OnNext(value);
-            IsRunning = false;
+            IsRunning = wasRunning;
         }
 
         public IDisposable Subscribe(IObserver<T> observer)

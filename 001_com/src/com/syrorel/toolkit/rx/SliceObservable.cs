@@ -182,6 +182,9 @@ namespace com.syrorel.toolkit.rx
                     {
                         unsubSliceEvent.Dispose();
                         unsubLastFindValue.Dispose();
+                        unsubRecyPool.Dispose();
+                        sub.Reset();
+                        SubjectsPoolDead.Enqueue(sub);
                         if (!subject.HasObservers)
                         {
                             subject.Dispose();
