@@ -42,7 +42,7 @@ namespace tests.lib {
 		[Fact]
 		public void Reversing() {
 			Assert.Equal(new byte[] { 3, 2, 1 }, new ReadOnlySpan<byte>(new byte[] { 1, 2, 3 }).ReverseAndToArray());
-			foreach (var n in new[] { 4, 5 }) {
+			foreach (var n in new[] { 0, 4, 5 }) {
 				var a = Enumerable.Range(1, n).Select(i => (byte)i).ToArray();
 				new Span<byte>(a).Reverse();
 				Assert.Equal(Enumerable.Range(1, n).Reverse().Select(i => (byte)i), a);

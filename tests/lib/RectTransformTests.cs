@@ -9,7 +9,7 @@ namespace tests.lib {
 		static RectTransform Make() => (RectTransform)new GameObject("r", typeof(RectTransform)).transform;
 
 		[Theory]
-		[InlineData(0.5f, 0.5f, 0.5f, 0.5f, AnchorsType.Center)]
+		[InlineData(0.5f, 0.5f, 0.5f, 0.5f, AnchorsType.Center | AnchorsType.Middle)]
 		[InlineData(0f, 0f, 1f, 1f, AnchorsType.HorizontalStretch | AnchorsType.VerticalStretch)]
 		[InlineData(0.3f, 0.5f, 0.3f, 0.5f, AnchorsType.Custom)]
 		[InlineData(0.5f, 0.2f, 0.5f, 0.7f, AnchorsType.Custom)]
@@ -54,6 +54,10 @@ namespace tests.lib {
 			r.SetVerticalMiddle();
 			Assert.Equal(Vector2.zero, r.anchoredPosition);
 			r.SetAnchorsType(AnchorsType.Left);
+			Assert.NotEqual(AnchorsType.Right, r.GetAnchorsType());
+			Assert.Throws<NotImplementedException>(() => r.SetWidthHeight(1, 1));
+			r.SetAnchorsType(AnchorsType.Center);
+			r.SetAnchorsType(AnchorsType.VerticalStretch);
 			Assert.Throws<NotImplementedException>(() => r.SetWidthHeight(1, 1));
 		}
 

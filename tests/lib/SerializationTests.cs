@@ -77,6 +77,8 @@ namespace tests.lib {
 			var escaped = new Dictionary<string, string> { ["S"] = "中文" }.SerializeToJson();
 			Assert.DoesNotContain("中", escaped);
 			Assert.Equal("{\"S\":\"中文\"}", escaped.JsonToCHJson());
+			var quoted = new Dictionary<string, string> { ["S"] = "\"中\"" }.SerializeToJson().JsonToCHJson();
+			Assert.Equal("\"中\"", quoted.DeserializeFromJson<Dictionary<string, string>>()["S"]);
 		}
 
 		[Fact]

@@ -78,7 +78,7 @@ namespace com.syrorel.log4unity
         {
             var rollingFileAppender = new RollingFileAppender();
             rollingFileAppender.AppendToFile = false;
-            rollingFileAppender.File = System.IO.Path.Combine(Application.persistentDataPath, @"Logs\EventsLog.log");
+            rollingFileAppender.File = System.IO.Path.Combine(Application.persistentDataPath, "Logs", "EventsLog.log");
             var layout = new PatternLayout()
             {
                 ConversionPattern = "%timestamp [%thread] %level %logger %ndc - %message%newline"

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime;
+using System.Runtime.InteropServices;
 using System.Text;
 
 namespace com.syrorel.util
@@ -120,18 +121,12 @@ namespace com.syrorel.util
 
         public static unsafe Span<byte> AsByteSpanBaseOnBinary<T>(ref this T value) where T : unmanaged
         {
-            fixed (T* ptr = &value)
-            {
-                return new Span<byte>(ptr, sizeof(T));
-            }
+            return MemoryMarshal.AsBytes(MemoryMarshal.CreateSpan(ref value, 1));
         }
 
         public static unsafe ReadOnlySpan<byte> AsByteSpanBaseOnBinary(this string str)
         {
-            fixed (char* ptr = str)
-            {
-                return new ReadOnlySpan<byte>(ptr, str.Length * 2);
-            }
+            return MemoryMarshal.AsBytes(str.AsSpan());
         }
 
         /// <summary>
@@ -228,6 +223,7 @@ namespace com.syrorel.util
         public static unsafe void Reverse(this Span<byte> span)
         {
             int length = span.Length;
+            if (length == 0) return;
             fixed (byte* start = &span.GetPinnableReference())
             {
                 var head = start;

@@ -10,6 +10,7 @@ namespace com.syrorel.util
             if (colorHexString.Length < 6) throw new ArgumentOutOfRangeException("colorHexString is too short.");
             var length = colorHexString.Length;
             if (colorHexString[0] == '#') colorHexString = colorHexString.Slice(1);
+            if (colorHexString.Length < 6 || colorHexString.Length == 7) throw new ArgumentOutOfRangeException("colorHexString is too short.");
             byte r = ByteUtil.FromHexChar(colorHexString[0], colorHexString[1]);
             byte g = ByteUtil.FromHexChar(colorHexString[2], colorHexString[3]);
             var b = ByteUtil.FromHexChar(colorHexString[4], colorHexString[5]);

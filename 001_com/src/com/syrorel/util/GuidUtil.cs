@@ -22,8 +22,8 @@ namespace com.syrorel.util {
             if (guid == Guid.Empty) throw new Exception("can't be empty guid");
             var bytes = guid.ToByteArray();
             var bytesspan = new ReadOnlySpan<byte>(bytes);
-            // Bytes 9 to 15 must be zero.
-            foreach (var valueOne in bytesspan.Slice(9, bytesspan.Length - 9)) {
+            // Bytes 4 to 15 must be zero.
+            foreach (var valueOne in bytesspan.Slice(4, bytesspan.Length - 4)) {
                 if (valueOne != 0) {
                     throw new Exception("not a subset guid.make sure it creat from Int32ToSubsetGuid");
                 }

@@ -56,7 +56,7 @@ namespace com.syrorel.util
         public static void SetWidthHeight(this RectTransform transform, float width, float height)
         {
             var anchorsType = transform.GetAnchorsType();
-            if (anchorsType == AnchorsType.Center)
+            if (anchorsType == (AnchorsType.Center | AnchorsType.Middle))
             {
                 transform.sizeDelta = new Vector2(width, height);
             }
@@ -77,12 +77,12 @@ namespace com.syrorel.util
             Custom = 0,
             Top = 1,
             Middle = 2,
-            Bottom = 3,
-            VerticalStretch = 4,
-            Left = 5,
-            Center = 6,
-            Right = 7,
-            HorizontalStretch = 8
+            Bottom = 4,
+            VerticalStretch = 8,
+            Left = 16,
+            Center = 32,
+            Right = 64,
+            HorizontalStretch = 128
         }
 
         public static AnchorsType GetAnchorsType(this RectTransform transform)

@@ -244,7 +244,12 @@ namespace com.syrorel.util.toolkit
             
             if (index >= InnerLst.Count || index < 0) return;
             T item = InnerLst[index];
-            if (item == null) return;
+            if (item == null)
+            {
+                InnerLst.RemoveAt(index);
+                onChangedEvent?.Invoke();
+                return;
+            }
             if (!IsCrossRemovingFliter(item)) return;
             InnerLst.RemoveAt(index);
             onRemovedEvent?.Invoke(item);
