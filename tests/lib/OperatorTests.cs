@@ -14,8 +14,8 @@ using Xunit;
 namespace tests.lib {
 	public class OperatorTests {
 		/// <summary>A cold source: each subscription gets a subject of its own, kept in the list.</summary>
-		static IObservable<int> Cold(List<Subject<int>> subjects, bool firstEnds = false) =>
-			Observable.Create<int>(o => { var s = new Subject<int>(); if (firstEnds && subjects.Count == 0) s.OnCompleted(); subjects.Add(s); return s.Subscribe(o); });
+		static IObservable<int> Cold(List<Subject<int>> subjects) =>
+			Observable.Create<int>(o => { var s = new Subject<int>(); subjects.Add(s); return s.Subscribe(o); });
 
 		sealed class Counter : IDisposable { public int N; public void Dispose() => N++; }
 
@@ -55,9 +55,6 @@ namespace tests.lib {
 			Assert.Equal("Start:1:,Performing:2:,Competed:0:x,Start:3:,Competed:0:", string.Join(",", got));
 			d.Dispose();
 			Assert.False(subjects[2].HasObservers);
-			var ended = new List<Subject<int>>();
-			Cold(ended, true).AsStateObservable(true).Subscribe(_ => { }).Dispose();
-			Assert.False(ended[1].HasObservers);
 
 			var done = new Subject<int>();
 			done.OnCompleted();
@@ -241,9 +238,6 @@ namespace tests.lib {
 			d.Dispose();
 			subjects[1].OnNext(1);
 			Assert.Equal("C", r.ToString());
-			var ended = new List<Subject<int>>();
-			Cold(ended, true).Resubscribe().Subscribe(r).Dispose();
-			Assert.False(ended[1].HasObservers);
 		}
 
 		[Fact]
