@@ -84,11 +84,11 @@ namespace Cysharp.Threading.Tasks
             return result;
         }
 
-        /// <summary>Runs func on the thread pool and completes when the task it returns completes.</summary>
-        public static async UniTask Run(Func<UniTask> func, bool configureAwait = true, CancellationToken cancellationToken = default)
+        /// <summary>Runs func on the thread pool, completes when the task it returns completes and resumes on the main thread.</summary>
+        public static async UniTask Run(Func<UniTask> func)
         {
-            await System.Threading.Tasks.Task.Run(() => func().Task, cancellationToken).ConfigureAwait(false);
-            if (configureAwait) await SwitchToMainThread(cancellationToken);
+            await System.Threading.Tasks.Task.Run(() => func().Task).ConfigureAwait(false);
+            await SwitchToMainThread();
         }
 
         /// <summary>Checks done once per frame in the timing's phase (on the main thread) until it holds or the token is cancelled.</summary>
