@@ -32,10 +32,10 @@ namespace com.syrorel.tagstring {
 		/// <returns>标签的值。</returns>
 		public string this[string key] {
 			get {
-				return (tag_value)[key];
+				return tag_value[key];
 			}
 			set {
-				(tag_value)[key] = value;
+				tag_value[key] = value;
 			}
 		}
 

@@ -56,7 +56,7 @@ namespace UniRx
             return Observable.Create<Unit>(observer =>
             {
                 var weak = new WeakReference<IObserver<Unit>>(observer);
-                var register = token.Register(() =>
+                return token.Register(() =>
                 {
                     if (weak.TryGetTarget(out var o))
                     {
@@ -64,7 +64,6 @@ namespace UniRx
                         o.OnCompleted();
                     }
                 });
-                return register;
             });
         }
         /// <summary>

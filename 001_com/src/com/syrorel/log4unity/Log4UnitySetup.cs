@@ -29,8 +29,8 @@ namespace com.syrorel.log4unity
             if (loghost == null) return;
             if (DefaultHandle == null)
             {
-                var defaultHandle = Debug.unityLogger.logHandler.GetType().FullName;
-                if (defaultHandle == "UnityEngine.DebugLogHandler")
+                var handlerTypeName = Debug.unityLogger.logHandler.GetType().FullName;
+                if (handlerTypeName == "UnityEngine.DebugLogHandler")
                 {
                     DefaultHandle = Debug.unityLogger.logHandler;
                 }
@@ -52,7 +52,6 @@ namespace com.syrorel.log4unity
 
                 //全局一次的配置在使用该库时,会作为第一个调用的函数启动,所有的Logger工作之前. 任何清理(比如Clear()仓库Appender)全局日志配置的操作都将失效.
                 var h = (Hierarchy) LogManager.GetRepository();
-                var rootLogger = h.Root;
 
                 //使UnityEngine.Debug.Log与log4net联通
                 var unity3dAppender = Unity3DAppender.Install();

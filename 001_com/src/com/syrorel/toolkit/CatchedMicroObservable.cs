@@ -43,8 +43,8 @@ namespace com.syrorel.toolkit {
 
                 // 2. 如果添加缓冲需要扩展，请重新分配一个数组。
                 if (this.AddingBuff.Length <= this.AddingCount) {
-                    var temp = ArrayPool<IObserver<Arg>>.Shared.Rent((this.AddingCount + 1));
-                    this.AddingBuff.CopyTo((temp.AsSpan(0, this.AddingCount)));
+                    var temp = ArrayPool<IObserver<Arg>>.Shared.Rent(this.AddingCount + 1);
+                    this.AddingBuff.CopyTo(temp.AsSpan(0, this.AddingCount));
                     temp[this.AddingCount] = item;
                     this.AddingCount++;
                     ArrayPool<IObserver<Arg>>.Shared.Return(this.AddingBuff, false);
@@ -84,7 +84,7 @@ namespace com.syrorel.toolkit {
 
                 // 2. 如果移除缓冲需要扩展，请重新分配一个数组。
                 if (this.RemovingBuff.Length <= this.RemovingCount) {
-                    var temp = ArrayPool<IObserver<Arg>>.Shared.Rent((this.RemovingCount + 1));
+                    var temp = ArrayPool<IObserver<Arg>>.Shared.Rent(this.RemovingCount + 1);
                     this.RemovingBuff.CopyTo(temp.AsSpan(0, this.RemovingCount));
                     temp[this.RemovingCount] = item;
                     this.RemovingCount++;
@@ -129,8 +129,8 @@ namespace com.syrorel.toolkit {
                     else {
                         int newContentCount = this.ContentCount + this.AddingCount;
                         if (this.ContentBuff.Length < newContentCount) {
-                            var newBuff = ArrayPool<IObserver<Arg>>.Shared.Rent((newContentCount));
-                            this.ContentBuff.CopyTo((newBuff.AsSpan()));
+                            var newBuff = ArrayPool<IObserver<Arg>>.Shared.Rent(newContentCount);
+                            this.ContentBuff.CopyTo(newBuff.AsSpan());
                             ArrayPool<IObserver<Arg>>.Shared.Return(this.ContentBuff, false);
                             this.ContentBuff = newBuff;
                         }

@@ -47,7 +47,6 @@ namespace com.syrorel.toolkit {
             this.NickName = nickName ?? $"[tcp][{hostOrAddress}:{port}]";
             this.HostOrAddress = hostOrAddress;
             this.Port = port;
-            LogManager.GetLogger(this.NickName);
             ((NoInterruptUndeadSubject<ArraySegment<byte>>)this.onSendObservable).Log = LogManager.GetLogger(this.NickName);
             ((NoInterruptUndeadSubject<ArraySegment<byte>>)this.onReadObservable).Log = LogManager.GetLogger(this.NickName);
         }
@@ -59,12 +58,12 @@ namespace com.syrorel.toolkit {
                 this.Session?.Dispose();
                 this.Session = new Session();
 
-                this.Session.onReadObservable.Subscribe((IObserver<ArraySegment<byte>>)(this.onReadObservable));
+                this.Session.onReadObservable.Subscribe((IObserver<ArraySegment<byte>>)this.onReadObservable);
 
-                this.Session.onSendObservable.Subscribe((IObserver<ArraySegment<byte>>)(this.onSendObservable));
+                this.Session.onSendObservable.Subscribe((IObserver<ArraySegment<byte>>)this.onSendObservable);
 
                 this.Session.Connect(this.HostOrAddress, this.Port, CONNECT_TIMEOUT,
-                    MAX_SEND, MAX_READ,
+                    MAX_READ, MAX_SEND,
                     SEND_TIME_OUT, RECEIVE_TIME_OUT, NO_DELAY,
                     this.NickName);
             }

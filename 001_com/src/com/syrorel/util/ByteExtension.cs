@@ -119,12 +119,12 @@ namespace com.syrorel.util
             return result;
         }
 
-        public static unsafe Span<byte> AsByteSpanBaseOnBinary<T>(ref this T value) where T : unmanaged
+        public static Span<byte> AsByteSpanBaseOnBinary<T>(ref this T value) where T : unmanaged
         {
             return MemoryMarshal.AsBytes(MemoryMarshal.CreateSpan(ref value, 1));
         }
 
-        public static unsafe ReadOnlySpan<byte> AsByteSpanBaseOnBinary(this string str)
+        public static ReadOnlySpan<byte> AsByteSpanBaseOnBinary(this string str)
         {
             return MemoryMarshal.AsBytes(str.AsSpan());
         }

@@ -15,7 +15,7 @@ namespace com.syrorel.util {
         public static byte FromHexChar(char c1, char c2) {
             // c1 supplies the high nibble and c2 the low one, so ('4','F') yields 0x4F; either
             // non-hex char throws.
-            return (byte) ((byte) ((byte) FromHexChar(c1) << 4) + FromHexChar(c2));
+            return (byte) ((FromHexChar(c1) << 4) + FromHexChar(c2));
         }
     }
 }

@@ -8,7 +8,6 @@ namespace com.syrorel.util
         public static Color32 ToColor32(ReadOnlySpan<char> colorHexString, byte defaultAlpha = 0)
         {
             if (colorHexString.Length < 6) throw new ArgumentOutOfRangeException("colorHexString is too short.");
-            var length = colorHexString.Length;
             if (colorHexString[0] == '#') colorHexString = colorHexString.Slice(1);
             if (colorHexString.Length < 6 || colorHexString.Length == 7) throw new ArgumentOutOfRangeException("colorHexString is too short.");
             byte r = ByteUtil.FromHexChar(colorHexString[0], colorHexString[1]);

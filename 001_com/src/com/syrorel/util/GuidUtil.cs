@@ -31,8 +31,7 @@ namespace com.syrorel.util {
 
             // ToByteArray returns the order the byte[] constructor took, so this reverses the
             // write.
-            var interge = BinaryPrimitives.ReadInt32BigEndian(bytesspan);
-            return interge;
+            return BinaryPrimitives.ReadInt32BigEndian(bytesspan);
         }
     }
 }

@@ -80,9 +80,7 @@ namespace com.syrorel.util
                 {
                     // General defaults: property names match case-sensitively, fields are skipped,
                     // and non-ASCII text is escaped.
-                    serializerOptions = new JsonSerializerOptions(JsonSerializerDefaults.General)
-                    {
-                    };
+                    serializerOptions = new JsonSerializerOptions(JsonSerializerDefaults.General);
                     // A fresh converter set, so these options never share converter instances with
                     // the other prefabs.
                     foreach (var converter in CreatStandardConverters())//必须要重新写一边 因为 直接把相同的converter 加进去  会抛异常
@@ -98,14 +96,14 @@ namespace com.syrorel.util
 
 
         static System.WeakReference<JsonSerializerOptions>
-        _Libprotoc3_14_0_JsonConverters = new System.WeakReference<JsonSerializerOptions>(null);
+        _Libprotoc3_14_0_Options = new System.WeakReference<JsonSerializerOptions>(null);
         public static JsonSerializerOptions Libprotoc3_14_0_Options
         {
             get
             {
 
                 JsonSerializerOptions serializerOptions;
-                if (!_Libprotoc3_14_0_JsonConverters.TryGetTarget(out serializerOptions))
+                if (!_Libprotoc3_14_0_Options.TryGetTarget(out serializerOptions))
                 {
                     // Copied rather than changed, because options already used by the serializer
                     // can no longer be modified. The copy keeps StandarOptions' converters and
@@ -114,7 +112,7 @@ namespace com.syrorel.util
                     {
                         PropertyNameCaseInsensitive = true
                     };
-                    _Libprotoc3_14_0_JsonConverters.SetTarget(serializerOptions);
+                    _Libprotoc3_14_0_Options.SetTarget(serializerOptions);
                 }
                 return serializerOptions;
             }
@@ -164,13 +162,13 @@ namespace com.syrorel.util
             get
             {
 
-                JsonConverter[] serializerOptions;
-                if (!_UnityJsonConverters.TryGetTarget(out serializerOptions))
+                JsonConverter[] converters;
+                if (!_UnityJsonConverters.TryGetTarget(out converters))
                 {
-                    serializerOptions = CreatStandardConverters();
-                    _UnityJsonConverters.SetTarget(serializerOptions);
+                    converters = CreatStandardConverters();
+                    _UnityJsonConverters.SetTarget(converters);
                 }
-                return serializerOptions;
+                return converters;
             }
         }
 

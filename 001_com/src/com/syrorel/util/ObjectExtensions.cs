@@ -61,12 +61,6 @@ namespace com.syrorel.util {
                 return descriptionattribute?.Description;
             }
 
-            fieldinfo = objtype.GetField(membername);
-            if (fieldinfo != default) {
-                var descriptionattribute = fieldinfo.GetCustomAttribute<DescriptionAttribute>();
-                return descriptionattribute?.Description;
-            }
-
             return default;
         }
 

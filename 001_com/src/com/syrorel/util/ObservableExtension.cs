@@ -40,8 +40,8 @@ namespace com.syrorel.util {
 
           // Declared before it is assigned so the handlers can pass this same observer when they
           // resubscribe.
-          IObserver<T> observer1 = null;
-          observer1 = Observer.Create<T>(
+          IObserver<T> sourceObserver = null;
+          sourceObserver = Observer.Create<T>(
             onNext: (v) => {
               if (lastStateIsCompeted) {
                 observer.OnNext((State.Start, v, null));
@@ -64,7 +64,7 @@ namespace com.syrorel.util {
                 un?.Dispose();
 
                 isSubscribing = true;
-                un            = source.Subscribe(observer1);
+                un            = source.Subscribe(sourceObserver);
                 isSubscribing = false;
               }
             },
@@ -79,12 +79,12 @@ namespace com.syrorel.util {
                 un?.Dispose();
 
                 isSubscribing = true;
-                un            = source.Subscribe(observer1);
+                un            = source.Subscribe(sourceObserver);
                 isSubscribing = false;
               }
             });
 
-          var first = source.Subscribe(observer1);
+          var first = source.Subscribe(sourceObserver);
           // A source that ended during this subscribe is already subscribed again in un.
           un = un ?? first;
 
@@ -120,7 +120,7 @@ namespace com.syrorel.util {
     public static IObservable<T> FirstOrEmpty<T>(this IObservable<T> source, Func<T, bool> match = null) {
       return Observable.Create<T>(observer => {
         IDisposable un = null;
-        var         b  = Observer.Create<T>(
+        var         sourceObserver = Observer.Create<T>(
           onNext: (v) => {
             if (match != null && !match(v)) return;
 
@@ -142,7 +142,7 @@ namespace com.syrorel.util {
           }
         );
 
-        un = source.Subscribe(b);
+        un = source.Subscribe(sourceObserver);
 
         return un;
       });
@@ -284,7 +284,7 @@ namespace com.syrorel.util {
           else {
             // Time.time is added to a fixed base DateTime so both modes are compared as DateTime.
             // Only the difference is used, so the base cancels out.
-            lastThrottleTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(Time.time);
+            lastThrottleTime = DateTime.UnixEpoch.AddSeconds(Time.time);
           }
         });
       }).DoOnFinally(() => {
@@ -296,7 +296,7 @@ namespace com.syrorel.util {
           now = DateTime.Now;
         }
         else {
-          now = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(Time.time);
+          now = DateTime.UnixEpoch.AddSeconds(Time.time);
         }
 
         // A value passes only while the last throttle tick is younger than keepCloseTimeout. With
@@ -378,14 +378,12 @@ namespace com.syrorel.util {
 
     public static IObservable<T> DoAfterSubscribe<T>(this IObservable<T> source, [NotNull] Func<IObservable<T>, IObserver<T>, IDisposable, IDisposable> onAfterSubscribe) {
       return Observable.Create<T>(
-        (observer => {
+        observer => {
           var un  = source.Subscribe(observer);
           // The callback's return value is what the subscriber disposes, so it must return or
           // dispose un for unsubscribing to reach the source.
-          var ret = onAfterSubscribe(source, observer, un);
-
-          return ret;
-        })
+          return onAfterSubscribe(source, observer, un);
+        }
       );
     }
 
@@ -639,10 +637,8 @@ namespace com.syrorel.util {
       // At least one handler is required.
       if (onNext == null && onCompete == null && onError == null) throw new Exception("use empty observer instead");
 
-      IObserver<T> observer = RxUtil.CreatDelegateObserver(onNext, onError, onCompete);
-
       return
-      source.Subscribe(observer);
+      source.Subscribe(RxUtil.CreatDelegateObserver(onNext, onError, onCompete));
     }
   }
 }

@@ -207,7 +207,7 @@ namespace com.syrorel.util
 
         public static void SetHorizontalAndVerticalMiddle(this RectTransform transform)
         {
-            transform.anchoredPosition = new Vector2(0f, 0f);
+            transform.anchoredPosition = Vector2.zero;
         }
 
         /// <summary>

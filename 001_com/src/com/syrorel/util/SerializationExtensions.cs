@@ -41,8 +41,7 @@ namespace com.syrorel.util
         public static string SerializeToPrettyXML<T>(this T obj)
         {
             // Reparsed only to get indentation. XDocument.ToString leaves out the XML declaration.
-            var dataString = obj.SerializeToXML();
-            return XDocument.Parse(dataString).ToString();
+            return XDocument.Parse(obj.SerializeToXML()).ToString();
         }
 
 		public static T DeserializeFromXML<T> (this string serialized)
@@ -89,14 +88,12 @@ namespace com.syrorel.util
         {
            
             var regex = new System.Text.RegularExpressions.Regex(@"(?i)\\[uU]([0-9a-f]{4})");
-           var 返回= regex.Replace(json, m =>
+           return regex.Replace(json, m =>
            {
                var c = (char)System.Convert.ToInt32(m.Groups[1].Value, 16);
                // 引号、反斜杠和控制字符须保持转义, 否则 json 不再合法
                return c == '"' || c == '\\' || c < ' ' ? m.Value : c.ToString();
            });
-            
-            return 返回;
         }
 
     }

@@ -197,7 +197,7 @@ namespace syrorel.util.rx
             // needs two disposals.
             var waekobserver = new WeakReference<IObserver<T>>(observer);
             var weakobservable = new WeakReference<NoInterruptSubject<T>>(this);
-            var disposable = Disposable.Create(() =>
+            return Disposable.Create(() =>
             {
                  
 
@@ -210,7 +210,6 @@ namespace syrorel.util.rx
                     }
                 }
             });
-            return disposable;
         }
     }
 }

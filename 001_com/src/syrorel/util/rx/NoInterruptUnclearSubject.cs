@@ -177,7 +177,7 @@ namespace syrorel.util.rx
             // observer alive; disposing does nothing if either is collected.
             var waekobserver = new WeakReference<IObserver<T>>(observer);
             var weakobservable = new WeakReference<NoInterruptUnclearSubject<T>>(this);
-            var disposable = Disposable.Create(() =>
+            return Disposable.Create(() =>
             {
 
                 if (weakobservable.TryGetTarget(out var observable)
@@ -189,7 +189,6 @@ namespace syrorel.util.rx
                     }
                 }
             });
-            return disposable;
         }
 
         //不会自动回收,需要手动回收

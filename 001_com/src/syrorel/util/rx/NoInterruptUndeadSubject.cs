@@ -49,12 +49,12 @@ namespace syrorel.util.rx
                         array[i].OnCompleted();
                         // Drops the reference so the pooled array does not keep the observer
                         // alive.
-                        array[i] = null!;
+                        array[i] = null;
                     }
                 }
                 finally
                 {
-                    ArrayPool<IObserver<T>>.Shared.Return(array!, true);
+                    ArrayPool<IObserver<T>>.Shared.Return(array, true);
                 }
             else
                 try
@@ -63,7 +63,7 @@ namespace syrorel.util.rx
                         try
                         {
                             array[i].OnCompleted();
-                            array[i] = null!;
+                            array[i] = null;
                         }
                         catch (Exception ex)
                         {
@@ -72,7 +72,7 @@ namespace syrorel.util.rx
                 }
                 finally
                 {
-                    ArrayPool<IObserver<T>>.Shared.Return(array!, true);
+                    ArrayPool<IObserver<T>>.Shared.Return(array, true);
                 }
         }
 
@@ -96,7 +96,7 @@ namespace syrorel.util.rx
                     for (var i = 0; i < count; i++)
                     {
                         array[i].OnError(error);
-                        array[i] = null!;
+                        array[i] = null;
                     }
                 }
                 finally
@@ -110,7 +110,7 @@ namespace syrorel.util.rx
                         try
                         {
                             array[i].OnError(error);
-                            array[i] = null!;
+                            array[i] = null;
                         }
                         catch (Exception ex)
                         {
@@ -141,7 +141,7 @@ namespace syrorel.util.rx
                     for (var i = 0; i < count; i++)
                     {
                         array[i].OnNext(value);
-                        array[i] = null!;
+                        array[i] = null;
                     }
                 }
                 finally
@@ -155,7 +155,7 @@ namespace syrorel.util.rx
                         try
                         {
                             array[i].OnNext(value);
-                            array[i] = null!;
+                            array[i] = null;
                         }
                         catch (Exception ex)
                         {

@@ -29,11 +29,11 @@ namespace com.syrorel.toolkit.rx
             Source = source ?? throw new ArgumentNullException(nameof(source));
             Start = start ?? throw new ArgumentNullException(nameof(start));
             Observers =
-                new List<IObserver<IObservable<T>>>(observersCapacity.HasValue ? observersCapacity.Value : 1);
+                new List<IObserver<IObservable<T>>>(observersCapacity ?? 1);
             var observersShadowArray = ArrayPool<IObserver<IObservable<T>>>.Shared.Rent(Observers.Capacity);
             ObserversShadow = new ArraySegment<IObserver<IObservable<T>>>(observersShadowArray, 0, Observers.Capacity);
             SubjectsPoolWorking = new List<RecyclableSubject<T>>(
-                sujectPoolCapacity.HasValue ? sujectPoolCapacity.Value : 1);
+                sujectPoolCapacity ?? 1);
         }
 
         public IDisposable Subscribe([NotNull] IObserver<IObservable<T>> observer)
@@ -61,9 +61,7 @@ namespace com.syrorel.toolkit.rx
 
             return Disposable.Create(() =>
             {
-                SliceObservable<T> self;
-                IObserver<IObservable<T>> o;
-                if (weakThis.TryGetTarget(out self) && weak.TryGetTarget(out o))
+                if (weakThis.TryGetTarget(out var self) && weak.TryGetTarget(out var o))
                 {
                     self.Unsubscribe(o);
                 }
@@ -124,8 +122,7 @@ namespace com.syrorel.toolkit.rx
         void IObserver<T>.OnNext(T value)
         {
             if (IsCompeted || Exception != null) return;
-            var rs = Start(value);
-            if (!rs) return;
+            if (!Start(value)) return;
 
             int count;
             lock (asyncObj)

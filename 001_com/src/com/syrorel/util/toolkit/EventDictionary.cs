@@ -14,12 +14,12 @@ namespace com.syrorel.util.toolkit
     /// <typeparam name="V">字典类型</typeparam>
     public class EventDictionary<K, V> : IDictionary<K, V>, IDisposaEventer<EventDictionary<K, V>> where V : class
     {
-        private IDictionary<K, V> MDC;
+        private IDictionary<K, V> InnerDic;
 
         public EventDictionary(IDictionary<K,V> o)
         {
             if (o == null) throw new ArgumentNullException("o");
-            MDC = o;
+            InnerDic = o;
         }
 
         /// <summary>
@@ -76,18 +76,18 @@ namespace com.syrorel.util.toolkit
         {
             get
             {
-                return MDC[key];
+                return InnerDic[key];
             }
             set
             {
-                MDC.TryGetValue(key, out V curV);
+                InnerDic.TryGetValue(key, out V curV);
                 if (curV == null && value == null)
                 {
                 }
                 else if (curV == null && value != null)
                 {
                     if (!IsCross(AddingFliter, key, value)) return;
-                    MDC[key] = value;
+                    InnerDic[key] = value;
                     onKVPAddEvent?.Invoke(key, value);
                     onAddedEvent?.Invoke(value);
                     onChangedEvent?.Invoke();
@@ -95,7 +95,7 @@ namespace com.syrorel.util.toolkit
                 else if (curV != null && value == null)
                 {
                     if (!IsCross(RemovingFliter, key, curV)) return;
-                    MDC[key] = null;
+                    InnerDic[key] = null;
                     onKVPRemoveEvent?.Invoke(key, curV);
                     onRemovedEvent?.Invoke(curV);
                     onChangedEvent?.Invoke();
@@ -103,7 +103,7 @@ namespace com.syrorel.util.toolkit
                 else if (curV != null && value != null)
                 {
                     if (!IsCross(RemovingFliter, key, curV) || !IsCross(AddingFliter, key, value)) return;
-                    MDC[key] = value;
+                    InnerDic[key] = value;
                     onKVPRemoveEvent?.Invoke(key, curV);
                     onRemovedEvent?.Invoke(curV);
                     onKVPAddEvent?.Invoke(key, value);
@@ -113,18 +113,18 @@ namespace com.syrorel.util.toolkit
             }
         }
 
-        public ICollection<K> Keys => MDC.Keys;
+        public ICollection<K> Keys => InnerDic.Keys;
 
-        public ICollection<V> Values => MDC.Values;
+        public ICollection<V> Values => InnerDic.Values;
 
-        public int Count => MDC.Count;
+        public int Count => InnerDic.Count;
 
-        public bool IsReadOnly => MDC.IsReadOnly;
+        public bool IsReadOnly => InnerDic.IsReadOnly;
 
         public void Add(K key, V item)
         {
             if (!IsCross(AddingFliter, key, item)) return;
-            MDC.Add(key, item);
+            InnerDic.Add(key, item);
             onKVPAddEvent?.Invoke(key, item);
             onAddedEvent?.Invoke(item);
             onChangedEvent?.Invoke();
@@ -137,8 +137,8 @@ namespace com.syrorel.util.toolkit
 
         public void Clear()
         {
-            var vs = MDC.ToArray();
-            MDC.Clear();
+            var vs = InnerDic.ToArray();
+            InnerDic.Clear();
             foreach (var item in vs)
             {
                 onKVPRemoveEvent?.Invoke(item.Key, item.Value);
@@ -149,30 +149,30 @@ namespace com.syrorel.util.toolkit
 
         public bool Contains(KeyValuePair<K, V> item)
         {
-            return MDC.Contains(item);
+            return InnerDic.Contains(item);
         }
 
         public bool ContainsKey(K key)
         {
-            return MDC.ContainsKey(key);
+            return InnerDic.ContainsKey(key);
         }
 
         public void CopyTo(KeyValuePair<K, V>[] array, int arrayIndex)
         {
-            MDC.CopyTo(array, arrayIndex);
+            InnerDic.CopyTo(array, arrayIndex);
         }
 
         public IEnumerator<KeyValuePair<K, V>> GetEnumerator()
         {
-            return MDC.GetEnumerator();
+            return InnerDic.GetEnumerator();
         }
 
         public bool Remove(K key)
         {
-            if (MDC.TryGetValue(key, out V v))
+            if (InnerDic.TryGetValue(key, out V v))
             {
                 if (!IsCross(RemovingFliter, key, v))return false;
-                MDC.Remove(key);
+                InnerDic.Remove(key);
                 onKVPRemoveEvent?.Invoke(key, v);
                 onRemovedEvent?.Invoke(v);
                 onChangedEvent?.Invoke();
@@ -183,11 +183,11 @@ namespace com.syrorel.util.toolkit
 
         public bool Remove(KeyValuePair<K, V> item)
         {
-            if (MDC.TryGetValue(item.Key, out V v))
+            if (InnerDic.TryGetValue(item.Key, out V v))
             {
                 if (item.Value != v) return false;
                 if (!IsCross(RemovingFliter, item.Key, v)) return false;
-                MDC.Remove(item.Key);
+                InnerDic.Remove(item.Key);
                 onKVPRemoveEvent?.Invoke(item.Key, v);
                 onRemovedEvent?.Invoke(v);
                 onChangedEvent?.Invoke();
@@ -198,12 +198,12 @@ namespace com.syrorel.util.toolkit
 
         public bool TryGetValue(K key, out V value)
         {
-            return MDC.TryGetValue(key, out value);
+            return InnerDic.TryGetValue(key, out value);
         }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return MDC.GetEnumerator();
+            return InnerDic.GetEnumerator();
         }
 
         public bool IsDisposed { get; private set; }
@@ -225,7 +225,7 @@ namespace com.syrorel.util.toolkit
 
         public override string ToString()
         {
-            return MDC.ToString();
+            return InnerDic.ToString();
         }
     }
 }

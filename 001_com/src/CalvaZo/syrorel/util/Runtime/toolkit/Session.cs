@@ -163,9 +163,9 @@ namespace CalvaZo.syrorel.util.Runtime.toolkit
                             return;
                         }
 
-                        var date = new ArraySegment<byte>(buff, 0, count.Value);
-                        Log.Debug("[read]" + date.ToHexStringBaseOnElement());
-                        readObservable.OnNext(date);
+                        var data = new ArraySegment<byte>(buff, 0, count.Value);
+                        Log.Debug("[read]" + data.ToHexStringBaseOnElement());
+                        readObservable.OnNext(data);
                     }
 
                     while (SendingQueue.TryDequeue(out var data))
