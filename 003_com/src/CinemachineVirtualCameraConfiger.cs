@@ -21,15 +21,13 @@ public class CinemachineVirtualCameraConfiger : MonoBehaviour
 		void UpdateDataSource()
 		{
 			thisIsBreathCamera = IsBreathCamera;
+			var cvc = GetComponent<CinemachineVirtualCamera>();
+			if(cvc)
 			{
-				var cvc = GetComponent<CinemachineVirtualCamera>();
-				if(cvc)
+				var noise = cvc.GetCinemachineComponent<CinemachineBasicMultiChannelPerlin>();
+				if(noise)
 				{
-					var b = cvc.GetCinemachineComponent<CinemachineBasicMultiChannelPerlin>();
-					if(b)
-					{
-						b.enabled = thisIsBreathCamera;
-					}
+					noise.enabled = thisIsBreathCamera;
 				}
 			}
 		}

@@ -17,8 +17,7 @@ public class FingerCursor : MonoBehaviour
 			}
 			else
 			{
-				var pos = value.Value.position;
-				RectTransform.position = pos;
+				RectTransform.position = value.Value.position;
 				Text.text = value.Value.fingerId.ToString();
 				gameObject.SetActive(true);
 			}

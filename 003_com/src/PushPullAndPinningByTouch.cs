@@ -25,12 +25,12 @@ public class PushPullAndPinningByTouch : MonoBehaviour
 			{
 				if (!enabled) return false;
 				if (Input.touchCount > 1) return false;
-				if (v.Item1 != InputManager.State.Performance) return false;
+				if (v.state != InputManager.State.Performance) return false;
 				if (InputManager.IsPointerOverUIGameObject()) return false;
-				if (IsTouchInTheTarget(v.Item2.position)) return true;
+				if (IsTouchInTheTarget(v.touch.position)) return true;
 				return false;
 			})
-			.Select(tuple => tuple.Item2.deltaPosition * PinningFactor)
+			.Select(tuple => tuple.touch.deltaPosition * PinningFactor)
 			.Subscribe(
 				offset => {
 					Rigidbody.velocity = Vector3.zero;
@@ -44,7 +44,7 @@ public class PushPullAndPinningByTouch : MonoBehaviour
 			{
 				if (!enabled) return false;
 				if (InputManager.IsPointerOverUIGameObject()) return false;
-				foreach(var t in v.Item2)
+				foreach(var t in v.touches)
 				{
 					if(!IsTouchInTheTarget(t.position))
 					{
@@ -54,7 +54,7 @@ public class PushPullAndPinningByTouch : MonoBehaviour
 				return true;
 			})
 			.Subscribe(
-				tuple => transform.Translate(new Vector3(0, 0, PushPullFactor * tuple.Item1))
+				tuple => transform.Translate(new Vector3(0, 0, PushPullFactor * tuple.deltaDistance))
 			)
 			.AddTo(CTS4Disabling);
 	}

@@ -84,8 +84,8 @@ public class PushPullAndPinningByTouchGesture : MonoBehaviour
 				var cameramaxmove = mapscale0 / cameraMapDistance;
 
 				var distancescale = camerascale0 / cameraMapDistance;
-				var openSetting = cameramaxmove - distancescale;
-				transform.position += Camera.transform.forward * openSetting;
+				var forwardMove = cameramaxmove - distancescale;
+				transform.position += Camera.transform.forward * forwardMove;
 			});
 		})
 			.AddTo(CTS4Disposing);

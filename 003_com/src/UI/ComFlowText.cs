@@ -23,8 +23,7 @@ namespace UI
         [SerializeField] private TextMeshProUGUI TxtMessage;
         [SerializeField] private RectTransform RectTransform;
 
-        public float
-            StartPosY => -RectTransform.sizeDelta.y / 2;
+        public float StartPosY => -RectTransform.sizeDelta.y / 2;
 
         /// <summary>
         /// Parent's top offset plus half this height, e.g. 0 + 40/2 = 20.

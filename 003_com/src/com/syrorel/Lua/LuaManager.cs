@@ -55,8 +55,7 @@ namespace com.syrorel.Lua
         {
             if (Instance == null)
             {
-                var parent = new GameObject(_Name);
-                var child = parent.AddComponent<LuaManager>();
+                new GameObject(_Name).AddComponent<LuaManager>();
             }
         }
 

@@ -32,16 +32,16 @@ namespace com.syrorel.input
         {
             get
             {
-                var flag = State.Competed;
+                var state = State.Competed;
                 var touch = new Touch[2];
                 var dropped = false;
-                return Observable.EveryUpdate().Do((v =>
+                return Observable.EveryUpdate().Do(v =>
                 {
-                    switch (flag)
+                    switch (state)
                     {
                         case State.Start:
                         {
-                            flag = State.Performance;
+                            state = State.Performance;
                             dropped = false;
                             break;
                         }
@@ -49,7 +49,7 @@ namespace com.syrorel.input
                         {
                             if (Input.touchCount < 2)
                             {
-                                flag = State.Competed;
+                                state = State.Competed;
                                 dropped = false;
 
                                 break;
@@ -58,10 +58,10 @@ namespace com.syrorel.input
                             var i = 0;
                             for (; i < touch.Length; i++)
                             {
-                                var findIndex = Array.FindIndex(Input.touches, (touch1 => touch1.fingerId == touch[i].fingerId));
+                                var findIndex = Array.FindIndex(Input.touches, touch1 => touch1.fingerId == touch[i].fingerId);
                                 if (findIndex < 0)
                                 {
-                                    flag = State.Competed;
+                                    state = State.Competed;
                                     dropped = false;
                                     break;
                                 }
@@ -82,18 +82,18 @@ namespace com.syrorel.input
 
                             touch[0] = Input.touches[0];
                             touch[1] = Input.touches[1];
-                            flag = State.Start;
+                            state = State.Start;
                             dropped = false;
                             break;
                         }
                         default:
                             throw new ArgumentOutOfRangeException();
                     }
-                })).Select((touches => (flag, touch))).Where((touple => !dropped));
+                }).Select(touches => (state, touch)).Where(touple => !dropped);
             }
         }
 
-        public static IObservable<(Vector2 pos, Touch[] touch)> onTwoFingerDeltaOffset
+        public static IObservable<(Vector2 deltaOffset, Touch[] touch)> onTwoFingerDeltaOffset
         {
             get
             {
@@ -230,9 +230,9 @@ namespace com.syrorel.input
                                     return (lastState, 0f);
                                 }
 
-                                var duration2 = Time.time - lastTouchTime;
+                                var duration = Time.time - lastTouchTime;
                                 lastTouchTime = Time.time;
-                                return (lastState, duration2);
+                                return (lastState, duration);
 
                             }
                             default:
@@ -258,7 +258,7 @@ namespace com.syrorel.input
                     .Do(tuples =>
                     {
                         var (state2, touch2) = touch[1];
-                        var (item1, touch1) = touch[0];
+                        var (state1, touch1) = touch[0];
                         switch (state2)
                         {
                             case State.Start:
@@ -268,7 +268,7 @@ namespace com.syrorel.input
                             }
                             case State.Performance:
                             {
-                                if (item1 == State.Start) startPosition = touch1.position;
+                                if (state1 == State.Start) startPosition = touch1.position;
                                 if (!blockThisTouch && ( touch2.position - startPosition).sqrMagnitude > SQROFFSET_ALLOW) blockThisTouch = true;
                                 break;
                             }
@@ -398,18 +398,18 @@ namespace com.syrorel.input
                 throw new ArgumentNullException(nameof(camera));
             var ray = camera.ScreenPointToRay(screenPos ?? Input.mousePosition);
 
-            var ret = false;
+            var rented = false;
             if (hitbuf == null)
             {
                 hitbuf = ArrayPool<RaycastHit>.Shared.Rent(1);
-                ret = true;
+                rented = true;
             }
 
             var hitCount = Physics.RaycastNonAlloc(ray, hitbuf, float.MaxValue, ~0, queryTriggerInteraction);
             Array.Sort(hitbuf, 0, hitCount, Comparer<RaycastHit>.Create((a, b) => a.distance.CompareTo(b.distance)));
 
             var isMe = hitCount > 0 && hitbuf[0].collider == collider;
-            if (ret) ArrayPool<RaycastHit>.Shared.Return(hitbuf);
+            if (rented) ArrayPool<RaycastHit>.Shared.Return(hitbuf);
 
             return isMe;
         }

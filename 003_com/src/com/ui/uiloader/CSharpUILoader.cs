@@ -25,7 +25,7 @@ namespace com.ui.uiloader
         private ILog Log => LogManager.GetLogger(nameof(CSharpUILoader));
         private PooledDictionary<string, Func<IView>> Creators = new PooledDictionary<string, Func<IView>>();
         [NotNull]
-        private Collections.Pooled.PooledDictionary<string, IView> Loaded = new PooledDictionary<string, IView>();
+        private PooledDictionary<string, IView> Loaded = new PooledDictionary<string, IView>();
         /// assets/resources/ui/index
         /// 目录下的所有prefabs
         [NotNull]
@@ -41,21 +41,21 @@ namespace com.ui.uiloader
             // Collects every static method in this assembly that carries at least one
             // ViewCreatorAttribute. The pooled list is released when the using block ends.
             using (var creatorMethodInfos = Assembly.GetExecutingAssembly().GetTypes()
-                       .SelectMany((v => v.GetMethods(BindingFlags.Static | BindingFlags.NonPublic |
-                                                      BindingFlags.Public)))
-                       .Select((v =>
+                       .SelectMany(v => v.GetMethods(BindingFlags.Static | BindingFlags.NonPublic |
+                                                      BindingFlags.Public))
+                       .Select(v =>
                        {
                            IEnumerable<ViewCreatorAttribute> customAttributes = v.GetCustomAttributes()
-                               .Where((v1 => v1 is ViewCreatorAttribute)).Cast<ViewCreatorAttribute>();
+                               .Where(v1 => v1 is ViewCreatorAttribute).Cast<ViewCreatorAttribute>();
                            return new
                            {
                                MethodInfo = v,
                                ViewCreatorAttributes = customAttributes
                            };
-                       })).Where((v =>
+                       }).Where(v =>
                        {
                            return v.ViewCreatorAttributes != null && v.ViewCreatorAttributes.Count() > 0;
-                       })).ToPooledList())
+                       }).ToPooledList())
             {
                 foreach (var va in creatorMethodInfos)
                 {
@@ -66,7 +66,7 @@ namespace com.ui.uiloader
                         var name = creatorAttribute.ViewName ?? va.MethodInfo.DeclaringType!.Name;
                         if (Creators.ContainsKey(name))
                         {
-                            var detailClassInfoCollector = creatorMethodInfos.Where(v => v.ViewCreatorAttributes.Any(creatorAttribute => creatorAttribute.ViewName == name))?.Select(v => v.MethodInfo!.DeclaringType!.Name + '.' + v.MethodInfo.Name).ToList();
+                            var detailClassInfoCollector = creatorMethodInfos.Where(v => v.ViewCreatorAttributes.Any(creatorAttribute => creatorAttribute.ViewName == name)).Select(v => v.MethodInfo!.DeclaringType!.Name + '.' + v.MethodInfo.Name).ToList();
                             var detailClassInfo = SerializationExtensions.SerializeToJson( detailClassInfoCollector,null);
                             throw new Exception($"{name} has been used in {detailClassInfo}");
                         }
@@ -84,14 +84,14 @@ namespace com.ui.uiloader
                     }
                 }
 
-                Log.Debug($"following view creators has detected." + Creators.Keys.SerializeToJson(null));
+                Log.Debug("following view creators has detected." + Creators.Keys.SerializeToJson(null));
                 creatorMethodInfos.Clear();
             }
 
-            var wndPrefabMapPathTextAsset = Resources.Load<TextAsset>((UIRESOURCE_INDEXFILENAME_NOEXT));
+            var wndPrefabMapPathTextAsset = Resources.Load<TextAsset>(UIRESOURCE_INDEXFILENAME_NOEXT);
             if (wndPrefabMapPathTextAsset == null)
             {
-                Log.Warn($"index file is missing");
+                Log.Warn("index file is missing");
             }
             else
             {
@@ -100,7 +100,7 @@ namespace com.ui.uiloader
                 // empty.
                 ResourcePrefabs = JsonSerializer.Deserialize<Dictionary<string, string>>(wndPrefabMapPathTextAsset.text) ??
                                   throw new Exception("json error.");
-                Log.Debug($"following view prefabs has detected." + ResourcePrefabs.Keys.SerializeToJson(null));
+                Log.Debug("following view prefabs has detected." + ResourcePrefabs.Keys.SerializeToJson(null));
                 
             }
 
@@ -113,11 +113,11 @@ namespace com.ui.uiloader
                 var tfChild = tfCanvas.GetChild(i);
                 if (!tfChild.name.StartsWith("Wnd"))
                 {
-                    Log.Warn($"detected a child not named with 'Wnd'." + tfChild.name);
+                    Log.Warn("detected a child not named with 'Wnd'." + tfChild.name);
                 }
 
                 var wndHandler = tfChild.GetComponent<IView>();
-                var wndName = wndHandler!.GetType()!.Name;
+                var wndName = wndHandler!.GetType().Name;
                 if (!Creators.Keys.Contains(wndName))
                 {
                     Log.Warn("detected a child not design in creator." + wndName);
@@ -159,7 +159,7 @@ namespace com.ui.uiloader
                 sortedSet.Add((diff, wnd));
             }
 
-            Log.Debug($"found out the similar result is" + sortedSet.Take(5).Where(v => v.Item1!=0).Select(v => $"({v.Item1},{v.Item2})").SerializeToJson(null));
+            Log.Debug("found out the similar result is" + sortedSet.Take(5).Where(v => v.Item1!=0).Select(v => $"({v.Item1},{v.Item2})").SerializeToJson(null));
         }
         /// <summary>
         /// Loads the window on first use. An unknown name throws from Creat.

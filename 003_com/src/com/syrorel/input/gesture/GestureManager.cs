@@ -69,7 +69,7 @@ namespace com.syrorel.input.gesture
                 }
                 catch (InvalidOperationException e)
                 {
-                    Log.Warn($"all gesture observable was dead.");
+                    Log.Warn("all gesture observable was dead.");
                     Dispose();
                     break;
                 }

@@ -35,7 +35,7 @@ namespace com.syrorel.input.gesture
         }
 
         [NotNull]
-        private readonly PinningGesture onGesturePerform = new PinningGesture();
+        private readonly PinningGesture PerformingGesture = new PinningGesture();
 
         [NotNull]
         private readonly IObservable<PinningGesture> onGestureObservable = new NoInterruptSubject<PinningGesture>()
@@ -86,8 +86,8 @@ namespace com.syrorel.input.gesture
                                 {
                                     TrackingPosLastFrame = fg.position;
                                     var data = new PinningGestureData(this.TrackingPosStart, this.TrackingPosLastFrame, fg.position);
-                                    ((IObserver<PinningGesture>)onGestureObservable).OnNext(onGesturePerform);
-                                    onGesturePerform.Subject.OnNext(data);
+                                    ((IObserver<PinningGesture>)onGestureObservable).OnNext(PerformingGesture);
+                                    PerformingGesture.Subject.OnNext(data);
                                     State = 2;
                                 }
 
@@ -105,7 +105,7 @@ namespace com.syrorel.input.gesture
                     if (IsWantedPause)
                     {
                         State = 3;
-                        onGesturePerform.Subject.OnCompleted();
+                        PerformingGesture.Subject.OnCompleted();
                         break;
                     }
                     bool HappenInput2 = false;
@@ -120,7 +120,7 @@ namespace com.syrorel.input.gesture
                             if (fg.fingerId == TrackingFID)
                             {
                                 var data = new PinningGestureData(TrackingPosStart, TrackingPosLastFrame, fg.position);
-                                onGesturePerform.Subject.OnNext(data);
+                                PerformingGesture.Subject.OnNext(data);
                                 HappenInput2 = true;
                                 TrackingPosLastFrame = fg.position;
                                 break;
@@ -130,7 +130,7 @@ namespace com.syrorel.input.gesture
 
                     if (!HappenInput2)
                     {
-                        onGesturePerform.Subject.OnCompleted();
+                        PerformingGesture.Subject.OnCompleted();
                         State = 0;
                     }
                     break;

@@ -13,7 +13,7 @@ namespace com.syrorel.input.gesture
         private event Action onPause;
         private event Action onResume;
         
-        private readonly ScaleGesture ONGesturePerform = new ScaleGesture();
+        private readonly ScaleGesture PerformingGesture = new ScaleGesture();
 
         [NotNull]
         private readonly IObservable<ScaleGesture> onGestureObservable = new NoInterruptSubject<ScaleGesture>()
@@ -35,18 +35,18 @@ namespace com.syrorel.input.gesture
                             {
                                 if (tuple.state == InputManager.State.Competed)
                                 {
-                                    ONGesturePerform.Subject.OnCompleted();
+                                    PerformingGesture.Subject.OnCompleted();
                                     return;
                                 }
 
                                 if (tuple.state == InputManager.State.Start)
                                 {
-                                    ((IObserver<ScaleGesture>)onGestureObservable).OnNext(ONGesturePerform);
+                                    ((IObserver<ScaleGesture>)onGestureObservable).OnNext(PerformingGesture);
                                 }
                                 var data = new ScaleGestureData(tuple.touches[0].position,
                                     tuple.touches[1].position,
                                     tuple.deltaDistance);
-                                ONGesturePerform.Subject.OnNext(data);
+                                PerformingGesture.Subject.OnNext(data);
                             });
                             
 
