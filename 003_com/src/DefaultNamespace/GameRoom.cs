@@ -408,7 +408,7 @@ namespace DefaultNamespace
             progressObserver.OnNext((LoadingProgress.UpdatingBaseInfo, 1));
             progressObserver.OnNext((LoadingProgress.UpdatingMap, 0));
             Log.Debug("正在拉取地图……");
-            var pixelMap = new PixelMap {Version = 0};
+            var pixelMap = new PixelMap {Version = PixelMap.INITVERSON};
             //Pick Map
             var localmid = GamePlayerPrefs.GetLocalLastPlayedMapID(gameRoom.CurrentPlayer.UserID);
             if (localmid.HasValue && gameRoom.MapLst.Any(v => v.ID == localmid.Value))
@@ -577,10 +577,10 @@ namespace DefaultNamespace
                     throw new TimeoutException($"time out in {timeoutS}s");
             }
 
-            float startTime1 = Time.realtimeSinceStartup;
+            float requestStartTime = Time.realtimeSinceStartup;
             var response = await lordClient.RequestAsync<getBaseData, getBaseDataRet>(new getBaseData(), token,
                 timeoutS);
-            timeoutS -= Time.realtimeSinceStartup - startTime1;
+            timeoutS -= Time.realtimeSinceStartup - requestStartTime;
             if (timeoutS <= 0)
             {
                 throw new TimeoutException($"time out in {timeoutS}s");

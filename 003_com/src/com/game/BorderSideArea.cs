@@ -36,10 +36,10 @@ namespace com.game
         private void LateUpdate()
         {
             var minDepth = Bounds.center.z - Bounds.extents.z;
-            var MaxDepth = Bounds.center.z + Bounds.extents.z;
+            var maxDepth = Bounds.center.z + Bounds.extents.z;
             var fromValue = transform.position.z;
-            var blank01 = MathLibrary.Remap(fromValue, minDepth, MaxDepth, 0f, 1f);
-            BlankAmount = (DistanceCurve.Evaluate(blank01));
+            var blank01 = MathLibrary.Remap(fromValue, minDepth, maxDepth, 0f, 1f);
+            BlankAmount = DistanceCurve.Evaluate(blank01);
             var newBoundSize = Bounds.size - new Vector3(BlankAmount, BlankAmount);
             if (newBoundSize.x < 0.01)
             {

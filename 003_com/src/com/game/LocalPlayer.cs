@@ -70,10 +70,10 @@ namespace com.game
             CancellationToken token = default, float timeoutSec = 30)
         {
             await UniTask.SwitchToMainThread();
-            var th = CancellationTokenSource.CreateLinkedTokenSource(token, DisposalCancellationTokenSource.Token);
+            var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token, DisposalCancellationTokenSource.Token);
             try
             {
-                token = th.Token;
+                token = linkedTokenSource.Token;
                 progress ??= UniRx.InternalUtil.EmptyObserver<LoginProgress>.Instance;
                 progress.OnNext(LoginProgress.ConnectingSever);
                 Log.Debug("connecting");
@@ -91,9 +91,9 @@ namespace com.game
                 }
 
                 using var client = new GameTcpClient(LoginSeverHost, LoginSeverPort, "login");
-                var stopTimestamp = Time.realtimeSinceStartup;
+                var startTimestamp = Time.realtimeSinceStartup;
                 await client.ConnectAsync(token, 3);
-                timeoutSec -= Time.realtimeSinceStartup - stopTimestamp;
+                timeoutSec -= Time.realtimeSinceStartup - startTimestamp;
                 if (timeoutSec <= 0)
                 {
                     throw new TimeoutException($"login timeout in {timeoutSec}s");
@@ -112,10 +112,10 @@ namespace com.game
                     using var handshakeOut = new CancellationTokenSource(
                         TimeSpan.FromSeconds(AppConst.HandshakeTimeout));
                     using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(token, handshakeOut.Token);
-                    stopTimestamp = Time.realtimeSinceStartup;
+                    startTimestamp = Time.realtimeSinceStartup;
                     handshakeRsp = await client.RequestAsync<handshake, handshakeRet>(handshakeRequest, linkedCts.Token,
                         10);
-                    timeoutSec -= Time.realtimeSinceStartup - stopTimestamp;
+                    timeoutSec -= Time.realtimeSinceStartup - startTimestamp;
                     if (timeoutSec <= 0)
                     {
                         throw new TimeoutException($"login timeout in {timeoutSec}s");
@@ -201,10 +201,10 @@ namespace com.game
                     using var accessTokenOut =
                         new CancellationTokenSource(TimeSpan.FromSeconds(AppConst.HandshakeTimeout));
                     using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(token, accessTokenOut.Token);
-                    stopTimestamp = Time.realtimeSinceStartup;
+                    startTimestamp = Time.realtimeSinceStartup;
                     accessTokenRsp = await client.RequestAsync<accessToken, accessTokenRet>(accessTokenRequest,
                         linkedCts.Token, 10);
-                    timeoutSec -= Time.realtimeSinceStartup - stopTimestamp;
+                    timeoutSec -= Time.realtimeSinceStartup - startTimestamp;
                     if (timeoutSec <= 0)
                     {
                         throw new TimeoutException($"login timeout in {timeoutSec}s");
@@ -237,7 +237,7 @@ namespace com.game
             finally
             {
                 // 释放资源
-                th.Dispose();
+                linkedTokenSource.Dispose();
             }
         }
 
@@ -260,7 +260,7 @@ namespace com.game
                            response = crypt.Desencode(Secret, v.Request.ToByteArray());
                        }
 
-                       return ((ushort)0, new authRet
+                       return (0, new authRet
                        {
                            Response = ByteString.CopyFrom(response), Uid = UserID
                        });

@@ -105,8 +105,8 @@ namespace com.game.i18n
             {
                 areaCode = AreaCode;
             }
-            string path2 = ResourcesFloder + "/" + areaCode;
-            var asset = Resources.Load<TextAsset>(path2);
+            string path = ResourcesFloder + "/" + areaCode;
+            var asset = Resources.Load<TextAsset>(path);
             if ( asset == null){
                 throw new FileLoadException("load " + areaCode + " file fail.");
             }
@@ -121,7 +121,7 @@ namespace com.game.i18n
                         continue;
                     var arr = txt.Split(' ', 2);
                     if (arr.Length < 2) {
-                        Log.Warn(string.Format("too short value and ignore.at {0}.txt:{1}", path2, lineIndex));
+                        Log.Warn(string.Format("too short value and ignore.at {0}.txt:{1}", path, lineIndex));
                         continue;
                     } 
                     if (buff.ContainsKey(arr[0]))
@@ -131,7 +131,7 @@ namespace com.game.i18n
                             case KeyPolicy.Ignore:
                                 continue;
                             case KeyPolicy.Throw:
-                                throw new Exception(string.Format("same key found.at {0}.txt:{1}",path2, lineIndex));
+                                throw new Exception(string.Format("same key found.at {0}.txt:{1}",path, lineIndex));
                             case KeyPolicy.Replace:
                                 buff[arr[0]] = arr[1];
                                 continue;

@@ -243,7 +243,7 @@ public sealed class GameTcpClient : IDisposableObservable {
 		                   .ThrowIfCancellationRequested();
 
 		return ListenToRequest<T>(request => {
-			(ushort 是否错误, reT ret) result;
+			(ushort errorCode, reT ret) result;
 			try {
 				result = onRequest.Invoke(request.GoogleProtobuf);
 			}
@@ -256,7 +256,7 @@ public sealed class GameTcpClient : IDisposableObservable {
 			var response = new ProtocolContract<reT>(NetByteRaw.ProtocolTypeEnum.Response
 				, request.Session
 				, result.ret
-				, result.Item1
+				, result.errorCode
 				, request.CRC16);
 			SendProtocol(response);
 		}, onError);
@@ -310,7 +310,7 @@ public sealed class GameTcpClient : IDisposableObservable {
 		ushort curSession;
 		lock (sessionGate) {
 			Session++;
-			if (Session > 32767)
+			if (Session > short.MaxValue)
 				Session = 1;
 			curSession = Session;
 		}

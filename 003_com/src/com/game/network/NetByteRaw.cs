@@ -46,8 +46,7 @@ public readonly struct NetByteRaw {
 
 	public bool NeedToRespon {
 		get {
-			var ret = Session > 0 && ProtocolType == ProtocolTypeEnum.Request;
-			return ret;
+			return Session > 0 && ProtocolType == ProtocolTypeEnum.Request;
 		}
 	}
 
@@ -282,13 +281,13 @@ public readonly struct NetByteRaw {
 			catch (Exception) {
 				var log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-				string _originalJson;
+				string originalJson;
 				unsafe {
 					fixed (byte* p = &ProtocolDataRef.AsSpan().GetPinnableReference())
-						_originalJson = Encoding.UTF8.GetString(p, ProtocolDataRef.Count);
+						originalJson = Encoding.UTF8.GetString(p, ProtocolDataRef.Count);
 				}
 
-				log.Error($"original json={_originalJson},parsed json={json}");
+				log.Error($"original json={originalJson},parsed json={json}");
 				throw;
 			}
 		}
@@ -310,14 +309,13 @@ public readonly struct NetByteRaw {
 		out ArraySegment<byte> remaining) {
 		raw       = default;
 		remaining = default;
-		if (source.Count < 4) {
+		if (source.Count < HeadSize) {
 			return false;
 		}
 
 		var tempRaw = new NetByteRaw(source);
 		if (tempRaw.FullLen > 400000) throw new Exception("strange len");
 
-		var logger = LogManager.GetLogger("TryGetNetByteRaw");
 		if (source.Count < tempRaw.FullLen) {
 			return false;
 		}
@@ -340,7 +338,7 @@ public readonly struct NetByteRaw {
 			var    CRC = new byte[2];
 			byte   CRCLo, CRCHi, CL, CH, SaveHi, SaveLo;
 			int    i, Flag;
-			CL = (byte)0xFF;
+			CL = 0xFF;
 			CH = 0xFF;
 			for (i = 0; i < m.Length; i++) {
 				CL = (byte)(CL ^ m[i]);

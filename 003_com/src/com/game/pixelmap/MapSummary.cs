@@ -56,11 +56,11 @@ namespace com.game.pixelmap {
         /// <param name="checkResult"> whether theck the retrun </param>
         /// <returns></returns>
         public static int XYToGIndex(int x, int y, bool checkResult = true) {
-            var (u, v) = (UVOfZeroOfCoodAlpha.Item1, UVOfZeroOfCoodAlpha.Item2);
+            var (u, v) = UVOfZeroOfCoodAlpha;
             var result = checked(x + u + (y + v) * SERVERMAP_COL);
             if (checkResult) {
-                if (result < 0 || result >= 1000 * 1000 * 32) {
-                    throw new IndexOutOfRangeException($"the result is outside the range [0,{1000 * 1000 * 32 - 1}]");
+                if (result < 0 || result >= SERVERMAP_COL * SERVERMAP_ROW) {
+                    throw new IndexOutOfRangeException($"the result is outside the range [0,{SERVERMAP_COL * SERVERMAP_ROW - 1}]");
                 } else {
                     var (nx, ny) = GIndexToXY(result,false);
                     if (nx != x || ny != y) {
@@ -77,8 +77,8 @@ namespace com.game.pixelmap {
             }
             var result = checked(u + v * SERVERMAP_COL);
             if (checkResult) {
-                if (result < 0 || result >= 1000 * 1000 * 32) {
-                    throw new IndexOutOfRangeException($"the result is outside the range [0,{1000 * 1000 * 32 - 1}]");
+                if (result < 0 || result >= SERVERMAP_COL * SERVERMAP_ROW) {
+                    throw new IndexOutOfRangeException($"the result is outside the range [0,{SERVERMAP_COL * SERVERMAP_ROW - 1}]");
                 } else {
                     var (nu, nv) = IndexToUV(result, false);
                     if (nu != u || nv != v) {
@@ -91,8 +91,8 @@ namespace com.game.pixelmap {
 
         public static (int, int) GIndexToXY(int index, bool check = true) {
             if (check) {
-                if (index < 0 || index >= 1000 * 1000 * 32) {
-                    throw new IndexOutOfRangeException($"the result is outside the range [0,{1000 * 1000 * 32}]");
+                if (index < 0 || index >= SERVERMAP_COL * SERVERMAP_ROW) {
+                    throw new IndexOutOfRangeException($"the result is outside the range [0,{SERVERMAP_COL * SERVERMAP_ROW}]");
                 }
             }
             var (u, v) = UVOfZeroOfCoodAlpha;
@@ -111,8 +111,8 @@ namespace com.game.pixelmap {
 
         public static (int, int) IndexToUV(int index, bool check = true) {
             if (check) {
-                if (index < 0 || index >= 1000 * 1000 * 32) {
-                    throw new IndexOutOfRangeException($"the result is outside the range [0,{1000 * 1000 * 32 - 1}]");
+                if (index < 0 || index >= SERVERMAP_COL * SERVERMAP_ROW) {
+                    throw new IndexOutOfRangeException($"the result is outside the range [0,{SERVERMAP_COL * SERVERMAP_ROW - 1}]");
                 }
             }
             var u = index % SERVERMAP_COL;

@@ -44,7 +44,7 @@ namespace com.game.pixelmap
         [NotifyPropertyChangedInvocator]
         private void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
-            this.PropertyChanged?.Invoke((object)this, new PropertyChangedEventArgs(propertyName));
+            this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
 
@@ -120,11 +120,11 @@ namespace com.game.pixelmap
 
         public PixelMap()
         {
-            DisposalTokenSource.Token.Register((Action)(() =>
+            DisposalTokenSource.Token.Register(() =>
             {
                 _onPixelChangedObservable.OnCompleted();
                 _onPixelChangedObservable.Dispose();
-            }));
+            });
             onDisposingObservable = DisposalTokenSource.Token.AsTokenWeakObservable();
         }
 
@@ -135,9 +135,9 @@ namespace com.game.pixelmap
         {
             if (IsOutOfRange(x, y))
                 throw new ArgumentOutOfRangeException(string.Format(
-                    "xy({0},{1}),it should be  x∈[{2},{3}) y∈[{4},{5})", (object)x, (object)y,
-                    (object)this.Colors.Xmin, (object)(this.Colors.Xmin + this.Colors.Width),
-                    (object)this.Colors.Ymin, (object)(this.Colors.Ymin + this.Colors.Height)));
+                    "xy({0},{1}),it should be  x∈[{2},{3}) y∈[{4},{5})", x, y,
+                    this.Colors.Xmin, this.Colors.Xmin + this.Colors.Width,
+                    this.Colors.Ymin, this.Colors.Ymin + this.Colors.Height));
             return new PixelInfoEntry(this, x, y);
         }
 
@@ -163,7 +163,7 @@ namespace com.game.pixelmap
                     --x;
                     break;
                 default:
-                    throw new ArgumentOutOfRangeException(nameof(direction), (object)direction, (string)null);
+                    throw new ArgumentOutOfRangeException(nameof(direction), direction, null);
             }
 
             return (this.IsOutOfRange(x, y), x, y);
@@ -171,8 +171,7 @@ namespace com.game.pixelmap
 
         public void SetDirty()
         {
-            IEnumerable<(int, int)> a = this.GetIndexs();
-            using (PixelChangedEv e = new PixelChangedEv(true, this, a))
+            using (PixelChangedEv e = new PixelChangedEv(true, this, this.GetIndexs()))
                 this._onPixelChangedObservable.OnNext(e);
         }
 
@@ -196,8 +195,8 @@ namespace com.game.pixelmap
             [CallerLineNumber] int sourceLineNumber = 0
         )
         {
-            Log.Debug((object)(nameof(RequestRefreshMapAsync) +
-                               $"({memberName} {sourceFilePath}:{sourceLineNumber})"));
+            Log.Debug(nameof(RequestRefreshMapAsync) +
+                      $"({memberName} {sourceFilePath}:{sourceLineNumber})");
             await UniTask.SwitchToMainThread(token);
             token.ThrowIfCancellationRequested();
             DisposalTokenSource.Token.ThrowIfCancellationRequested();
@@ -217,12 +216,12 @@ namespace com.game.pixelmap
                 MapSummary mapSummary = gameRoom.MapLst.First(v => v.ID == this.MapID);
                 if (mapSummary.Height < 1 || mapSummary.Width < 1)
                 {
-                    Log.Error((object)("MapSummary from gameRoom not in design;Summary=" +
-                                       mapSummary.ToDebugString()));
+                    Log.Error("MapSummary from gameRoom not in design;Summary=" +
+                              mapSummary.ToDebugString());
                     throw new Exception("MapSummary from gameRoom not in design;");
                 }
 
-                Log.Debug((object)mapSummary.ToDebugString());
+                Log.Debug(mapSummary.ToDebugString());
                 bool mapResize = Colors == null || mapSummary.Width != Summary.Width ||
                                  mapSummary.Height != Summary.Height || mapSummary.GX != Summary.GX ||
                                  mapSummary.GY != Summary.GY;
@@ -253,7 +252,7 @@ namespace com.game.pixelmap
                     new getMap() { Mid = MapID, Ver = Version }, token);
                 if (getMapRet.Ver < Version)
                 {
-                    Log.Debug((object)$"[Version:{Version}]it is already newest version.");
+                    Log.Debug($"[Version:{Version}]it is already newest version.");
                     progressob.OnNext((RefreshMapProgress.UpdatingMap, 1f));
                     progressob.OnCompleted();
                     if (DataHaveNotFirstUpdated)
@@ -289,7 +288,7 @@ namespace com.game.pixelmap
                         }
                     }
 
-                    Log.Debug((object)Colors.ToDebugString());
+                    Log.Debug(Colors.ToDebugString());
 
                     float startTime = Time.realtimeSinceStartup;
                     float yieldTimespan = AppConst.ParserMapYieldTimespan;
@@ -346,9 +345,8 @@ namespace com.game.pixelmap
                     }
                 }
                 else
-
                 {
-                    Log.Debug((object)$"it is no points different or this map is empty.");
+                    Log.Debug("it is no points different or this map is empty.");
                     (Summary, Version, NickName) = (mapSummary, getMapRet.Ver, mapSummary.Name);
                     if (DataHaveNotFirstUpdated)
                         DataHaveNotFirstUpdated = false;
@@ -488,7 +486,7 @@ namespace com.game.pixelmap
 
                 if (this.RefreshAllAfterOccupy)
                 {
-                    this.Version = 0;
+                    this.Version = INITVERSON;
                     await UniTask.Delay(3000, false, PlayerLoopTiming.Update, token);
                     await this.RequestRefreshMapAsync(gameRoom, token);
                     this.SetDirty();
@@ -513,10 +511,8 @@ namespace com.game.pixelmap
             this.Colors.Init(0, 0, col, row, 0, 0, PixelMap.DefaultColor);
             this.UIDs = new CoordinateMap<int?>();
             this.UIDs.Init(0, 0, col, row, 0, 0, default);
-            Parallel.ForEach<CoordinateMap<Color>.Entry>(
-                (IEnumerable<CoordinateMap<Color>.Entry>)this.Colors, (Action<CoordinateMap<Color>.Entry>)(
-                    (CoordinateMap<Color>.Entry entry)
-                        => entry.Value = SynchronizeRandomUtil.ColorHSV(0, 1, 0, 1, 0, 1, 1, 1)));
+            Parallel.ForEach(this.Colors,
+                entry => entry.Value = SynchronizeRandomUtil.ColorHSV(0, 1, 0, 1, 0, 1, 1, 1));
             DataHaveNotFirstUpdated = false;
             SetDirty();
         }
@@ -526,7 +522,7 @@ namespace com.game.pixelmap
         {
             if (this.Colors == null)
             {
-                Log.Info((object)"null");
+                Log.Info("null");
                 return;
             }
 
@@ -569,7 +565,7 @@ namespace com.game.pixelmap
             public PixelInfoEntry? GetNeighbour(Direction direction)
             {
                 var (isOutOfRange, x, y) = this.PixelMap.GetNeighbour(direction, this.X, this.Y);
-                return isOutOfRange ? (PixelInfoEntry?)null : new PixelInfoEntry(PixelMap, x, y);
+                return isOutOfRange ? null : new PixelInfoEntry(PixelMap, x, y);
             }
 
             public ImmutableDictionary<Direction, PixelInfoEntry?> GetNeighbours()
@@ -591,7 +587,7 @@ namespace com.game.pixelmap
 
             public string ToSingleLineDebugString(bool includeUserID = false, bool includeIsCaptial = false)
             {
-                string s = "※XY:" + $"({this.X},{this.Y})" + $"※Color:" +
+                string s = "※XY:" + $"({this.X},{this.Y})" + "※Color:" +
                            this.Color.ToColor32().ToHexColorString(true, true);
                 if (includeUserID)
                     s += "※UserID:" + this.UserID.ToString();
@@ -620,8 +616,7 @@ namespace com.game.pixelmap
             }
 
             public IEnumerable<PixelMap.PixelInfoEntry> PixelChanged =>
-                this.ChangedIndex.Select<(int, int), PixelMap.PixelInfoEntry>(
-                    (Func<(int, int), PixelMap.PixelInfoEntry>)(v => new PixelInfoEntry(Map, v.Item1, v.Item2)));
+                this.ChangedIndex.Select(v => new PixelInfoEntry(Map, v.Item1, v.Item2));
 
             public void Dispose()
             {
@@ -638,7 +633,7 @@ namespace com.game.pixelmap
 
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return (IEnumerator)this.GetEnumerator();
+            return this.GetEnumerator();
         }
 
         public void Dispose()
@@ -666,41 +661,37 @@ namespace com.game.pixelmap
         }
         public (int u, int v) XY2UV(int x, int y)
         {
-            int num1 = x - this.Colors.Xmin;
-            int num2 = y - this.Colors.Ymin;
-            return (num1, num2);
+            return (x - this.Colors.Xmin, y - this.Colors.Ymin);
         }
 
         public (int x, int y) UV2XY(int u, int v)
         {
-            int num1 = u + this.Colors.Xmin;
-            int num2 = v + this.Colors.Ymin;
-            return (num1, num2);
+            return (u + this.Colors.Xmin, v + this.Colors.Ymin);
         }
 
         public string ToSummaryDebugString()
         {
-            string str1;
+            string col;
             try
             {
-                str1 = this.Col.ToString();
+                col = this.Col.ToString();
             }
             catch
             {
-                str1 = "null";
+                col = "null";
             }
 
-            string str2;
+            string row;
             try
             {
-                str2 = this.Row.ToString();
+                row = this.Row.ToString();
             }
             catch
             {
-                str2 = "null";
+                row = "null";
             }
 
-            return "[Col]" + str1 + "\n[Row]" + str2 + "\n" +
+            return "[Col]" + col + "\n[Row]" + row + "\n" +
                    $"[{nameof(MapID)}]{this.MapID}" + "\n" +
                    $"[{nameof(Version)}]{this.Version}"
                    + "\n[NickName]" + this.NickName + "\n[Summary]" + this.Summary.ToDebugString();

@@ -34,8 +34,7 @@ namespace com.game.pixelmap
                     if (!enabled) return;
                     ((IObservable<object>)v).Subscribe((gesData) =>
                     {
-                        var _gesData = (com.syrorel.input.gesture.ClickGestureObservable.ClickGestureData)gesData;
-                        Occupy(_gesData.position);
+                        Occupy(((com.syrorel.input.gesture.ClickGestureObservable.ClickGestureData)gesData).position);
                     });
                 }).AddTo(this);
         }

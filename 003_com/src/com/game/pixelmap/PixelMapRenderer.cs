@@ -191,8 +191,8 @@ namespace com.game.pixelmap
         }
 
 
-        [ContextMenu("DebugGenerate18001800Pixmap")]
-        public void DebugGenerate18001800Pixmap()
+        [ContextMenu("DebugGenerate500x500Pixmap")]
+        public void DebugGenerate500x500Pixmap()
         {
             var pixmap = new PixelMap();
             pixmap.DebugGenerateOnlyPixel(500, 500);

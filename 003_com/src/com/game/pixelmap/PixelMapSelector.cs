@@ -18,18 +18,17 @@ namespace com.game.pixelmap
         public PixelMap PixelMap => PixelMapRenderer.PixelMap;
         private static ILog Log => LogManager.GetLogger(typeof(PixelMapSelector));
 
-        public (int x, int y, Vector3 position)? GetPixelPointed(Vector2? screenPos = null, Camera camera1 = null)
+        public (int x, int y, Vector3 position)? GetPixelPointed(Vector2? screenPos = null, Camera camera = null)
         {
             if (PixelMap == null)
             {
                 return null;
             }
 
-            camera1 = camera1 == null ? Camera : camera1;
-            var gameObject = Collider;
+            camera = camera == null ? Camera : camera;
             var hitPool = ArrayPool<RaycastHit>.Shared;
             var buff = hitPool.Rent(1);
-            if (!InputManager.IsPointInto(gameObject, screenPos, camera1, hitbuf: buff))
+            if (!InputManager.IsPointInto(Collider, screenPos, camera, hitbuf: buff))
             {
                 return null;
             }
@@ -39,8 +38,8 @@ namespace com.game.pixelmap
             hitPool.Return(buff);
             var u = (ushort)Math.Floor(hit.point.x / (PixelMapRenderer.Width / PixelMap.Col));
             var v = (ushort)Math.Floor(hit.point.y / (PixelMapRenderer.Height / PixelMap.Row));
-            var fe = PixelMap.UV2XY(u, v);
-            return (fe.x, fe.y, hit.point);
+            var xy = PixelMap.UV2XY(u, v);
+            return (xy.x, xy.y, hit.point);
         }
     }
 }
