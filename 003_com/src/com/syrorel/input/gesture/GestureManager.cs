@@ -33,7 +33,7 @@ namespace com.syrorel.input.gesture
 
             
         /// <summary>
-        /// ?????????????dispose?
+        /// Cancelled by Dispose, which must be called on the main thread.
         /// </summary>
         private readonly CancellationTokenSource CTS4Disposal = new CancellationTokenSource();
             

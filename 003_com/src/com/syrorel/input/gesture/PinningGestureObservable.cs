@@ -8,7 +8,7 @@ using log4net;
 namespace com.syrorel.input.gesture
 {
     /// <summary>
-    /// ???????? ??0?????????????????????????????????????
+    /// One finger moved past OFFSET_TOLERANCE from where it touched down; the gesture follows it until it lifts.
     /// </summary>
     public sealed class PinningGestureObservable : IGestureObservable
     {
@@ -16,10 +16,9 @@ namespace com.syrorel.input.gesture
         private Vector2 TrackingPosStart;
         private Vector2 TrackingPosLastFrame;
         /// <summary>
-        /// ??
-        /// 0????????
-        /// 1??????????
-        /// 2???????????
+        /// 0 waiting for one finger
+        /// 1 finger down, not yet past OFFSET_TOLERANCE
+        /// 2 pinning
         /// 3 wait except
         /// </summary>
         private int State;
@@ -64,7 +63,7 @@ namespace com.syrorel.input.gesture
                     }
                     break;
                 case 1:
-                    //??wait except for next update
+                    //wait except for next update
                     if (IsWantedPause)
                     {
                         State = 3;
@@ -101,7 +100,7 @@ namespace com.syrorel.input.gesture
                     }
                     break;
                 case 2:
-                    //??wait except for next update
+                    //wait except for next update
                     if (IsWantedPause)
                     {
                         State = 3;
@@ -135,7 +134,7 @@ namespace com.syrorel.input.gesture
                     }
                     break;
                 case 3:
-                    //????waitpause??????????????state==0
+                    //waitpause: wait until the tracked finger lifts, then state==0
                     var HappenInput3 = false;
                     if (Input.touchCount != 1)
                     {
