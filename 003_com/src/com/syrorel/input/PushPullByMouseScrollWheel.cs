@@ -23,7 +23,7 @@ namespace com.syrorel.input
             {
                 var selftransform = transform;
                 var position = selftransform.position;
-                position.z = (position.z - Offset) / (Factor);
+                position.z = (position.z - Offset) / Factor;
                 selftransform.position = position;
             }
         }

@@ -42,7 +42,7 @@ namespace com.ui.uiloader
             // ViewCreatorAttribute. The pooled list is released when the using block ends.
             using (var creatorMethodInfos = Assembly.GetExecutingAssembly().GetTypes()
                        .SelectMany(v => v.GetMethods(BindingFlags.Static | BindingFlags.NonPublic |
-                                                      BindingFlags.Public))
+                                                     BindingFlags.Public))
                        .Select(v =>
                        {
                            IEnumerable<ViewCreatorAttribute> customAttributes = v.GetCustomAttributes()
